@@ -1,0 +1,8 @@
+namespace USBIO
+{
+    public interface IGPIOMessage : IMessage
+    {
+        uint[] GPIOAddresses { get; }
+    }
+
+}

@@ -1,0 +1,14 @@
+namespace USBIO
+{
+    public enum GPIOMode
+    {
+        Unallocated,
+        NoChange,
+        ProtocolReserved,
+        InputNoBias,
+        InputPullup,
+        InputPulldown,
+        OutputPushPull,
+        OutputOpenDrain
+    };
+}

@@ -1,0 +1,11 @@
+namespace USBIO
+{ 
+    public enum GPIOState
+    {
+        Unallocated,
+        NoChange,
+        Low,
+        High,
+        Tristate
+    };
+}

@@ -1,0 +1,8 @@
+using TICSPro2;
+using System;
+using Address = System.UInt32;
+
+namespace Pages
+{
+	internal readonly record struct NVMSpan(uint Start, uint Stop, uint Size);
+}

@@ -1,0 +1,3 @@
+namespace Pages {
+    public enum IO_DIRECTION { WRITE = 0, READ = 1 };
+}

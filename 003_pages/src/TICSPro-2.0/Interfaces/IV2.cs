@@ -1,0 +1,10 @@
+using System.Diagnostics.CodeAnalysis;
+using System.Numerics;
+
+namespace Pages {
+    public enum NumericParseAction {
+        None,
+        Increment,
+        Decrement
+    }
+}

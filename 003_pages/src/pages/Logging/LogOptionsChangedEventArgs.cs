@@ -1,0 +1,3 @@
+namespace Pages.Logging;
+
+public sealed record LogOptionsChangedEventArgs(LogOptionsRecord OldOptions, LogOptionsRecord NewOptions);
