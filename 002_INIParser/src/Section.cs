@@ -96,10 +96,10 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     /// <summary>
     /// Add a key-value pair into this section, overwriting or throwing on collision according to user choice.
     /// </summary>
-    public void AddKey(string key, string value, bool overwrite = false)
+    public void AddKey(string key, string value, bool ignoreDuplicate = false)
     {
         var collides = KeyValues.ContainsKey(key);
-        if (!overwrite & collides)
+        if (!ignoreDuplicate & collides)
             throw new ArgumentException("Key \"" + key + "\" already present");
 
         KeyValues[key] = value;

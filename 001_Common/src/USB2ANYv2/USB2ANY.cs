@@ -68,6 +68,7 @@ namespace USB2ANY
     enum I2C_MultiByteMode
     {
         Disabled = 0,
+        I2C_MultiByte_Off = Disabled,
         Ascending = 1,
         Descending = 2
     };

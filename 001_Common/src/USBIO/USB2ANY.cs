@@ -28,8 +28,8 @@ namespace USB2ANY
 		internal static int U2AOpen(string SerialNumber)
 		{
 			return (Environment.Is64BitProcess)
-				? U2A64.u2aOpen(SerialNumber)
-				: U2A32.u2aOpen(SerialNumber);
+				? U2A64.u2aOpen(Encoding.ASCII.GetBytes(SerialNumber + '\0'))
+				: U2A32.u2aOpen(Encoding.ASCII.GetBytes(SerialNumber + '\0'));
 		}
 
 		internal static int U2AClose(int handle)

@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Numerics;
 
 namespace INIParser.ParserLib;
@@ -37,6 +38,53 @@ public static partial class Parser
             result[i] = ParseBooleanValue(rawValueArray[i], defaultValue);
         
         return result;
+    }
+
+    /// <summary>
+    /// Parse a single integer value (decimal, or hexadecimal with a 0x prefix), using given fallback on empty input.
+    /// </summary>
+    public static bool TryParseIntegerValue<T>(string rawValue, out T result, out string error, T fallbackValue = default) where T : struct, IBinaryInteger<T>
+    {
+        result = fallbackValue;
+        error  = string.Empty;
+
+        // Empty input: use fallback
+        if (string.IsNullOrWhiteSpace(rawValue))
+            return true;
+
+        var value = rawValue.Trim();
+        var isHex = value.StartsWith("0x", StringComparison.OrdinalIgnoreCase);
+        var parsed = isHex
+            ? T.TryParse(value[2..], NumberStyles.AllowHexSpecifier, CultureInfo.InvariantCulture, out result)
+            : T.TryParse(value, NumberStyles.Integer, CultureInfo.InvariantCulture, out result);
+
+        if (parsed)
+            return true;
+
+        result = fallbackValue;
+        error  = "Failed to parse value \"" + value + "\" as an integer of type " + typeof(T).Name;
+        return false;
+    }
+
+    /// <summary>
+    /// Parse a single floating-point value (invariant culture), using given fallback on empty input.
+    /// </summary>
+    public static bool TryParseFloatingPointValue<T>(string rawValue, out T result, out string error, T fallbackValue = default) where T : struct, IBinaryFloatingPointIeee754<T>
+    {
+        result = fallbackValue;
+        error  = string.Empty;
+
+        // Empty input: use fallback
+        if (string.IsNullOrWhiteSpace(rawValue))
+            return true;
+
+        var value = rawValue.Trim();
+        if (T.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out result))
+            return true;
+
+        result = fallbackValue;
+        error  = "Failed to parse value \"" + value + "\" as a floating-point number of type " + typeof(T).Name;
+        return false;
     }
 
     /// <summary>

@@ -15,6 +15,9 @@ namespace USB2ANY
         [DllImport(dllPath, EntryPoint = "_u2aFindControllers@0", ExactSpelling = true)]
         internal static extern int u2aFindControllers();
 
+        [DllImport(dllPath, EntryPoint = "_u2aOpen@4", ExactSpelling = true)]
+        internal static extern int u2aOpen(byte[] SerialNumber);
+
         [DllImport(dllPath, EntryPoint = "_u2aClose@4", ExactSpelling = true)]
         internal static extern int u2aClose(int handle);
 
