@@ -2,48 +2,6 @@ using System.Numerics;
 
 using pbr = global::Google.Protobuf.Reflection;
 
-namespace API {
-    /// <summary>
-    /// Must match PageKey in API.proto
-    /// </summary>
-    public enum PageKey {
-        [pbr::OriginalName("PAGEKEY_ANY")] Any = 0,
-        [pbr::OriginalName("PAGEKEY_NAME")] Name = 1,
-        [pbr::OriginalName("PAGEKEY_LABEL")] Label = 2,
-        [pbr::OriginalName("PAGEKEY_FILE")] File = 4,
-    }
-
-    public enum IOProtocol {
-        [pbr::OriginalName("IOPROTOCOL_UNALLOCATED")] Unallocated = 0,
-        [pbr::OriginalName("IOPROTOCOL_GPIO")] Gpio = 1,
-        [pbr::OriginalName("IOPROTOCOL_I2C")] I2C = 2,
-        [pbr::OriginalName("IOPROTOCOL_SMBUS")] Smbus = 4,
-        [pbr::OriginalName("IOPROTOCOL_SPI")] Spi = 8,
-        [pbr::OriginalName("IOPROTOCOL_UWIRE")] Uwire = 16,
-        [pbr::OriginalName("IOPROTOCOL_OWI")] Owi = 32,
-        [pbr::OriginalName("IOPROTOCOL_I3C")] I3C = 64,
-    }
-
-    public enum GPIOMode {
-        [pbr::OriginalName("GPIOMODE_UNALLOCATED")] Unallocated = 0,
-        [pbr::OriginalName("GPIOMODE_NO_CHANGE")] NoChange = 1,
-        [pbr::OriginalName("GPIOMODE_PROTOCOL_RESERVED")] ProtocolReserved = 2,
-        [pbr::OriginalName("GPIOMODE_INPUT_NO_BIAS")] InputNoBias = 3,
-        [pbr::OriginalName("GPIOMODE_INPUT_PULL_UP")] InputPullUp = 4,
-        [pbr::OriginalName("GPIOMODE_INPUT_PULL_DOWN")] InputPullDown = 5,
-        [pbr::OriginalName("GPIOMODE_OUTPUT_PUSH_PULL")] OutputPushPull = 6,
-        [pbr::OriginalName("GPIOMODE_OUTPUT_OPEN_DRAIN")] OutputOpenDrain = 7,
-    }
-
-    public enum GPIOState {
-        [pbr::OriginalName("GPIOSTATE_UNALLOCATED")] Unallocated = 0,
-        [pbr::OriginalName("GPIOSTATE_NO_CHANGE")] NoChange = 1,
-        [pbr::OriginalName("GPIOSTATE_LOW")] Low = 2,
-        [pbr::OriginalName("GPIOSTATE_HIGH")] High = 3,
-        [pbr::OriginalName("GPIOSTATE_TRISTATE")] Tristate = 4,
-    }
-}
-
 namespace Pages {
     public interface IMappedField : IDV2Numeric<ulong> {
         public SpanMapping RegisterMapping { get; }

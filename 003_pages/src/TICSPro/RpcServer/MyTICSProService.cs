@@ -712,6 +712,33 @@ namespace Pages
             return new Empty();
         }
 
+        public override async Task<Empty> LoadIncludedConfiguration(IncludedConfigurationRequest request, ServerCallContext context)
+        {
+            if (request.KeyCase == IncludedConfigurationRequest.KeyOneofCase.None)
+                throw NewRpcException(nameof(LoadIncludedConfiguration), $"One of Index or Label fields must be set, but neither was set", null, StatusCode.InvalidArgument);
+
+            using (await StateMachine.UILock.LockAsync(context.CancellationToken))
+            {
+                Device d = GetDevice(request.Device, nameof(LoadIncludedConfiguration));
+
+                try
+                {
+                    IncludedConfigViewModel c = request.KeyCase == IncludedConfigurationRequest.KeyOneofCase.Label ? d.IncludedConfigs.First(x => x.Label == request.Label) : d.IncludedConfigs[request.Index];
+                    API.InternalAPI.LoadConfiguration(c.File, false, true, API.UprevisionOptions.GUIPrompt, "");
+
+                    foreach (Device dev in StateMachine.ActiveProfile.Devices)
+                    {
+                        await _dispatcher.InvokeAsync(dev.PythonUpdateUI);
+                    }
+                }
+                catch (Exception e)
+                {
+                    throw NewRpcException(nameof(LoadIncludedConfiguration), e.Message, e, StatusCode.Unknown);
+                }
+            }
+            return new Empty();
+        }
+
         public override async Task<ScanProtocolBusResponse> ScanProtocolBus(ScanProtocolBusRequest request, ServerCallContext context)
         {
             uint[] addrs;
