@@ -148,7 +148,7 @@ def _to_bytes(obj):
 				while (server.IsConnected)
 				{
 					// first determine how long the incoming message is
-					await server.ReadAsync(sendBuffer.AsMemory(0, 4));
+					if (await server.ReadAsync(sendBuffer.AsMemory(0, 4)) == 0) { break; }
 					bool expectResult = (sendBuffer[3] & 0b10000000) != 0;
 					sendBuffer[3] &= 0b01111111;
 
