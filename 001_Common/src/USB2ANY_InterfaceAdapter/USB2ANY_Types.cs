@@ -92,9 +92,9 @@ internal class I2C_Config
         Addresses = new uint[1];
         RowCounts = new uint[] { int.MaxValue };
         TransactionBytes = 3;
-        _addressBytes = 2;
-        _dataBytes = 1;
-        _addressByteOffset = 1;
+        AddressBytes = 2;
+        DataBytes = 1;
+        AddressByteOffset = 1;
         BusAddress = 0b1100100;
         ClockRate = I2C_Speed.I2C_400kHz;
         Pullups = I2C_PullUps.I2C_PullUps_ON;
@@ -193,8 +193,8 @@ internal class I2C_Config
     public I2C_Config Copy()
     {
         var i2c_Config = new I2C_Config(ConfigID);
-        this.Addresses.CopyTo(i2c_Config.Addresses, 0);
-        this.RowCounts.CopyTo(i2c_Config.RowCounts, 0);
+        i2c_Config.Addresses = (uint[])this.Addresses.Clone();
+        i2c_Config.RowCounts = (uint[])this.RowCounts.Clone();
         i2c_Config.TransactionBytes = this.TransactionBytes;
         i2c_Config.AddressBytes = this.AddressBytes;
         i2c_Config.DataBytes = this.DataBytes;

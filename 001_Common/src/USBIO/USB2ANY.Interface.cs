@@ -772,7 +772,7 @@ namespace USB2ANY
 				//this will compare against all other configs (if any) to determine if there's overlap
 				if (SPIConfigs.TryGetValue(configMessage.BusAddress, out var addr))
 				{
-					foreach (var c in addr.Where(c => !ReferenceEquals(c, newCfg)))
+					foreach (var c in addr.Where(c => !ReferenceEquals(c, target)))
 					{
 						for (int i = 0; i < newCfg.Addresses.Length; i++)
 						{
@@ -1583,7 +1583,7 @@ namespace USB2ANY
 				}
 				if (I2CConfigs.TryGetValue(configMessage.BusAddress, out var configs))
 				{
-					foreach (var cfg in configs)
+					foreach (var cfg in configs.Where(c => !ReferenceEquals(c, target)))
 					{
 						for (int j = 0; j < newCfg.Addresses.Length; j++)
 						{
@@ -2350,7 +2350,7 @@ namespace USB2ANY
 				//this will compare against all other configs (if any) to determine if there's overlap
 				if (OWIConfigs.TryGetValue(configMessage.BusAddress, out var addr))
 				{
-					foreach (var c in addr.Where(c => !ReferenceEquals(c, newCfg)))
+					foreach (var c in addr.Where(c => !ReferenceEquals(c, target)))
 					{
 						for (int i = 0; i < newCfg.Addresses.Length; i++)
 						{

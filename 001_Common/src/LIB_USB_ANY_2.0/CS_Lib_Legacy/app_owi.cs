@@ -85,8 +85,8 @@ namespace USB2ANY
         public OWI_Config Copy()
         {
             OWI_Config c = new OWI_Config(ConfigID);
-            Addresses.CopyTo(c.Addresses, 0);
-            RowCounts.CopyTo(c.RowCounts, 0);
+            c.Addresses = (uint[])Addresses.Clone();
+            c.RowCounts = (uint[])RowCounts.Clone();
             c.TransactionBits = this.TransactionBits;
             c.AddressBits = this.AddressBits;
             c.DataBits = this.DataBits;

@@ -43,8 +43,8 @@ namespace USB2ANY
         public SMBus_Config Copy()
         {
             SMBus_Config c = new SMBus_Config(ConfigID);
-            Addresses.CopyTo(c.Addresses, 0);
-            RowCounts.CopyTo(c.RowCounts, 0);
+            c.Addresses = (uint[])Addresses.Clone();
+            c.RowCounts = (uint[])RowCounts.Clone();
             c.BusAddress = BusAddress;
             c.Flags = this.Flags;
             return c;

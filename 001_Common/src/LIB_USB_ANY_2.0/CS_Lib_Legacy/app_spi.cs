@@ -93,8 +93,8 @@ namespace USB2ANY
         public SPI_Config Copy()
         {
             SPI_Config c = new SPI_Config(ConfigID);
-            Addresses.CopyTo(c.Addresses, 0);
-            RowCounts.CopyTo(c.RowCounts, 0);
+            c.Addresses = (uint[])Addresses.Clone();
+            c.RowCounts = (uint[])RowCounts.Clone();
             c.BytesPerCS = this.BytesPerCS;
             c.TransactionBits = this.TransactionBits;
             c.AddressBits = this.AddressBits;
