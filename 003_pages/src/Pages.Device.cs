@@ -55,7 +55,7 @@ namespace Pages
             DeviceInfo = di;
             Type = DeviceType.BuiltinDevice;
             OnFail = "Failed to load " + di.Label + ": ";
-            DataINI = new INIParser.ConfigFileReader(di.PrimaryINI ?? di.FallbackPrimaryINI, prefixRecursiveCalls: true);
+            DataINI = new INIParser.ConfigFileReader(di.PrimaryINI ?? di.FallbackPrimaryINI);
             CreateIncludedConfigsMenuItems();
             IronPythonManager.Initialize(this);
 
@@ -1972,7 +1972,7 @@ namespace Pages
             string userConfigFile = Path.Combine(baseDir, "user.ini");
             Dictionary<string, (string, uint)> path2UserName;
             if (File.Exists(userConfigFile) &&
-                new INIParser.ConfigFileReader(userConfigFile, prefixRecursiveCalls: true)
+                new INIParser.ConfigFileReader(userConfigFile)
                 .TryGetSection("CONFIGS", out INIParser.Section userSection))
             {
                 path2UserName = MapConfigPathsToLabels(userSection, di);

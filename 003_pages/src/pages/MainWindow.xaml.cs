@@ -40,7 +40,7 @@ namespace Pages
         private static bool dirInTitle;
         private static bool fileInTitle;
 
-        private static bool doOnce;
+        private static bool doOnce = true;
 
         private static About about;
 
@@ -73,6 +73,16 @@ namespace Pages
         #endregion Members
 
         #region "CTOR"
+        static MainWindow()
+        {
+            WriteAllRegistersCommand = new RoutedCommand();
+            ReadRegisterCommand = new RoutedCommand();
+            LoadingPanel = new Grid();
+            UndockedHelperPageInstance = new UndockedHelperPage();
+            statusBar = new ActivityLogPanel();
+            Instance = new MainWindow();
+        }
+
         public MainWindow()
         {
             Height = SystemParameters.VirtualScreenHeight;
@@ -124,6 +134,9 @@ namespace Pages
             mainPane.Children.Add(UndockedHelperPageInstance);
 
             StatusBarSlot.Children.Add(statusBar);
+
+            dTitle.Click += (s, e) => { dirInTitle = dTitle.IsChecked; SetTitle(null, null); };
+            fTitle.Click += (s, e) => { fileInTitle = fTitle.IsChecked; SetTitle(null, null); };
 
             mnuExit.Tag = MenuFunction.Exit;
             AboutInfo.Tag = MenuFunction.About;
@@ -1041,6 +1054,10 @@ namespace Pages
 
         private void HelpMenu_Click(object sender, RoutedEventArgs e)
         {
+            if ((sender as MenuItem)?.Tag is string link && !string.IsNullOrEmpty(link))
+            {
+                Process.Start(new ProcessStartInfo(link) { UseShellExecute = true });
+            }
         }
 
         #endregion "Help" menu methods
@@ -1291,6 +1308,7 @@ namespace Pages
                 VMs[i] = new ContentHostDefinition(d.Name, d.Name, d.DeviceInfo.Label, helpText, d.PageTree, ContentHostType.DeviceRoot);
                 AddToolbarButtons(d);
                 Instance.PopulateIncludedConfigurationsMenu(d);
+                Instance.InitializeHelpMenu(d.DataINI);
             }
             Instance.navigationLeftPane.ItemsSource = VMs;
 
@@ -1350,6 +1368,7 @@ namespace Pages
             }
 
             Instance.DestroyIncludedConfigurationsMenu(false);
+            Instance.InitializeHelpMenu(null);
 
             Instance.controlDescription.Text = "";
             Instance.pageDescription.Text = "No profile loaded.";

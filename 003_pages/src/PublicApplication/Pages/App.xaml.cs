@@ -99,6 +99,7 @@ namespace Pages
 
 
             API.InternalAPI.UnloadProfile(true);
+            IOController.OnShutdown();
 
             Current.Dispatcher.ShutdownFinished += (o, e) =>
             {
