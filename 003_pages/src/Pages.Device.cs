@@ -1285,6 +1285,49 @@ namespace Pages
             return panelsByID;
         }
 
+        [MemberNotNull(nameof(StartPage))]
+        private Dictionary<string, ContentHostDefinition> ReadPageTreeDefinitions(Dictionary<string, ContentHostFileData> fileData)
+        {
+            Dictionary<string, ContentHostDefinition> pagesByID = [];
+
+            ContentHostDefinition[] ReadPageTreeSection(INIParser.Section section)
+            {
+                int N = section.GetInteger("COUNT", false, 0);
+                ContentHostDefinition[] pages = new ContentHostDefinition[N];
+                for (int ordinal = 0; ordinal < N; ordinal++)
+                {
+                    pages[ordinal] = new ContentHostDefinition(Name, section, ordinal, ContentHostType.PageTree, fileData);
+                    if (!pagesByID.TryAdd(pages[ordinal].UniqueID, pages[ordinal]))
+                        throw new TICSProException("Duplicate page tree identifier detected:" + "\r\n- " + pages[ordinal].GetError("NAME") + "\r\n- " + pagesByID[pages[ordinal].UniqueID].GetError("NAME"), ExceptionSeverity.Unknown);
+                    if (DataINI.TryGetSection(section.SectionName + "." + pages[ordinal].Name, out INIParser.Section childSection))
+                        pages[ordinal].Children = ReadPageTreeSection(childSection);
+                }
+                return pages;
+            }
+
+            // The fixed pages come first, in the order CreatePages counts them
+            List<ContentHostDefinition> pageTree = [];
+            if (RegMap is not null && Fields.Count > 0)
+                pageTree.Add(new ContentHostDefinition(Name, "__USERCONTROLS__", "User Controls", "Every field of the device, grouped by register.", []));
+            if (RegMap is not null)
+                pageTree.Add(new ContentHostDefinition(Name, "__RAWREGISTERS__", "Raw Registers", "The device's register map.", []));
+
+            int fixedPages = pageTree.Count;
+            string startPage = null;
+            if (DataINI.TryGetSection("PAGETREE", out INIParser.Section pageTreeSection))
+            {
+                pageTree.AddRange(ReadPageTreeSection(pageTreeSection));
+                startPage = pageTreeSection.GetString("START_PAGE", true, null);
+            }
+            PageTree = [.. pageTree];
+
+            StartPage = startPage ?? PageTree.Skip(fixedPages).Concat(PageTree).FirstOrDefault()?.UniqueID ?? Name;
+            if (startPage is not null && !InPageTreeRecursively(PageTree, startPage))
+                throw new TICSProException($"[PAGETREE].START_PAGE={startPage} is not the automation name of a page in the page tree.", ExceptionSeverity.Unknown);
+
+            return pagesByID;
+        }
+
         private void ValidateContentHostDefinitions(
           Dictionary<string, ContentHostDefinition> flexPanelDefinitions,
           Dictionary<string, ContentHostDefinition> frameGroupDefinitions,
