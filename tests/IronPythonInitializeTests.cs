@@ -10,7 +10,7 @@ public class IronPythonInitializeTests
 	[Fact]
 	public void InitializeScriptGivesFractionAndUnpicklesCPythonProtocol2()
 	{
-		var engine = Python.CreateEngine(new Dictionary<string, object> { { "LightweightScopes", true } });
+		var engine = IronPython.Hosting.Python.CreateEngine(new Dictionary<string, object> { { "LightweightScopes", true } });
 		var scope = engine.CreateScope(new Dictionary<string, object>());
 		using (var reader = new StreamReader(typeof(IronPythonInitializeTests).Assembly.GetManifestResourceStream("initialize.py")))
 		{
