@@ -467,6 +467,11 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     }
 
     /// <summary>
+    /// Retrieve the mandatory value at a given key in this section as a fraction; a value without a denominator has denominator 1.
+    /// </summary>
+    public (BigInteger, BigInteger) GetFraction(string keyName) => GetFraction(keyName, BigInteger.One);
+
+    /// <summary>
     /// Try to retrieve the value at a given key in this section as a tuple of BigIntegers representing the expressed <num>/<den> fraction.
     /// </summary>
     /// <exception cref="FormatException">If the requested key exists but does not appear to contain a fractional value.</exception>

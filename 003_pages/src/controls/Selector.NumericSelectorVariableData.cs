@@ -22,6 +22,12 @@ internal class NumericSelectorVariableData<T>(
 {
     internal SelectorData<T>[] SelectorDatas { get; init; } = sds;
     internal bool IsDynamicSelector { get; init; } = isDyn;
+
+    public override void ValidateData(string section = "VARIABLES")
+    {
+        base.ValidateData(section);
+        new SelectorVariableData<T>(Name, Description, Type, SaveState, IsDynamicSelector, SelectorDatas).ValidateData(section);
+    }
 }
 
 internal static class NumericSelectorVariableData
@@ -39,6 +45,26 @@ internal static class NumericSelectorVariableData
 
         var sds = SelectorData.CreateIntegerSelectorData<ulong>(section);
         return new NumericSelectorVariableData<ulong>(name, desc, VariableType.U64, false, 0ul, max, false, sds);
+    }
+
+    internal static NumericSelectorVariableData<T> CreateInteger<T>(string name, string desc, VariableType type, bool save, bool isDyn, Section section)
+        where T : struct, IBinaryInteger<T>, IMinMaxValue<T>
+    {
+        var minimum = section.GetInteger("MINIMUM", true, T.MinValue);
+        var maximum = section.GetInteger("MAXIMUM", true, T.MaxValue);
+
+        var sds = isDyn ? Array.Empty<SelectorData<T>>() : SelectorData.CreateIntegerSelectorData<T>(section);
+        return new NumericSelectorVariableData<T>(name, desc, type, save, minimum, maximum, isDyn, sds);
+    }
+
+    internal static NumericSelectorVariableData<T> CreateFloat<T>(string name, string desc, VariableType type, bool save, bool isDyn, Section section)
+        where T : struct, IBinaryFloatingPointIeee754<T>, IMinMaxValue<T>
+    {
+        var minimum = section.GetFloatingPoint("MINIMUM", true, T.MinValue);
+        var maximum = section.GetFloatingPoint("MAXIMUM", true, T.MaxValue);
+
+        var sds = isDyn ? Array.Empty<SelectorData<T>>() : SelectorData.CreateFloatSelectorData<T>(section);
+        return new NumericSelectorVariableData<T>(name, desc, type, save, minimum, maximum, isDyn, sds);
     }
 
     internal static NumericSelectorVariableData<BigInteger> CreateBigInteger(string name, string desc, VariableType type, bool save, bool isDyn, Section section)

@@ -37,7 +37,7 @@ internal static class SelectorData
                 string idx = INIUtilities.GetStrIndex(j);
                 Text[j] = section.GetString("VAL" + idx, false, "");
                 var mask = SelectorKeyDefined.Text;
-                if(section.TryGetFraction("VALDEF" + idx, BigInteger.One, ref Data[j], defFrac++)) { mask |= SelectorKeyDefined.Data; }
+                if(section.TryGetFraction("VALDEF" + idx, BigInteger.One, out Data[j], defFrac++)) { mask |= SelectorKeyDefined.Data; }
                 if(section.TryGetString("TITLE" + idx, out Title[j], "")) { mask |= SelectorKeyDefined.Title; }
                 if(section.TryGetString("DESC" + idx, out Desc[j], "")) { mask |= SelectorKeyDefined.Description; }
                 DefinedMask[j] = mask;
@@ -84,6 +84,49 @@ internal static class SelectorData
             }
 
             sds[i] = new SelectorData<string>(names[i], Data, Text, Title, Desc, DefinedMask);
+        }
+
+        return sds;
+    }
+
+    internal static SelectorData<T>[] CreateIntegerSelectorData<T>(Section baseSection) where T : struct, IBinaryInteger<T>
+        => CreateSelectorData(baseSection, (Section s, string key, int j, out T data) => s.TryGetInteger(key, out data, T.CreateTruncating(j)));
+
+    internal static SelectorData<T>[] CreateFloatSelectorData<T>(Section baseSection) where T : struct, IBinaryFloatingPointIeee754<T>
+        => CreateSelectorData(baseSection, (Section s, string key, int j, out T data) => s.TryGetFloatingPoint(key, out data, T.CreateTruncating(j)));
+
+    private delegate bool TryGetData<T>(Section section, string key, int index, out T data);
+
+    private static SelectorData<T>[] CreateSelectorData<T>(Section baseSection, TryGetData<T> tryGetData)
+    {
+        var reader = baseSection.Reader;
+        List<Section> sections = [baseSection];
+        if(reader.TryGetSubsections(baseSection.SectionName, out var subsections)) { sections.AddRange(subsections!); }
+
+        SelectorData<T>[] sds = new SelectorData<T>[sections.Count];
+        for(int i=0; i<sections.Count; i++)
+        {
+            Section section = sections[i];
+            int valCount = section.GetInteger<int>("VALCOUNT", false);
+
+            string[] Text = new string[valCount];
+            string[] Title = new string[valCount];
+            string[] Desc = new string[valCount];
+            T[] Data = new T[valCount];
+            SelectorKeyDefined[] DefinedMask = new SelectorKeyDefined[valCount];
+
+            for(int j=0; j<valCount; j++)
+            {
+                string idx = INIUtilities.GetStrIndex(j);
+                Text[j] = section.GetString("VAL" + idx, false, "");
+                var mask = SelectorKeyDefined.Text;
+                if(tryGetData(section, "VALDEF" + idx, j, out Data[j])) { mask |= SelectorKeyDefined.Data; }
+                if(section.TryGetString("TITLE" + idx, out Title[j], "")) { mask |= SelectorKeyDefined.Title; }
+                if(section.TryGetString("DESC" + idx, out Desc[j], "")) { mask |= SelectorKeyDefined.Description; }
+                DefinedMask[j] = mask;
+            }
+
+            sds[i] = new SelectorData<T>(i == 0 ? "" : section.SubsectionName, Data, Text, Title, Desc, DefinedMask);
         }
 
         return sds;

@@ -8,10 +8,10 @@ using System.Numerics;
 
 namespace Pages;
 
-internal class SelectorVariableData<T> : VariableData, ISelectorVariableDataValidator
+internal class SelectorVariableData<T>(string name, string desc, VariableType type, bool save, bool isDyn, SelectorData<T>[] sds) : VariableData(name, desc, type, save), ISelectorVariableDataValidator
 {
-    internal SelectorData<T>[] SelectorDatas { get; init; } = null!;
-    internal bool IsDynamicSelector { get; init; } = false;
+    internal SelectorData<T>[] SelectorDatas { get; init; } = sds;
+    internal bool IsDynamicSelector { get; init; } = isDyn;
 
     public void ValidateData(string section="VARIABLES")
     {

@@ -145,9 +145,8 @@ public class DVGPIO : DV2
 }
 
 public class DV2T<T> : DV2, IDV2<T>
-    where T : IEquatable<T>
 {
-    Action<IDV2<T>> pl;
+    Action<IDV2<T>>? pl;
     protected T? _value;
     bool disposed = false;
 
@@ -158,6 +157,12 @@ public class DV2T<T> : DV2, IDV2<T>
     public event EventHandler<DVUpdateEventArgs<T>>? AfterValueUpdateUI;
 
     public Type Type { get; init; }
+
+    public DV2T(Device device, Action<IDV2<T>>? selfDestruct, string name, string description, bool isStateStored) : base(device, name, description, isStateStored)
+    {
+        pl = selfDestruct;
+        Type = typeof(T);
+    }
 
     protected void DoBeforeValueUpdate(DVUpdateEventArgs<T> evArgs)
     {
@@ -196,7 +201,7 @@ public class DV2T<T> : DV2, IDV2<T>
                 throw new TICSProException($"Cannot set {Name}.Value during a python UpdateUI function! Only set {Name}.Value during a python Update function.", ExceptionSeverity.Unknown);
             }
 
-            DVUpdateEventArgs<T> evArgs = new() { OldData = _value, NewData = value };
+            DVUpdateEventArgs<T> evArgs = new() { OldData = _value, NewData = value, IsDifferent = !EqualityComparer<T>.Default.Equals(_value, value) };
             DoBeforeValueUpdate(evArgs);
             _value = value;
             DoAfterValueUpdate(evArgs);
@@ -211,7 +216,7 @@ public class DV2T<T> : DV2, IDV2<T>
             {
                 _value = default(T);
             }
-            pl(this);
+            pl?.Invoke(this);
             disposed = true;
         }
 

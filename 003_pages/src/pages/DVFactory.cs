@@ -1,4 +1,3 @@
-using Device_1;
 using System;
 using System.Globalization;
 using System.Numerics;
@@ -36,6 +35,18 @@ namespace Pages
             IDV2 dv = sender as IDV2 ?? throw new ArgumentNullException(nameof(sender));
             if (e.NewData == null)
                 throw new ArgumentNullException($"{dv.Name}.Value assignment failed: value may not be null.");
+        }
+
+        /// <summary>
+        /// Handler method to attach to an IDV2Numeric's BeforeValueUpdate event. Checks that the new value
+        /// lies within the inclusive MinValue and MaxValue, and throws an exception if it does not.
+        /// </summary>
+        private static void ClampCheck<T>(object? sender, DVUpdateEventArgs<T> e)
+            where T : struct, INumber<T>
+        {
+            IDV2Numeric<T> dv = sender as IDV2Numeric<T> ?? throw new ArgumentNullException(nameof(sender));
+            if (e.NewData < dv.MinValue || e.NewData > dv.MaxValue)
+                throw new ArgumentOutOfRangeException(nameof(e), $"{dv.Name}.Value assignment failed: {e.NewData} is outside the range [{dv.MinValue}, {dv.MaxValue}].");
         }
         #endregion
 
@@ -104,9 +115,138 @@ namespace Pages
 
         private static InvalidCastException NumericDisplayFailed(string name, ControlMessage msg) =>
             new($"{name} tried to set {msg.ControlType} {msg.ControlPath}, but {name} is not a numeric control (this should never happen).");
+
+        private static void SetCheckBox(IDV2 dv, ControlMessage control)
+        {
+            var instance = control.ControlInstance as CheckBox
+                ?? throw ControlCastFailed(dv.Name, control);
+            bool isChecked = (dv as IDV2Numeric ?? throw NumericDisplayFailed(dv.Name, control)).IsChecked;
+            if (instance.IsChecked != isChecked)
+            {
+                FlexPanel.SetInProgressControls(control);
+                instance.IsChecked = isChecked;
+            }
+        }
         #endregion
 
         #region UpdateUI Methods
+
+        /// <summary>
+        /// Handler method to attach to an IDV2 class' <see cref="IDV2.AfterValueUpdateUI"/> event.
+        /// Updates the appropriate UI controls attached to the dv.
+        /// </summary>
+        private static void IntUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
+            where T : struct, IBinaryInteger<T>
+        {
+            IDV2 dv = sender as IDV2 ?? throw new ArgumentNullException(nameof(sender));
+            foreach (var control in dv.UIControls)
+            {
+                switch (control.ControlType)
+                {
+                    case ControlType.CheckBox:
+                        SetCheckBox(dv, control);
+                        break;
+                    case ControlType.StaticText:
+                        (control.ControlInstance as TextBlock 
+                            ?? throw ControlCastFailed(dv.Name, control)).Text =
+                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                    case ControlType.TextBox:
+                        (control.ControlInstance as TextBox 
+                            ?? throw ControlCastFailed(dv.Name, control)).Text =
+                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                    case ControlType.Counter:
+                        (control.ControlInstance as Counter 
+                            ?? throw ControlCastFailed(dv.Name, control)).Text =
+                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Handler method to attach to an IDV2Selector class' <see cref="IDV2.AfterValueUpdateUI"/> event.
+        /// Updates the appropriate UI controls attached to the dv.
+        /// </summary>
+        private static void IntSelUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
+            where T : struct, IBinaryInteger<T>
+        {
+            IDV2Selector dv = sender as IDV2Selector ?? throw new ArgumentNullException(nameof(sender));
+            foreach (var control in dv.UIControls)
+            {
+                switch (control.ControlType)
+                {
+                    case ControlType.ComboBox:
+                    case ControlType.RadioBox:
+                        {
+                            var instance = control.ControlInstance as ComboBox 
+                                ?? throw ControlCastFailed(dv.Name, control);
+                            int index = dv.GetIndex(control.ControlINIData.Key);
+                            if (instance.SelectedIndex != index)
+                            {
+                                FlexPanel.SetInProgressControls(control);
+                                instance.SelectedIndex = index;
+                            }
+                            break;
+                        }
+                    case ControlType.ListBox:
+                        {
+                            var instance = control.ControlInstance as ListBox 
+                                ?? throw ControlCastFailed(dv.Name, control);
+                            int index = dv.GetIndex(control.ControlINIData.Key);
+                            if (instance.SelectedIndex != index)
+                            {
+                                FlexPanel.SetInProgressControls(control);
+                                instance.SelectedIndex = index;
+                            }
+                            break;
+                        }
+                    case ControlType.RadioButton:
+                        // If base is group box, hook into the stackpanel. If base is stackpanel, we're already there.
+                        StackPanel sp = control.ControlInstance is GroupBox gb
+                            ? (StackPanel)gb.Content
+                            : control.ControlInstance is StackPanel
+                                ? (StackPanel)control.ControlInstance
+                                : throw ControlCastFailed(dv.Name, control);
+                        int rbIndex = dv.GetIndex(control.ControlINIData.Key);
+                        foreach (var child in sp.Children)
+                        {
+                            if (child is RadioButton rb)
+                            {
+                                if (rb.Tag is RadioButtonLookup rbTag && rbTag.Index == rbIndex)
+                                {
+                                    if (!rb.IsChecked.GetValueOrDefault())
+                                    {
+                                        FlexPanel.SetInProgressControls(control);
+                                        rb.IsChecked = true;
+                                        break;
+                                    }
+                                }
+                            }
+                        }
+                        break;
+                    case ControlType.CheckBox:
+                        SetCheckBox(dv, control);
+                        break;
+                    case ControlType.Counter:
+                        var c = control.ControlInstance as Counter
+                            ?? throw ControlCastFailed(dv.Name, control);
+                        c.Text = e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                    case ControlType.StaticText:
+                        (control.ControlInstance as TextBlock 
+                            ?? throw ControlCastFailed(dv.Name, control)).Text =
+                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                    case ControlType.TextBox:
+                        (control.ControlInstance as TextBox 
+                            ?? throw ControlCastFailed(dv.Name, control)).Text =
+                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
+                        break;
+                }
+            }
+        }
 
         /// <summary>
         /// Handler method to attach to an IDV2 class' <see cref="IDV2.AfterValueUpdateUI"/> event.

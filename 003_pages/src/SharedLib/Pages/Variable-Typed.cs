@@ -35,6 +35,14 @@ namespace Pages
                 data.Minimum, data.Maximum)
         { }
 
+        public IntegerVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
+            bool isStateStored, T minValue, T maxValue) : base(device, selfDestructFunction, name, description, isStateStored)
+        {
+            if (minValue > maxValue)
+                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
 
         #region NumericVariableInterface
         protected BigInteger _minValue;
@@ -50,6 +58,16 @@ namespace Pages
         /// </summary>
         public T MaxValue { get; init; }
 
+        public bool CanBeACheckBox => MinValue == T.Zero && MaxValue == T.One;
+        public bool IsChecked { get => Value != T.Zero; set => Value = value ? T.One : T.Zero; }
+        public bool NumericValidate(string input) => TryParseInteger(input, MinValue, MaxValue, out _);
+        public bool NumericParse(string input, NumericParseAction action = NumericParseAction.None)
+        {
+            if (!TryParseInteger(input, MinValue, MaxValue, out T value))
+                return false;
+            Value = Step(value, MinValue, MaxValue, action);
+            return true;
+        }
         public override bool Validate(string text)
         {
             return NumericValidate(text);
@@ -113,12 +131,21 @@ namespace Pages
         {
             if (data.IsDynamicSelector)
             {
-                _items[string.Empty] = GenericSelectorData.NewNumeric([], []);
+                _items[string.Empty] = GenericSelectorData.NewNumeric<T>([], []);
                 return;
             }
 
             foreach (var d in data.SelectorDatas)
                 _items[d.Key] = GenericSelectorData.NewNumeric(d);
+        }
+
+        public IntegerSelectorVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
+            bool isStateStored, T minValue, T maxValue, bool isDynamicSelector) : base(device, selfDestructFunction, name, description, isStateStored, isDynamicSelector)
+        {
+            if (minValue > maxValue)
+                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
+            MinValue = minValue;
+            MaxValue = maxValue;
         }
 
         #region NumericVariableInterface
@@ -135,6 +162,16 @@ namespace Pages
         /// </summary>
         public T MaxValue { get; init; }
 
+        public bool CanBeACheckBox => MinValue == T.Zero && MaxValue == T.One;
+        public bool IsChecked { get => Value != T.Zero; set => Value = value ? T.One : T.Zero; }
+        public bool NumericValidate(string input) => TryParseInteger(input, MinValue, MaxValue, out _);
+        public bool NumericParse(string input, NumericParseAction action = NumericParseAction.None)
+        {
+            if (!TryParseInteger(input, MinValue, MaxValue, out T value))
+                return false;
+            Value = Step(value, MinValue, MaxValue, action);
+            return true;
+        }
         public override bool Validate(string text)
         {
             return NumericValidate(text);
@@ -349,6 +386,16 @@ namespace Pages
             mapping, policy, aliases)
         { }
 
+        public Field(Device device, Action<IDV2<ulong>>? selfDestructFunction, string name, string description,
+            SpanMapping mapping, AccessPolicy policy, string[] aliases
+        ) : base(device, selfDestructFunction, name, description, false, 0, mapping.MaximumValue)
+        {
+            RegisterMapping = mapping;
+            Policy = policy;
+            Metadata = FieldHelper.MakeFieldMetadata(mapping, policy);
+            Aliases = aliases;
+        }
+
         public SpanMapping RegisterMapping { get; init; }
         public AccessPolicy Policy { get; init; }
         public string Metadata { get; init; }
@@ -378,6 +425,16 @@ namespace Pages
 
             var g = _items[string.Empty];
             _items["__RAWREGISTERS__"] = FieldHelper.AttachRawRegistersRepresentation(mapping, g.Data, g.Text);
+        }
+
+        public FieldSelector(Device device, Action<IDV2<ulong>>? selfDestructFunction, string name, string description,
+            SpanMapping mapping, AccessPolicy policy, string[] aliases
+        ) : base(device, selfDestructFunction, name, description, false, 0, mapping.MaximumValue, false)
+        {
+            RegisterMapping = mapping;
+            Policy = policy;
+            Metadata = FieldHelper.MakeFieldMetadata(mapping, policy);
+            Aliases = aliases;
         }
 
         public SpanMapping RegisterMapping { get; init; }
@@ -417,6 +474,15 @@ namespace Pages
                   data.SaveState, data.Minimum, data.Maximum)
         { }
 
+        public FloatVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
+            bool isStateStored, T minValue, T maxValue) : base(device, selfDestructFunction, name, description, isStateStored)
+        {
+            if (minValue > maxValue)
+                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
 
         #region NumericVariableInterface
         /// <summary>
@@ -433,6 +499,15 @@ namespace Pages
         /// Float selectors can never be represented as a check box for most side effects.
         /// </summary>
         public bool CanBeACheckBox => false;
+        public bool IsChecked { get => Value != T.Zero; set => Value = value ? T.One : T.Zero; }
+        public bool NumericValidate(string input) => TryParseFloat(input, MinValue, MaxValue, out _);
+        public bool NumericParse(string input, NumericParseAction action = NumericParseAction.None)
+        {
+            if (!TryParseFloat(input, MinValue, MaxValue, out T value))
+                return false;
+            Value = Step(value, MinValue, MaxValue, action);
+            return true;
+        }
         public override bool Validate(string text)
         {
             if (NumericValidate(text))
@@ -489,12 +564,21 @@ namespace Pages
         {
             if (data.IsDynamicSelector)
             {
-                _items[string.Empty] = GenericSelectorData.NewNumeric([], []);
+                _items[string.Empty] = GenericSelectorData.NewNumeric<T>([], []);
                 return;
             }
 
             foreach (var d in data.SelectorDatas)
                 _items[d.Key] = GenericSelectorData.NewNumeric(d);
+        }
+
+        public FloatSelectorVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
+            bool isStateStored, T minValue, T maxValue, bool isDynamicSelector) : base(device, selfDestructFunction, name, description, isStateStored, isDynamicSelector)
+        {
+            if (minValue > maxValue)
+                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
+            MinValue = minValue;
+            MaxValue = maxValue;
         }
 
         public override void SetItems(IEnumerable data, IEnumerable<string>? text = null)
@@ -576,6 +660,15 @@ namespace Pages
         /// Float selectors can never be represented as a check box for most side effects.
         /// </summary>
         public bool CanBeACheckBox => false;
+        public bool IsChecked { get => Value != T.Zero; set => Value = value ? T.One : T.Zero; }
+        public bool NumericValidate(string input) => TryParseFloat(input, MinValue, MaxValue, out _);
+        public bool NumericParse(string input, NumericParseAction action = NumericParseAction.None)
+        {
+            if (!TryParseFloat(input, MinValue, MaxValue, out T value))
+                return false;
+            Value = Step(value, MinValue, MaxValue, action);
+            return true;
+        }
         public override bool Validate(string text)
         {
             if (NumericValidate(text))

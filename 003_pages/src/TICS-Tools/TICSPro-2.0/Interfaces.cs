@@ -79,7 +79,7 @@ namespace Pages {
         public string[] GetDisplayItems(string key = "");
         public ISelectorData2 GetSelectorData(string key = "");
         public void SetItems(System.Collections.IEnumerable data, IEnumerable<string> text);
-        public (string[], string[]) SaveItems();
+        public (string[] keys, string[] values) SaveItems();
         public void LoadItems(INIParser.Section section);
         public bool HasKey(string key);
     }

@@ -11,12 +11,18 @@ namespace Pages
 {
   public class DV2TSelector<T> : DV2T<T>, IDV2Selector<T>
   {
+    public DV2TSelector(Device device, Action<IDV2<T>>? selfDestruct, string name, string description, bool isStateStored, bool isDynamic)
+      : base(device, selfDestruct, name, description, isStateStored)
+    {
+      IsDynamic = isDynamic;
+    }
+
     #region Properties
 
     /// <summary>
     /// If true, then this is a dynamic selector; its items can change at runtime.
     /// </summary>
-    public required bool IsDynamic { get; init; }
+    public bool IsDynamic { get; init; }
 
 
     /// <summary>
@@ -187,7 +193,13 @@ namespace Pages
       RefreshUIControls();
     }
 
-    public virtual (string[] keys, string[] vals) SaveItems()
+    public virtual void SetItems(System.Collections.IEnumerable data, IEnumerable<string>? text = null) => throw new NotImplementedException();
+
+    public virtual void SetItems(T[] data, string[]? text = null) => throw new NotImplementedException();
+
+    public virtual void LoadItems(Section section) => throw new NotImplementedException();
+
+    public virtual (string[] keys, string[] values) SaveItems()
     {
       if (!IsDynamic)
       {
