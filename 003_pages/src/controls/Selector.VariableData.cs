@@ -1,3 +1,6 @@
+// The tests reach the variable data classes, which are internal.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace Pages;
 
 internal class VariableData(string name, string desc, VariableType type, bool save)

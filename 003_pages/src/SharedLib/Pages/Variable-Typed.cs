@@ -477,8 +477,6 @@ namespace Pages
         public FloatVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
             bool isStateStored, T minValue, T maxValue) : base(device, selfDestructFunction, name, description, isStateStored)
         {
-            if (minValue > maxValue)
-                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
@@ -575,8 +573,6 @@ namespace Pages
         public FloatSelectorVariable(Device device, Action<IDV2<T>>? selfDestructFunction, string name, string description,
             bool isStateStored, T minValue, T maxValue, bool isDynamicSelector) : base(device, selfDestructFunction, name, description, isStateStored, isDynamicSelector)
         {
-            if (minValue > maxValue)
-                throw new ArgumentOutOfRangeException(nameof(minValue), $"{name}: minimum {minValue} is greater than maximum {maxValue}.");
             MinValue = minValue;
             MaxValue = maxValue;
         }
