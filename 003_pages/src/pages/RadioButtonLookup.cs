@@ -3,8 +3,7 @@ using System.Windows;
 namespace Pages
 {
     /// <summary>
-    /// The Tag of a selector's radio button: the control hosting the button group,
-    /// the selector representation key and the item index that the button stands for.
+    /// Tag of a radio button on a FlexPanel: the GroupBox or StackPanel hosting its group, the selector key and the item index it selects.
     /// </summary>
-    internal record RadioButtonLookup(FrameworkElement Host, string Key, int Index);
+    public sealed record RadioButtonLookup(FrameworkElement Host, string Key, int Index);
 }
