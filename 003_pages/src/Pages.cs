@@ -1,4 +1,3 @@
-using TICSPro2;
 using System;
 using Address = System.UInt32;
 

@@ -1,4 +1,3 @@
-using Pages.Engine.Application.Definitions;
 using System.Windows;
 
 namespace Pages

@@ -1,15 +1,10 @@
 using INIParser;
-using INIParser.Exceptions;
-using Pages.Engine.Application.Configs.DeviceLoading;
 using Pages.Logging;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.IO;
 using System.IO.Compression;
-using static Pages.Engine.Application.Definitions.ErrorCodes;
-using static Utilities.help;
-using static Utilities.ReportResults;
 
 namespace Pages
 {

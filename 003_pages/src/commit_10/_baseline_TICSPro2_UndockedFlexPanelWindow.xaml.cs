@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using API;
-using Utilities;
 
 namespace Pages
 {

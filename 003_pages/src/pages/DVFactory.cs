@@ -1,4 +1,3 @@
-using Device_1;
 using System;
 using System.Globalization;
 using System.Numerics;

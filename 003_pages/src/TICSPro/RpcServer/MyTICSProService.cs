@@ -2,8 +2,6 @@ using API;
 using Google.Protobuf.WellKnownTypes;
 using Grpc.Core;
 using System.Windows.Threading;
-using Utilities.Extensions;
-using Utilities;
 using System.Collections.Generic;
 using System;
 using System.Linq;

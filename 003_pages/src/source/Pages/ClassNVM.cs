@@ -4,7 +4,6 @@ using System;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.InteropServices;
-using static TicsToolGUI.Pages.PagesPS1;
 
 namespace Pages
 {

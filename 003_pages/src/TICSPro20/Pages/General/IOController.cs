@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using USB2ANY;
 using USBIO;
-using Utilities;
 using WindowsUtilities;
 
 #pragma warning disable CA1416
