@@ -235,7 +235,7 @@ internal static class AppSettings
 
         if (errors.Count > 0)
         {
-            ErrorHandling.RaiseError(ExceptionSeverity.Warning, string.Join('\n', errors), null, false);
+            ErrorHandling.RaiseError(4, string.Join('\n', errors), null, false);
         }
     }
 }

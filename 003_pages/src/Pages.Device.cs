@@ -96,12 +96,12 @@ namespace Pages
         {
             if (IsPythonActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.");
                 return;
             }
             if (IsPythonUIActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.");
                 return;
             }
         
@@ -118,12 +118,12 @@ namespace Pages
         {
             if (IsPythonActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.");
                 return;
             }
             if (IsPythonUIActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.");
                 return;
             }
 

@@ -151,7 +151,7 @@ namespace Pages
             // grab metadata
             if (!devIni.TryGetSection("METADATA", out var md))
             {
-                ErrorHandling.RaiseError(1000, $"Device INI {(importingDevice ? "within " : "")}\"{(importingDevice ? deviceDirectory : iniPath)}\" missing required [METADATA] section - skipping.", returnPoint: true);
+                ErrorHandling.RaiseError(1000, $"Device INI {(importingDevice ? "within " : "")}\"{(importingDevice ? deviceDirectory : iniPath)}\" missing required [METADATA] section - skipping.", skipPopup: true);
                 return null;
             }
 
@@ -276,7 +276,7 @@ namespace Pages
 
                     if (!File.Exists(attemptBasefile))
                     {
-                        ErrorHandling.RaiseError(1000, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].{key}={primINIFile}, but \"{missingINI}\" does not exist and fallback \"{attemptBasefile}\" also does not exist.", returnPoint: true);
+                        ErrorHandling.RaiseError(1000, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].{key}={primINIFile}, but \"{missingINI}\" does not exist and fallback \"{attemptBasefile}\" also does not exist.", skipPopup: true);
                         return false;
                     }
                 }
@@ -286,7 +286,7 @@ namespace Pages
                 // PRIMARY_INI and basefile do not exist - check if ~basefile~ does to fallback
                 if (!File.Exists(attemptBasefile))
                 {
-                    ErrorHandling.RaiseError(1000, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].PRIMARY_INI and alternate [{metadata.SectionName}].basefile do not exist, and fallback \"{attemptBasefile}\" also does not exist.", returnPoint: true);
+                    ErrorHandling.RaiseError(1000, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].PRIMARY_INI and alternate [{metadata.SectionName}].basefile do not exist, and fallback \"{attemptBasefile}\" also does not exist.", skipPopup: true);
                     return false;
                 }
             }
@@ -301,7 +301,7 @@ namespace Pages
 
                 if (!importDevice && !File.Exists(defaultStartupConfig))
                 {
-                    ErrorHandling.RaiseError(1003, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].DEFAULT_STARTUP_CONFIG={dfStConfig}, but path \"{defaultStartupConfig}\" does not exist.", returnPoint: true);
+                    ErrorHandling.RaiseError(1003, $"\"{metadata.Reader.FileName}\" [{metadata.SectionName}].DEFAULT_STARTUP_CONFIG={dfStConfig}, but path \"{defaultStartupConfig}\" does not exist.", skipPopup: true);
                     defaultStartupConfig = null;
 
                     // this doesn't have to be an error,
@@ -329,7 +329,7 @@ namespace Pages
                     {
                         if (AllDevices.TryGetValue(device.Key, out var othr))
                         {
-                            ErrorHandling.RaiseError(1002, $"\"{infoFile}\" indicates device \"{device.Name} v{device.Version}\" should be created, but this device already exists in \"{othr.DeviceDirectory}\".", returnPoint: true);
+                            ErrorHandling.RaiseError(1002, $"\"{infoFile}\" indicates device \"{device.Name} v{device.Version}\" should be created, but this device already exists in \"{othr.DeviceDirectory}\".", skipPopup: true);
                         }
                         else
                         {

@@ -806,7 +806,7 @@ namespace API {
 
         public static void PressToolbarButton(Device d, int buttonIndex) {
             if (StateMachine.ActiveProfile?.Devices.Any(x => x.IsPythonActive || x.IsPythonUIActive) ?? false) {
-                throw new TeltaBexException(
+                throw new TICSProException(
                     $"This API is reserved for the TCP server - just call the toolbar function if you're already in python scope.",
                     ExceptionSeverity.Unknown);
             }
@@ -819,7 +819,7 @@ namespace API {
 
         public static void PressToolbarButton(Device d, string buttonLabel) {
             if (StateMachine.ActiveProfile?.Devices.Any(x => x.IsPythonActive || x.IsPythonUIActive) ?? false) {
-                throw new TeltaBexException(
+                throw new TICSProException(
                     $"This API is reserved for the TCP server - just call the toolbar function if you're already in python scope.",
                     ExceptionSeverity.Unknown);
             }
@@ -844,9 +844,9 @@ namespace API {
                 if (v is IDV2) { /* no problems here */ } else if (v is string str) {
                     if (!d.HasField(str) && !d.Variables.ContainsKey(str) && !FlexPanel.HasControl(str, d)) {
                         if (str.Contains('.')) {
-                            throw new TeltaBexException($"Unique Identifier \"{str}\" is not a valid control reference in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                            throw new TICSProException($"Unique Identifier \"{str}\" is not a valid control reference in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                         } else {
-                            throw new TeltaBexException($"Field or Variable \"{str}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                            throw new TICSProException($"Field or Variable \"{str}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                         }
                     }
                 } else {
@@ -864,9 +864,9 @@ namespace API {
                 if (v is IDV2) { /* no problems here */ } else if (v is string str) {
                     if (!d.HasField(str) && !d.Variables.ContainsKey(str) && !FlexPanel.HasControl(str, d)) {
                         if (str.Contains('.')) {
-                            throw new TeltaBexException($"Unique Identifier \"{str}\" is not a valid control reference in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                            throw new TICSProException($"Unique Identifier \"{str}\" is not a valid control reference in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                         } else {
-                            throw new TeltaBexException($"Field or Variable \"{str}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                            throw new TICSProException($"Field or Variable \"{str}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                         }
                     }
                 } else {
@@ -900,7 +900,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -941,7 +941,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -988,7 +988,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1033,7 +1033,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1078,7 +1078,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1123,7 +1123,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1190,7 +1190,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1271,7 +1271,7 @@ namespace API {
                 if (variableName.Contains('.')) {
                     throw new ArgumentException($"Unique identifier \"{variableName}\" is not a valid control reference in device \"{d.Name}\".");
                 } else {
-                    throw new TeltaBexException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
+                    throw new TICSProException($"Field or Variable \"{variableName}\" is not present in device \"{d.Name}\".", ExceptionSeverity.Unknown);
                 }
             }
         }
@@ -1335,7 +1335,7 @@ namespace API {
             IReturnMessage ret = IOController.WriteGPIO([d.GPIOConfigs.Address[index]], [(USBIO.GPIOState)state], d);
 
             if (ret.Status != ReturnStatus.OK) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
 
             if (state != GPIOState.NoChange) {
@@ -1366,7 +1366,7 @@ namespace API {
             IReturnMessage ret = IOController.WriteGPIO(addresses, states, d);
 
             if (ret.Status != ReturnStatus.OK) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
 
             for (int i = 0; i < gpioNames.Count; i++) {
@@ -1400,7 +1400,7 @@ namespace API {
             }
             var (ret, msg) = IOController.ReadGPIO([d.GPIOConfigs.Address[index]], d);
             if (ret.Status != ReturnStatus.OK || msg.GPIOStates == null) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
             var val = msg.GPIOStates[0];
             if (val != USBIO.GPIOState.NoChange) {
@@ -1429,7 +1429,7 @@ namespace API {
 
             var (ret, msg) = IOController.ReadGPIO(addresses, d);
             if (ret.Status != ReturnStatus.OK || msg.GPIOStates == null) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
             GPIOState[] vals = new GPIOState[gpioName.Count];
             for (int i = 0; i < gpioName.Count; i++) {
@@ -1465,7 +1465,7 @@ namespace API {
             IReturnMessage ret = IOController.WriteGPIO([d.GPIOConfigs.Address[index]], [(USBIO.GPIOMode)gpioMode], [(USBIO.GPIOState)gpioState], d);
 
             if (ret.Status != ReturnStatus.OK) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
 
             if (gpioMode != GPIOMode.NoChange) {
@@ -1487,7 +1487,7 @@ namespace API {
                 throw new ArgumentException($"No GPIO not present in device \"{d.Name}\".");
             }
             if (gpioNames.Count != gpioModes.Count || gpioNames.Count != gpioStates.Count) {
-                throw new TeltaBexException($"Arguments are not the same length ({nameof(gpioNames)}: {gpioNames.Count}, {nameof(gpioModes)}: {gpioModes.Count}, {nameof(gpioStates)}: {gpioStates.Count}).", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Arguments are not the same length ({nameof(gpioNames)}: {gpioNames.Count}, {nameof(gpioModes)}: {gpioModes.Count}, {nameof(gpioStates)}: {gpioStates.Count}).", ExceptionSeverity.Unknown);
             }
             int[] indices = new int[gpioNames.Count];
             uint[] addresses = new uint[gpioNames.Count];
@@ -1503,7 +1503,7 @@ namespace API {
             IReturnMessage ret = IOController.WriteGPIO(addresses, modes, states, d);
 
             if (ret.Status != ReturnStatus.OK) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
 
             for (int i = 0; i < gpioNames.Count; i++) {
@@ -1579,7 +1579,7 @@ namespace API {
             }
             var (ret, msg) = IOController.ScanProtocolBus(start, end, d, takeFirst);
             if (ret.Status != ReturnStatus.OK || msg.FoundAddresses == null) {
-                throw new TeltaBexException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
+                throw new TICSProException(ret.Message ?? "<unknown>", ExceptionSeverity.Unknown);
             }
             return msg.FoundAddresses;
         }
@@ -1607,7 +1607,7 @@ namespace API {
             if (reader.TryGetSection("METADATA", out var metadataSection)) {
                 versionFound = metadataSection.TryGetString("VERSION", out string versionStr, "") && Version.TryParse(versionStr, out version);
                 if (!versionFound) {
-                    versionFound = metadataSection.TryGetInteger("VERSION", ref versionInt, 0);
+                    versionFound = metadataSection.TryGetInteger("VERSION", out versionInt, 0);
                     version = new Version(0, 0, versionInt);
                 }
                 outdatedVersion = version != null && version < StateMachine.ActiveProfile.MinVersion;
@@ -1619,7 +1619,7 @@ namespace API {
             }
 
             if (profileName != StateMachine.ActiveProfile.Name) {
-                throw new TeltaBexException($"Profile \"{profileName}\" in {filePath} does not match current profile ({StateMachine.ActiveProfile.Name}).", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Profile \"{profileName}\" in {filePath} does not match current profile ({StateMachine.ActiveProfile.Name}).", ExceptionSeverity.Unknown);
             }
 
             if (!tp1 && versionFound && !outdatedVersion) {
@@ -1675,7 +1675,7 @@ namespace API {
                     upRevDestination = upRevisionFilePath;
                 }
             } else if (upRevOpts == UprevisionOptions.RaiseError) {
-                throw new TeltaBexException($"Configuration file {filePath} is below the minimum supported version for {StateMachine.ActiveProfile.Name} " +
+                throw new TICSProException($"Configuration file {filePath} is below the minimum supported version for {StateMachine.ActiveProfile.Name} " +
                     $"(v{StateMachine.ActiveProfile.MinVersion}).", ExceptionSeverity.Unknown);
             }
 
@@ -1760,7 +1760,7 @@ namespace API {
         public static void ConfigureProtocolBus(Device d, uint ProtocolBus, uint BusAddress, string configName) {
             string ret = IOController.MoveConfiguration(d, ProtocolBus, BusAddress, configName);
             if (!string.IsNullOrEmpty(ret)) {
-                throw new TeltaBexException(ret, ExceptionSeverity.Unknown);
+                throw new TICSProException(ret, ExceptionSeverity.Unknown);
             }
         }
 
@@ -1781,7 +1781,7 @@ namespace API {
 
         public static void LoadProfile(DeviceInfo di, IProgress<string>? progress = null) {
             if (StateMachine.ActiveProfile?.Devices.Any(x => x.IsPythonActive || x.IsPythonUIActive) ?? false) {
-                throw new TeltaBexException(
+                throw new TICSProException(
                     $"You can't load a new profile from the IronPython scope, because profile teardown kills the IronPython scope and you'd get a runtime error.",
                     ExceptionSeverity.Unknown);
             }
@@ -1878,12 +1878,12 @@ namespace API {
 
         public static void Undock(Device d, string PageIdentifier) {
             ContentHostDefinition? theVM = MainWindow.FindMatchingViewModel(PageIdentifier, d.PageTree) ??
-                                           throw new TeltaBexException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page not found.", ExceptionSeverity.Unknown);
+                                           throw new TICSProException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page not found.", ExceptionSeverity.Unknown);
             if (theVM.IsUndocked) {
-                throw new TeltaBexException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page is already undocked.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page is already undocked.", ExceptionSeverity.Unknown);
             }
             if (theVM.IsLocked) {
-                throw new TeltaBexException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page is locked.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Cannot undock page \"{PageIdentifier}\" from device \"{d.Name}\": page is locked.", ExceptionSeverity.Unknown);
             }
             Application.Current.Dispatcher.Invoke(() => { MainWindow.UndockPageTree(d, theVM, true); });
         }
@@ -1894,12 +1894,12 @@ namespace API {
 
         public static void Dock(Device d, string PageIdentifier) {
             ContentHostDefinition? theVM = MainWindow.FindMatchingViewModel(PageIdentifier, d.PageTree) ??
-                                           throw new TeltaBexException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page not found.", ExceptionSeverity.Unknown);
+                                           throw new TICSProException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page not found.", ExceptionSeverity.Unknown);
             if (!theVM.IsUndocked) {
-                throw new TeltaBexException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page is already docked.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page is already docked.", ExceptionSeverity.Unknown);
             }
             if (theVM.IsLocked) {
-                throw new TeltaBexException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page is locked.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"Cannot dock page \"{PageIdentifier}\" from device \"{d.Name}\": page is locked.", ExceptionSeverity.Unknown);
             }
             Application.Current.Dispatcher.Invoke(() => { MainWindow.DockPageTree(d, theVM, true); });
         }

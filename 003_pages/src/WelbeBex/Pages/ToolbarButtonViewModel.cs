@@ -132,7 +132,7 @@ public class ToolbarButtonViewModel(Device device, string label, string function
 	{
 		if (ParentDevice.IsPythonActive)
 		{
-			throw new TeltaBexException($"Attempted to run function for toolbar button with label \"{Label}\" (function string: \"{_tbFuncString}\") while another python update was in progress.", ExceptionSeverity.Unknown);
+			throw new TICSProException($"Attempted to run function for toolbar button with label \"{Label}\" (function string: \"{_tbFuncString}\") while another python update was in progress.", ExceptionSeverity.Unknown);
 		}
 		else
 		{

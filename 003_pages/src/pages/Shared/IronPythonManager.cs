@@ -162,7 +162,7 @@ public static class IronPythonManager
 
         if (!suppressLog)
         {
-            _ = ActivityLog.LogMessage($"Restarting IronPython script scope for device {device.Name}...", LogLevel.Activity);
+            ActivityLog.LogMessage($"Restarting IronPython script scope for device {device.Name}...", LogLevel.Activity);
         }
 
         _ = Hook(device, IPyHooks.PythonScope_Shutdown, true);
@@ -208,7 +208,7 @@ public static class IronPythonManager
 
         if (!suppressLog)
         {
-            _ = ActivityLog.LogMessage($"Completed restart of IronPython script scope for device {device.Name}.", LogLevel.Activity);
+            ActivityLog.LogMessage($"Completed restart of IronPython script scope for device {device.Name}.", LogLevel.Activity);
         }
     }
 
@@ -601,7 +601,7 @@ public static class IronPythonManager
         if (engine is null)
         {
             //we have a problem so severe we can't even log it in-program
-            _ = ErrorHandling.RaiseError(1999, "IronPython script scope is not initialized.", null, false);
+            ErrorHandling.RaiseError(1999, "IronPython script scope is not initialized.", null, false);
             return;
         }
         static string MakeErrorMsg(ExceptionOperations eo, Exception ex)
@@ -614,7 +614,7 @@ public static class IronPythonManager
                 + "\n\nDuring handling of the above exception, another exception occurred:\n\n" + eo.FormatException(ex);
         }
         string message = "[IronPython] " + MakeErrorMsg(engine.GetService<ExceptionOperations>(), exp);
-        _ = ErrorHandling.RaiseError(1999, message, exp, false);
+        ErrorHandling.RaiseError(1999, message, exp, false);
     }
     #endregion
 
@@ -651,7 +651,7 @@ public static class IronPythonManager
         }
         if (!deviceScopes.TryGetValue(device, out _))
         {
-            _ = ErrorHandling.RaiseError(1999, "IronPython script scope is not initialized.", null, false);
+            ErrorHandling.RaiseError(1999, "IronPython script scope is not initialized.", null, false);
             variable = null;
             return false;
         }

@@ -27,7 +27,7 @@ namespace Pages
             IsNameKeyDefined = section.TryGetString("NAME" + KeyIndex, out string name, FileName);
             if (!IsFileKeyDefined && !IsNameKeyDefined)
             {
-                throw new TeltaBexException($"[{SectionName}].FILE{KeyIndex} and .NAME{KeyIndex} are undefined. At least one of these keys must be defined.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"[{SectionName}].FILE{KeyIndex} and .NAME{KeyIndex} are undefined. At least one of these keys must be defined.", ExceptionSeverity.Unknown);
             }
             Name = name;
             string[] uniqueIDParts = (section.SectionName + "." + (IsNameKeyDefined ? Name : FileName)).Split('.');
@@ -39,16 +39,16 @@ namespace Pages
                 ? FileData.BackgroundImageSize
                 : new Size(256, 256);
             double h = default;
-            IsHeightKeyPresent = section.TryGetFloatingPoint("H" + KeyIndex, ref h, size.Height);
+            IsHeightKeyPresent = section.TryGetFloatingPoint("H" + KeyIndex, out h, size.Height);
             double w = default;
-            IsWidthKeyPresent = section.TryGetFloatingPoint("W" + KeyIndex, ref w, size.Width);
+            IsWidthKeyPresent = section.TryGetFloatingPoint("W" + KeyIndex, out w, size.Width);
             H = h;
             W = w;
             byte[] color = default;
-            IsColorKeyPresent = section.TryGetIntegerArray("COLOR" + KeyIndex, ref color);
+            IsColorKeyPresent = section.TryGetIntegerArray("COLOR" + KeyIndex, out color);
             if (IsColorKeyPresent && color.Length != 4)
             {
-                throw new TeltaBexException($"[{SectionName}].COLOR{KeyIndex}={color}; must be a 4-byte ARGB array.", ExceptionSeverity.Unknown);
+                throw new TICSProException($"[{SectionName}].COLOR{KeyIndex}={color}; must be a 4-byte ARGB array.", ExceptionSeverity.Unknown);
             }
             BackgroundColor = IsColorKeyPresent ? Color.FromArgb(color[0], color[1], color[2], color[3]) : Colors.White;
             ContentHostType = type;
