@@ -1675,7 +1675,7 @@ namespace Pages
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
                                 if (clockRate != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
@@ -1709,7 +1709,7 @@ namespace Pages
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
                                 if (clockRate != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
@@ -1732,7 +1732,7 @@ namespace Pages
                             }
                             break;
                         }
-                    case IOProtocol.uWIRE or IOProtocol.I3C:
+                    case IOProtocol.uWire or IOProtocol.I3C:
                         {
                             uint zrd = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? _zrd) && UInt32.TryParse(_zrd.Trim().Split(',')[0], out uint _zrd2) ? _zrd2 : 1000000;
                             uint clockRate = section.GetInteger<uint>("CLOCK_RATE_HZ", true, zrd);
@@ -1740,7 +1740,7 @@ namespace Pages
                             if (ioconf.ConfigName == ActiveIOConfig)
                             {
                                 if (clockRateCoeced != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoeced.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoeced.ToString() } });
                             }
                             else
                             {
@@ -1843,7 +1843,7 @@ namespace Pages
                                 config.AddKey(sect, "CLOCK_RATE", zrd2.ToString());
                             break;
                         }
-                    case IOProtocol.uWIRE or IOProtocol.I3C:
+                    case IOProtocol.uWire or IOProtocol.I3C:
                         {
                             if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? zrd) && UInt32.TryParse(zrd.Trim().Split(',')[0], out uint zrd2))
                                 config.AddKey(sect, "CLOCK_RATE_HZ", zrd2.ToString());

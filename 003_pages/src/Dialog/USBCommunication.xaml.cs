@@ -238,9 +238,7 @@ public partial class USBCommunication : Window
     /// </summary>
     private void UpdateDisplayedConfigDataForProtocol(IOControllerRoutingEntry rte)
     {
-        if (rte.Protocol == USBIO.IOProtocol.I2C ||
-            rte.Protocol == USBIO.IOProtocol.I2CAddrScan ||
-            rte.Protocol == USBIO.IOProtocol.PMBus)
+        if (rte.Protocol == USBIO.IOProtocol.I2C)
         {
             tbI2CAddr.Text = rte.BusAddress.ToString("X");
             if (rte.Configs.Length > 0 &&
@@ -315,7 +313,7 @@ public partial class USBCommunication : Window
     /// <param name="p"></param>
     private void SetProtocolSpecificVisibilities(USBIO.IOProtocol p)
     {
-        if (p == USBIO.IOProtocol.I2C || p == USBIO.IOProtocol.I2CAddrScan || p == USBIO.IOProtocol.PMBus)
+        if (p == USBIO.IOProtocol.I2C)
         {
             panelSPI.Visibility = Visibility.Hidden;
 
@@ -381,7 +379,7 @@ public partial class USBCommunication : Window
     /// <param name="clockRate"></param>
     private void UpdateClockRate(Device d, USBIO.IOProtocol p, uint clockRate)
     {
-        bool i2c = p == USBIO.IOProtocol.I2C || p == USBIO.IOProtocol.PMBus || p == USBIO.IOProtocol.I2CAddrScan;
+        bool i2c = p == USBIO.IOProtocol.I2C;
         string cr = i2c ? "CLOCK_RATE" : "CLOCK_RATE_HZ";
 
         Dictionary<string, string> nll = new()
@@ -396,7 +394,7 @@ public partial class USBCommunication : Window
         }
         catch (Exception ex)
         {
-            ErrorHandling.RaiseError(ErrorManager.IO.USBCOMM_FAILURE, ex.Message, ex);
+            ErrorHandling.RaiseError(4008, ex.Message, ex);
         }
     }
 
@@ -445,7 +443,7 @@ public partial class USBCommunication : Window
             }
             catch (Exception ex)
             {
-                ErrorHandling.RaiseError(ErrorManager.IO.USBCOMM_I2C_ADDR_FAILURE, "Error while configuring I2C Bus.\n" + ex.Source, ex);
+                ErrorHandling.RaiseError(4009, "Error while configuring I2C Bus.\n" + ex.Source, ex);
             }
         }
     }
@@ -492,7 +490,7 @@ public partial class USBCommunication : Window
             }
             catch (Exception ex)
             {
-                ErrorHandling.RaiseError(ErrorManager.IO.USBCOMM_I2C_ADDR_FAILURE, "Error while configuring I2C Bus.\n" + ex.Source, ex);
+                ErrorHandling.RaiseError(4009, "Error while configuring I2C Bus.\n" + ex.Source, ex);
             }
         }
     }
@@ -544,7 +542,7 @@ public partial class USBCommunication : Window
         }
         catch (Exception ex)
         {
-            ErrorHandling.RaiseError(ErrorManager.IO.USBCOMM_I2C_ADDR_FAILURE, "Error while scanning or configuring I2C Bus.\n" + ex.Source, ex);
+            ErrorHandling.RaiseError(4009, "Error while scanning or configuring I2C Bus.\n" + ex.Source, ex);
         }
 
     }
@@ -615,7 +613,7 @@ public partial class USBCommunication : Window
                     }
                     catch (Exception ex)
                     {
-                        ErrorHandling.RaiseError(ErrorManager.IO.USBCOMM_I2C_ADDR_FAILURE, $"Error while configuring {rte.Protocol} bus", ex);
+                        ErrorHandling.RaiseError(4009, $"Error while configuring {rte.Protocol} bus", ex);
                         cmb.SelectedItem = priorRTE;
                         SetProtocolSpecificVisibilities(priorRTE.Protocol);
                         return;
@@ -733,8 +731,8 @@ public partial class USBCommunication : Window
 
     private void btnIdentify_Click(object sender, RoutedEventArgs e)
     {
-        var result = ((IOControllerRoutingEntry)cmbProtocols.SelectedItem).CI?.Dispatch(new USBIO.MessageBase(-1, USBIO.MessageCommand.LL_WRITE_LED));
-        if (result is null || (uint)result.Status != (uint)USBIO.MessageReturnCode.RETCODE_SUCCESS)
+        var result = ((IOControllerRoutingEntry)cmbProtocols.SelectedItem).CI?.Dispatch(new USBIO.MessageBase(-1, USBIO.MessageCommand.GENERAL_IDENTIFY));
+        if (result is null || (uint)result.Status != (uint)USBIO.ReturnStatus.OK)
         {
             if (btnIdentify.IsChecked == true)
             {

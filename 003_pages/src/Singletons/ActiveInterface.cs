@@ -88,11 +88,11 @@ public class IOControllerRoutingEntry(
     public USBIO.ICommunicationInterface? CI { get; set; } = null;
     public string InterfaceType { get; set; } = string.Empty;
     public string Format() => (Protocol switch {
-        USBIO.IOProtocol.I2C or USBIO.IOProtocol.SPIA0 or USBIO.IOProtocol.SPIB1 =>
+        USBIO.IOProtocol.I2C or USBIO.IOProtocol.SPI =>
             $"{ConfigName}::{Bus}::0x{BusAddress.ToString("X").PadLeft(2, '0')}",
-        USBIO.IOProtocol.GPIO or USBIO.IOProtocol.ADCA0 =>
+        USBIO.IOProtocol.GPIO =>
             $"{ConfigName}::{Bus}::GPIO{BusAddress}",
-        USBIO.IOProtocol.OneWireAppl =>
+        USBIO.IOProtocol.OWI =>
             $"{ConfigName}::{Bus}::{Enum.Parse<OWIMode>(Configs[0]["STATE_MACHINE_LABEL"])}",
         _ => "Unrecognized"
     });

@@ -36,30 +36,30 @@ namespace Pages
             {
                 _policy = value;
 
-                switch (value & (AccessPolicy.RESERVED | AccessPolicy.RW1C))
+                switch (value & (AccessPolicy.RSVD_RW | AccessPolicy.W1C))
                 {
-                    case AccessPolicy.READWRITE:
+                    case AccessPolicy.RW:
                         BackgroundBrush = brush_RW;
                         break;
-                    case AccessPolicy.READ:
+                    case AccessPolicy.R:
                         BackgroundBrush = brush_R;
                         break;
-                    case AccessPolicy.WRITE:
+                    case AccessPolicy.W:
                         BackgroundBrush = brush_W;
                         break;
-                    case AccessPolicy.WRITE1CLEAR:
+                    case AccessPolicy.W1C:
                         BackgroundBrush = brush_W1C;
                         break;
-                    case AccessPolicy.RESERVED:
+                    case AccessPolicy.RSVD_RW:
                         BackgroundBrush = brush_RSVD_RW;
                         break;
-                    case AccessPolicy.RESERVED | AccessPolicy.READ:
+                    case AccessPolicy.RSVD_R:
                         BackgroundBrush = brush_RSVD_R;
                         break;
-                    case AccessPolicy.RESERVED | AccessPolicy.WRITE:
+                    case AccessPolicy.RSVD_W:
                         BackgroundBrush = brush_RSVD_W;
                         break;
-                    case AccessPolicy.RESERVED | AccessPolicy.WRITE1CLEAR:
+                    case AccessPolicy.RSVD_W1C:
                         BackgroundBrush = brush_RSVD_W1C;
                         break;
 

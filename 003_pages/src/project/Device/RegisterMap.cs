@@ -961,7 +961,7 @@ namespace Pages
 
         private List<string> LogIO(RegisterIOMessage msg)
         {
-            var  IsWrite = msg.Command == MessageCommand.RegisterIOWrite;
+            var  IsWrite = msg.Command == MessageCommand.PROTOCOL_WRITE;
             var  verb    = IsWrite ? "Wrote " : "Read back ";
             var  devName = StateMachine.ActiveProfile?.DeviceCount > 1 ? $"{device.Name} " : string.Empty;
             var  isSim   = device.IOConfigs[device.ActiveIOConfig].InterfaceType == "Simulation";
@@ -996,7 +996,7 @@ namespace Pages
 
         private List<string> SyncAndLogIO(RegisterIOMessage msg)
         {
-            var IsWrite        = msg.Command == MessageCommand.RegisterIOWrite;
+            var IsWrite        = msg.Command == MessageCommand.PROTOCOL_WRITE;
             var isBroadcast    = StateMachine.ActiveProfile?.DeviceCount > 1;
             var verb           = IsWrite ? "Wrote "                 : "Read back ";
             var devName        = isBroadcast                        ? $"{device.Name} " : string.Empty;
@@ -1068,11 +1068,11 @@ namespace Pages
 
         private bool EnqueueWrite(uint[] address, ulong[] data, bool doSync = true)
         {
-            var (msgOut, msgIn) = IOController.EnqueueRegisterIOMessage(address, data, MessageCommand.RegisterIOWrite, device);
+            var (msgOut, msgIn) = IOController.EnqueueRegisterIOMessage(address, data, MessageCommand.PROTOCOL_WRITE, device);
 
             var logMessages = doSync ? SyncAndLogIO(msgIn) : LogIO(msgIn);
 
-            bool eval = msgOut.Status == ReturnStatus.Success;
+            bool eval = msgOut.Status == ReturnStatus.OK;
 
             if (!eval)
             {
@@ -1089,11 +1089,11 @@ namespace Pages
 
         private (bool, ulong[]) EnqueueRead(uint[] address, bool doSync = true)
         {
-            var (msgOut, msgIn) = IOController.EnqueueRegisterIOMessage(address, new ulong[address.Length], MessageCommand.RegisterIORead, device);
+            var (msgOut, msgIn) = IOController.EnqueueRegisterIOMessage(address, new ulong[address.Length], MessageCommand.PROTOCOL_READ, device);
 
             var logMessages = doSync ? SyncAndLogIO(msgIn) : LogIO(msgIn);
 
-            bool eval = msgOut.Status == ReturnStatus.Success;
+            bool eval = msgOut.Status == ReturnStatus.OK;
 
             if (!eval)
             {

@@ -137,7 +137,7 @@ namespace Pages
                     r = USB2ANY.USB2ANY.ListAvailableInterfaces(out InterfaceInfo[]? usb2anyDevices);
                     
                     // Select the first device found
-                    if (r.Status == ReturnStatus.NoError && usb2anyDevices != null && usb2anyDevices.Length > 0)
+                    if (r.Status == ReturnStatus.OK && usb2anyDevices != null && usb2anyDevices.Length > 0)
                     {
                         serialNumber = usb2anyDevices[0].SerialNumber;
                     }
@@ -154,10 +154,10 @@ namespace Pages
                     DelayedEventManager.DelayEvent(AttemptToFocusUSB2ANYFirmwareWindow, 500);
 
                     // Open a connection to the specified serial number
-                    r = USB2ANY.USB2ANY.Open(serialNumber, ref communicationInterface);
+                    r = USB2ANY.USB2ANY.Open(serialNumber, out communicationInterface);
 
                     // If that fails, take the appropriate action
-                    if (communicationInterface == null || r.Status != ReturnStatus.NoError)
+                    if (communicationInterface == null || r.Status != ReturnStatus.OK)
                     {
                         noDeviceFound = true;
                     }
@@ -181,17 +181,17 @@ namespace Pages
             {
                 r = communicationInterface.Dispatch(
                     new ConfigureProtocolMessage(
-                        transactionID: TransactionID,
-                        command: MessageCommand.ADD_CONFIG,
-                        protocol: newEntry.Protocol,
-                        bus: newEntry.Bus,
-                        busAddress: newEntry.BusAddress,
-                        configID: i,
-                        configData: newEntry.Configs[i]
+                        ID: TransactionID,
+                        Command: MessageCommand.PROTOCOL_SET,
+                        Protocol: newEntry.Protocol,
+                        Bus: newEntry.Bus,
+                        BusAddress: newEntry.BusAddress,
+                        ConfigID: i,
+                        Config: newEntry.Configs[i]
                     )
                 );
 
-                if (r.Status != ReturnStatus.NoError)
+                if (r.Status != ReturnStatus.OK)
                 {
                     Logging.ActivityLog.LogMessage(
                         $"Error during I/O interface connection.\r\n{r.Message}",
@@ -213,15 +213,15 @@ namespace Pages
             {
                 r = communicationInterface.Dispatch(
                     new WriteGPIOMessage(
-                        transactionID: TransactionID,
-                        command: MessageCommand.WRITE_GPIO_STATE,
-                        pins: gpioEntry.Address,
-                        mode: gpioEntry.Mode,
-                        state: gpioEntry.State
+                        ID: TransactionID,
+                        Command: MessageCommand.GPIO_SET,
+                        GPIOAddresses: gpioEntry.Address,
+                        GPIOModes: gpioEntry.Mode,
+                        GPIOStates: gpioEntry.State
                     )
                 );
 
-                if (r.Status != ReturnStatus.NoError)
+                if (r.Status != ReturnStatus.OK)
                 {
                     Logging.ActivityLog.LogMessage(
                         $"Error during I/O interface connection.\r\n{r.Message}",
@@ -269,17 +269,17 @@ namespace Pages
             {
                 IReturnMessage r = communicationInterface.Dispatch(
                     new ConfigureProtocolMessage(
-                        transactionID: TransactionID,
-                        command: MessageCommand.REMOVE_CONFIG,
-                        protocol: existingEntry.Protocol,
-                        bus: existingEntry.Bus,
-                        busAddress: existingEntry.BusAddress,
-                        configID: i,
-                        configData: existingEntry.Configs[i]
+                        ID: TransactionID,
+                        Command: MessageCommand.PROTOCOL_DELETE,
+                        Protocol: existingEntry.Protocol,
+                        Bus: existingEntry.Bus,
+                        BusAddress: existingEntry.BusAddress,
+                        ConfigID: i,
+                        Config: existingEntry.Configs[i]
                     )
                 );
 
-                if (r.Status != ReturnStatus.NoError)
+                if (r.Status != ReturnStatus.OK)
                 {
                     Logging.ActivityLog.LogMessage(
                         $"Error during I/O interface disconnection.\r\n{r.Message}",
@@ -327,9 +327,9 @@ namespace Pages
         {
             InterfaceConnectedInfo info = InterfaceConnectionSingleton.GetInterfaceInfo();
             IReturnMessage r = USB2ANY.USB2ANY.ListAvailableInterfaces(out InterfaceInfo[]? usb2any);
-            if (r.Status != ReturnStatus.NoError || usb2any == null)
+            if (r.Status != ReturnStatus.OK || usb2any == null)
             {
-                ErrorHandling.RaiseError((int)TICSProUIError.Warning_General, $"Failed to list available USB2ANY interfaces - {r.Message}");
+                ErrorHandling.RaiseError(4008, $"Failed to list available USB2ANY interfaces - {r.Message}");
 
                 if (info.InterfaceType == "USB2ANY")
                 {
@@ -361,7 +361,7 @@ namespace Pages
 
             // Handle simulation separately since there will only ever be one
             InterfaceConnectedInfo v = InterfaceConnectionSingleton.GetInterfaceInfo();
-            availableInterfaces.Add(v.InterfaceType == "Simulation" ? v : new InterfaceConnectedInfo("Simulation", ""));
+            availableInterfaces.Add(v.InterfaceType == "Simulation" ? v : new InterfaceConnectedInfo("Simulation", "", true, false));
 
             // Because we hook the device connection, we should have a list of all active USB2ANY devices at any time.
             // However, for type: USB2ANY, the XML and device list must contain the current active interface
@@ -533,7 +533,7 @@ namespace Pages
                 throw new NullReferenceException($"Routing table entry for device \"{device.Name}\" has no communication interface (including simulation mode) - this should not be possible unless I/O is happening while the profile is fully loaded.");
             }
 
-            var message = new RegisterIOMessage(transactionID: TransactionID, command: direction, protocol: entry.Protocol, bus: entry.Bus, busAddress: entry.BusAddress, address: address, data: data);
+            var message = new RegisterIOMessage(ID: TransactionID, Command: direction, Protocol: entry.Protocol, Bus: entry.Bus, BusAddress: entry.BusAddress, Address: address, Data: data);
 
             return (entry.CI.Dispatch(message), message);
         }
@@ -553,7 +553,7 @@ namespace Pages
                 throw new NullReferenceException($"Routing table entry for device \"{device.Name}\" has no communication interface (including simulation mode) - this should not be possible unless I/O is happening while the profile is fully loaded.");
             }
 
-            var message = new ScanProtocolMessage(transactionID: TransactionID, command: MessageCommand.SCAN_PROTOCOL, protocol: entry.Protocol, bus: entry.Bus, start: start, end: end, takeFirst: takeFirst);
+            var message = new ScanProtocolMessage(ID: TransactionID, Command: MessageCommand.PROTOCOL_SCAN, Protocol: entry.Protocol, Bus: entry.Bus, LowerLimit: start, UpperLimit: end, TakeFirst: takeFirst);
 
             return (entry.CI.Dispatch(message), message);
         }
@@ -581,10 +581,10 @@ namespace Pages
 
             for (int i = 0; i < state.Length; i++)
             {
-                mode[i] = GPIOMode.OUT;
+                mode[i] = GPIOMode.OutputPushPull;
             }
 
-            var message = new WriteGPIOMessage(transactionID: TransactionID, command: MessageCommand.WRITE_GPIO_STATE, pins: address, mode: mode, state: state);
+            var message = new WriteGPIOMessage(ID: TransactionID, Command: MessageCommand.GPIO_SET, GPIOAddresses: address, GPIOModes: mode, GPIOStates: state);
             return entry.CI.Dispatch(message);
         }
 
@@ -608,7 +608,7 @@ namespace Pages
                 throw new NullReferenceException($"Routing table entry for device \"{device.Name}\" has no communication interface (including simulation mode) - this should not be possible unless I/O is happening while the profile is fully loaded.");
             }
 
-            var message = new WriteGPIOMessage(transactionID: TransactionID, command: MessageCommand.WRITE_GPIO_STATE, pins: address, mode: mode, state: state);
+            var message = new WriteGPIOMessage(ID: TransactionID, Command: MessageCommand.GPIO_SET, GPIOAddresses: address, GPIOModes: mode, GPIOStates: state);
             return entry.CI.Dispatch(message);
         }
 
@@ -629,7 +629,7 @@ namespace Pages
                 throw new NullReferenceException($"Routing table entry for device \"{device.Name}\" has no communication interface (including simulation mode) - this should not be possible unless I/O is happening while the profile is fully loaded.");
             }
 
-            var message = new ReadGPIOMessage(transactionID: TransactionID, command: MessageCommand.READ_GPIO_STATE, pins: address);
+            var message = new ReadGPIOMessage(ID: TransactionID, Command: MessageCommand.GPIO_GET, GPIOAddresses: address);
             return (entry.CI.Dispatch(message), message);
         }
 
@@ -643,7 +643,7 @@ namespace Pages
         {
             if (string.IsNullOrEmpty(configName) || !device.IOConfigs.TryGetValue(configName, out IOControllerRoutingEntry? config))
             {
-                ErrorHandling.RaiseError((int)TICSProUIError.Warning_SimulationMode, $"IO config name \"{configName}\" not found.");
+                ErrorHandling.RaiseError(4009, $"IO config name \"{configName}\" not found.");
                 return null;
             }
 
@@ -662,19 +662,19 @@ namespace Pages
                     // Update current CI config
                     IReturnMessage r = config.CI.Dispatch(
                         new MoveProtocolMessage(
-                            transactionID: TransactionID,
-                            command: MessageCommand.MOVE_PROTOCOL,
-                            protocol: config.Protocol,
-                            bus: config.Bus,
-                            busAddress: config.BusAddress,
-                            newBus: newBus,
-                            newBusAddress: newBusAddress
+                            ID: TransactionID,
+                            Command: MessageCommand.PROTOCOL_MOVE,
+                            Protocol: config.Protocol,
+                            Bus: config.Bus,
+                            BusAddress: config.BusAddress,
+                            NewBus: newBus,
+                            NewBusAddress: newBusAddress
                         )
                     );
 
-                    if (r.Status != ReturnStatus.NoError)
+                    if (r.Status != ReturnStatus.OK)
                     {
-                        ErrorHandling.RaiseError((int)TICSProUIError.Error_IO_Controller, r.Message ?? "<unknown>");
+                        ErrorHandling.RaiseError(4009, r.Message ?? "<unknown>");
                         return r.Message;
                     }
                 }
@@ -707,19 +707,19 @@ namespace Pages
                         {
                             IReturnMessage r = communicationInterface.Dispatch(
                                 new ConfigureProtocolMessage(
-                                    transactionID: TransactionID,
-                                    command: MessageCommand.REMOVE_CONFIG,
-                                    protocol: toe.Protocol,
-                                    bus: toe.Bus,
-                                    busAddress: toe.BusAddress,
-                                    configID: i,
-                                    configData: toe.Configs[i]
+                                    ID: TransactionID,
+                                    Command: MessageCommand.PROTOCOL_DELETE,
+                                    Protocol: toe.Protocol,
+                                    Bus: toe.Bus,
+                                    BusAddress: toe.BusAddress,
+                                    ConfigID: i,
+                                    Config: toe.Configs[i]
                                 )
                             );
 
-                            if (r.Status != ReturnStatus.NoError)
+                            if (r.Status != ReturnStatus.OK)
                             {
-                                ErrorHandling.RaiseError((int)TICSProUIError.Error_IO_Controller, r.Message ?? "<unknown>");
+                                ErrorHandling.RaiseError(4009, r.Message ?? "<unknown>");
                                 return r.Message;
                             }
                         }
@@ -734,19 +734,19 @@ namespace Pages
                         {
                             IReturnMessage r = communicationInterface.Dispatch(
                                 new ConfigureProtocolMessage(
-                                    transactionID: TransactionID,
-                                    command: MessageCommand.ADD_CONFIG,
-                                    protocol: config.Protocol,
-                                    bus: newBus,
-                                    busAddress: newBusAddress,
-                                    configID: i,
-                                    configData: config.Configs[i]
+                                    ID: TransactionID,
+                                    Command: MessageCommand.PROTOCOL_SET,
+                                    Protocol: config.Protocol,
+                                    Bus: newBus,
+                                    BusAddress: newBusAddress,
+                                    ConfigID: i,
+                                    Config: config.Configs[i]
                                 )
                             );
 
-                            if (r.Status != ReturnStatus.NoError)
+                            if (r.Status != ReturnStatus.OK)
                             {
-                                ErrorHandling.RaiseError((int)TICSProUIError.Error_IO_Controller, r.Message ?? "<unknown>");
+                                ErrorHandling.RaiseError(4009, r.Message ?? "<unknown>");
                                 return r.Message;
                             }
                         }
@@ -770,7 +770,7 @@ namespace Pages
                         return null;
                     }
                 }
-                ErrorHandling.RaiseError((int)TICSProUIError.Error_IO_Controller, "Somehow we don't have an active communication interface (including Simulation) - this shouldn't be possible.");
+                ErrorHandling.RaiseError(4009, "Somehow we don't have an active communication interface (including Simulation) - this shouldn't be possible.");
                 return null;
             }
         }
@@ -806,17 +806,17 @@ namespace Pages
             {
                 IReturnMessage r = toe.CI.Dispatch(
                     new ConfigureProtocolMessage(
-                        transactionID: TransactionID,
-                        command: MessageCommand.ADD_CONFIG,
-                        protocol: toe.Protocol,
-                        bus: toe.Bus,
-                        busAddress: toe.BusAddress,
-                        configID: i,
-                        configData: config
+                        ID: TransactionID,
+                        Command: MessageCommand.PROTOCOL_SET,
+                        Protocol: toe.Protocol,
+                        Bus: toe.Bus,
+                        BusAddress: toe.BusAddress,
+                        ConfigID: i,
+                        Config: config
                     )
                 );
 
-                if (r.Status != ReturnStatus.NoError)
+                if (r.Status != ReturnStatus.OK)
                 {
                     throw new Exception(r.Message);
                 }
@@ -827,7 +827,7 @@ namespace Pages
                 foreach (var v in config)
                 {
                     // Don't update the MODE, BITS or PAD settings of MSPI configs
-                    if (toe.Protocol != IOProtocol.MSPI || (v.Key != "MODE" && v.Key != "BITS" && v.Key != "PAD"))
+                    if (toe.Protocol != IOProtocol.OWI || (v.Key != "MODE" && v.Key != "BITS" && v.Key != "PAD"))
                     {
                         toe.Configs[i][v.Key] = v.Value;
                     }
