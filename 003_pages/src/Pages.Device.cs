@@ -609,7 +609,7 @@ namespace Pages
 
                     string _prot = section.GetString("PROTOCOL", false);
                     if (!Enum.TryParse(_prot, out IOProtocol protocol))
-                        throw new TICSProException($"[{section.SectionName}].PROTOCOL = {_prot}; must be known IOProtocol value (SPI | I2C | I3C | uWIRE | OWI | SMBus).", ExceptionSeverity.Unknown);
+                        throw new TICSProException($"[{section.SectionName}].PROTOCOL = {_prot}; must be known IOProtocol value (SPI | I2C | I3C | uWire | OWI | SMBus).", ExceptionSeverity.Unknown);
 
                     // Parse frequently used keys out of the section here
                     uint bus = section.GetInteger<uint>("BUS", false);
