@@ -96,12 +96,12 @@ namespace Pages
         {
             if (IsPythonActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.");
                 return;
             }
             if (IsPythonUIActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update function was called from control/API again.");
                 return;
             }
         
@@ -118,12 +118,12 @@ namespace Pages
         {
             if (IsPythonActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.");
                 return;
             }
             if (IsPythonUIActive)
             {
-                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.", throwException: false);
+                ErrorHandling.RaiseError(1999, "Python update UI function is already active (originDV=" + (originDV?.Name) + "), but an update UI function was called from control/API again.");
                 return;
             }
 
@@ -609,7 +609,7 @@ namespace Pages
 
                     string _prot = section.GetString("PROTOCOL", false);
                     if (!Enum.TryParse(_prot, out IOProtocol protocol))
-                        throw new TICSProException($"[{section.SectionName}].PROTOCOL = {_prot}; must be known IOProtocol value (SPI | I2C | I3C | uWIRE | OWI | SMBus).", ExceptionSeverity.Unknown);
+                        throw new TICSProException($"[{section.SectionName}].PROTOCOL = {_prot}; must be known IOProtocol value (SPI | I2C | I3C | uWire | OWI | SMBus).", ExceptionSeverity.Unknown);
 
                     // Parse frequently used keys out of the section here
                     uint bus = section.GetInteger<uint>("BUS", false);
@@ -1718,7 +1718,7 @@ namespace Pages
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
                                 if (clockRate != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
@@ -1752,7 +1752,7 @@ namespace Pages
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
                                 if (clockRate != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
@@ -1775,7 +1775,7 @@ namespace Pages
                             }
                             break;
                         }
-                    case IOProtocol.uWIRE or IOProtocol.I3C:
+                    case IOProtocol.uWire or IOProtocol.I3C:
                         {
                             uint zrd = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? _zrd) && UInt32.TryParse(_zrd.Trim().Split(',')[0], out uint _zrd2) ? _zrd2 : 1000000;
                             uint clockRate = section.GetInteger<uint>("CLOCK_RATE_HZ", true, zrd);
@@ -1783,7 +1783,7 @@ namespace Pages
                             if (ioconf.ConfigName == ActiveIOConfig)
                             {
                                 if (clockRateCoeced != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoeced.ToString() } }, restart: false);
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoeced.ToString() } });
                             }
                             else
                             {
@@ -1886,7 +1886,7 @@ namespace Pages
                                 config.AddKey(sect, "CLOCK_RATE", zrd2.ToString());
                             break;
                         }
-                    case IOProtocol.uWIRE or IOProtocol.I3C:
+                    case IOProtocol.uWire or IOProtocol.I3C:
                         {
                             if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? zrd) && UInt32.TryParse(zrd.Trim().Split(',')[0], out uint zrd2))
                                 config.AddKey(sect, "CLOCK_RATE_HZ", zrd2.ToString());
