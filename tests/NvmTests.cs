@@ -9,7 +9,7 @@ public class NvmTests
 {
 	static NVM Nvm()
 	{
-		var d = TestProfile.WithFields();
+		var d = TestProfile.Load();
 		TestProfile.Read(d, "ReadNVMSection");
 		return d.NVM;
 	}

@@ -28,6 +28,29 @@ public class ProfileTests
 		Assert.Equal([info], FilePaths.GetDeviceMenuTree().Children["Test"].Devices);
 	}
 
+	// [IOCONFIGS]: the interface the device connects to when loaded, and the I/O config marked DEFAULT with a
+	// dictionary of keys for each of its COUNT sections [IOCONFIGS.<name>.<n>]
+	[Fact]
+	public void IoConfigOnSimulation()
+	{
+		var d = TestProfile.Load();
+		d.ReadIOConfigsSections(false);
+		Assert.Equal(("Simulation", "SPI"), (d.DefaultInterface, d.ActiveIOConfig));
+		var spi = d.IOConfigs["SPI"];
+		Assert.Equal((USBIO.IOProtocol.SPI, 0u, 0u), (spi.Protocol, spi.Bus, spi.BusAddress));
+		Assert.Equal(["0", "4"], spi.Configs.Select(c => c["ADDRESSES"]));
+	}
+
+	[Theory]
+	[InlineData("[IOCONFIGS]\nDEFAULT_INTERFACE=Simulation\n[IOCONFIGS.A]\nPROTOCOL=SPIX\nBUS=0\nBUS_ADDRESS=0\nCOUNT=0", "[IOCONFIGS.A].PROTOCOL = SPIX; must be known IOProtocol value")]
+	[InlineData("[IOCONFIGS]\nDEFAULT_INTERFACE=Simulation\n[IOCONFIGS.A]\nPROTOCOL=SPI\nBUS=0\nBUS_ADDRESS=0\nCOUNT=0\nDEFAULT=True\n[IOCONFIGS.B]\nPROTOCOL=I2C\nBUS=0\nBUS_ADDRESS=0x40\nCOUNT=0\nDEFAULT=True", "[IOCONFIGS.B].DEFAULT = true has been specified multiple times")]
+	[InlineData("[IOCONFIGS]\nDEFAULT_INTERFACE=Simulation\n[IOCONFIGS.A]\nPROTOCOL=SPI\nBUS=0\nBUS_ADDRESS=0\nCOUNT=1", "[IOCONFIGS.A.0] not present")]
+	public void BadIoConfigIsRefused(string ini, string error)
+	{
+		var d = TestProfile.Load(ini + "\n");
+		Assert.Contains(error, Assert.Throws<TICSProException>(() => d.ReadIOConfigsSections(false)).Message);
+	}
+
 	// The primary INI: PRIMARY_INI (".ini" added when missing), else the older key basefile; when neither key is
 	// there, or the file it names is missing, PrimaryINI is null and the device loads <NAME>.ini.
 	[Theory]

@@ -1,3 +1,4 @@
+using INIParser;
 using Pages;
 using Xunit;
 
@@ -27,24 +28,22 @@ public class RegisterMapTests
 		Assert.Equal(["0x3", "0x0000", "0x00"], new[] { map.Registers[3].AddrHex, map.Registers[3].DataHex, map.Registers[4].DataHex });
 	}
 
+	// Device.ReadFieldSection turns each [FIELDS.x] into a SpanMapping of its keys (the field objects themselves can't
+	// be made here, see TestProfile); the spans are listed LSB first
 	[Fact]
 	public void FieldSpansReadFromProfile()
 	{
-		var d = TestProfile.WithFields();
+		var spans = new ConfigFileReader(TestProfile.PrimaryIni).GetSubsections("FIELDS").ToDictionary(s => s.SubsectionName, s => new SpanMapping(
+			s.GetIntegerArray<uint>("ADDRESS"), s.GetIntegerArray<uint>("MAPOFFSET"), s.GetIntegerArray<uint>("FIELDOFFSET"), s.GetIntegerArray<uint>("WIDTH")));
 		// PLL_N: bits 15:0 in R1[15:0], bits 17:16 in R0[1:0]
-		var pllN = d.Fields["PLL_N"].RegisterMapping;
+		var pllN = spans["PLL_N"];
 		Assert.Equal([1u, 0], pllN.Address);
 		Assert.Equal([0, 16], pllN.FieldOffset);
 		Assert.Equal([0xFFFFul, 0x3], pllN.MapMask);
-		Assert.Equal(18u, pllN.TotalWidth);
-		Assert.Equal(0x80ul, d.Fields["OUT_EN"].RegisterMapping.MapMask[0]);
-		Assert.Equal(AccessPolicy.R, d.Fields["CHIP_ID"].Policy);
-		// each register knows the fields in it, and which of them a changed bit hits
-		var r0 = d.RegMap.Registers[0];
-		Assert.Equal(["PLL_N"], r0.GetAffectedFields().Select(f => f.Name));
-		Assert.Equal(["PLL_N"], r0.HitTest(0x2).Select(f => f.Name));
-		Assert.Empty(r0.HitTest(0x4));
-		Assert.Empty(d.RegMap.Registers[6].GetAffectedFields());
+		Assert.Equal((18u, 0x3FFFFul), (pllN.TotalWidth, pllN.MaximumValue));
+		// the span a changed register bit falls in, if any
+		Assert.Equal([1, 0, -1, -1], new[] { pllN.HitTest(0, 0x2), pllN.HitTest(1, 0x8000), pllN.HitTest(0, 0x4), pllN.HitTest(4, 0x1) });
+		Assert.Equal((0x80ul, 1ul), (spans["OUT_EN"].MapMask[0], spans["OUT_EN"].MaximumValue));
 	}
 
 	// A TICS Pro 2 file: comment, device name and blank lines skipped; address and data in hex, decimal or binary,
@@ -123,6 +122,16 @@ public class RegisterMapTests
 	{
 		var d = TestProfile.Load("[REGISTERS]\n" + keys + "\n");
 		Assert.Contains(error, Assert.Throws<TICSProException>(() => d.ReadRegisterSection(false)).Message);
+	}
+
+	// A register map may have no fields (the app then shows Raw Registers without User Controls)
+	[Fact]
+	public void NoFieldSectionsNoFields()
+	{
+		var d = TestProfile.Load(Registers);
+		d.ReadRegisterSection(false);
+		d.ReadFieldSection(false);
+		Assert.Empty(d.Fields);
 	}
 
 	[Theory]

@@ -5,9 +5,10 @@ using Pages;
 
 namespace Tests;
 
-// The TCLK100 profile in data/Profiles, and a Device read from it section by section as Device's constructor reads it.
+// The TCLK100 profile in data/Profiles, and a Device whose own section readers run on it as its constructor runs them.
 // The constructor itself can't run here: IronPythonManager.Initialize loads the WPF assemblies. So the Device is made
-// without it, given the members its constructor sets and its own IronPython scope, and then its own readers run.
+// without it and given the members the readers use and its own IronPython scope. Its fields and variables can't be
+// made here either: each holds a list of ControlMessage, whose Rect is a WPF type.
 static class TestProfile
 {
 	public static readonly string ProfilesDir = Path.Combine(AppContext.BaseDirectory, "data", "Profiles");
@@ -26,7 +27,7 @@ static class TestProfile
 		});
 		Set(d, "DataINI", new ConfigFileReader(text ?? PrimaryIni));
 		Set(d, "OnFail", "Failed to load TCLK100 test clock: ");
-		foreach (var name in new[] { "Fields", "Variables", "Aliases", "GPIOByName", "IOConfigs", "RequiresUIUpdate", "uiUpdateDVs", "UCFR" })
+		foreach (var name in new[] { "Fields", "Variables", "Aliases", "IOConfigs" })
 		{
 			var f = typeof(Device).GetField(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
 			f.SetValue(d, Activator.CreateInstance(f.FieldType));
@@ -36,15 +37,6 @@ static class TestProfile
 			IronPythonManager.engine ??= IronPython.Hosting.Python.CreateEngine();
 			IronPythonManager.deviceScopes[d] = IronPythonManager.engine.CreateScope();
 		}
-		return d;
-	}
-
-	// The profile's device with its register map and fields read
-	public static Device WithFields()
-	{
-		var d = Load();
-		d.ReadRegisterSection(false);
-		d.ReadFieldSection(false);
 		return d;
 	}
 

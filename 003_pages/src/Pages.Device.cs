@@ -334,7 +334,8 @@ namespace Pages
 
         public void ReadFieldSection(bool skipINIValidation = false)
         {
-            List<INIParser.Section> sL = DataINI.GetSubsections("FIELDS");
+            if (!DataINI.TryGetSubsections("FIELDS", out List<INIParser.Section> sL))
+                return;
             int size = sL.Count;
 
             if (size == 0)
@@ -957,9 +958,8 @@ namespace Pages
                 NVM = new NVM(this, address, rowcount, end, dataSize, nvmPageNames, nvmPageValues);
                 NVM.CreateNVMFields(nvmFieldName, nvmAddress, nvmMapOffset, nvmFieldOffset, nvmWidth, nvmPage);
 
-                string fields = string.Join("\", \"", nvmPageNames);
-                string enumScript = "class NVMPAGES(object):\r\n    __slots__ = (\""
-                    + fields + "\")\r\n";
+                // no __slots__: Python refuses slot names that are also class variables
+                string enumScript = "class NVMPAGES(object):\r\n";
                 for (int i = 0; i < nvmPageNames.Length; i++)
                     enumScript += $"    {nvmPageNames[i]} = {nvmPageValues[i]}\r\n";
                 IronPythonManager.RunScript(enumScript, this);

@@ -25,7 +25,7 @@ namespace Pages
 			set {
 				_regSize = value;
 				_regMask = (value == sizeof(ulong) * 8 ? 0xFFFFFFFFFFFFFFFF : ((ulong) 1 << value) - 1);
-				RegSizeConflict = ((_regMask & LineMask) == _regMask ? false : true);
+				RegSizeConflict = ((_regMask & Data) == Data ? false : true);
 			}
 		}
 

@@ -158,7 +158,7 @@ namespace Pages
                 if(n > 1)
                 {
                     var MultiplePages = page[i].Any((x) => x != page[i][0]);
-                    if(!MultiplePages)
+                    if(MultiplePages)
                     {
                         var sortkey = new ulong[n];
                         for(int k = 0; k < n; k++)
