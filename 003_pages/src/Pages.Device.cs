@@ -1807,7 +1807,7 @@ namespace Pages
                         }
                     default:
                         {
-                            if (ioconf.ConfigName != ActiveIOConfig)
+                            if (isActive && ioconf.ConfigName != ActiveIOConfig)
                                 API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, ioconf.BusAddress, ioconf.ConfigName);
                             break;
                         }

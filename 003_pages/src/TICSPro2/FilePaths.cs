@@ -392,7 +392,7 @@ namespace Pages
 
                 if (path != DefaultProfilesDir)
                 {
-                    ProfilesDir = DefaultProfilesDir;
+                    SetProfilesDirectory(DefaultProfilesDir);
                     errorMsg = "Paths options validation error: directory \"" + path + "\" does not exist. Falling back to default.";
                 }
                 else

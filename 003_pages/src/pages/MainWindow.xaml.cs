@@ -1794,7 +1794,7 @@ namespace Pages
                 }
 
                 remainder -= waitTime;
-                waitTime = Math.Min(remainder, durationInMS);
+                waitTime = Math.Min(remainder, resolutionInMS);
             }
         }
 

@@ -94,7 +94,7 @@ namespace Pages
             {
                 tbPort.Background = bgFine;
                 tbPort.ToolTip = null;
-                await APIServer.UpdateServerSettings(new APIOptionsRecord(false, APIServer.IPAddress, newPort));
+                await APIServer.UpdateServerSettings(new APIOptionsRecord(APIServer.IsEnabled, APIServer.IPAddress, newPort));
             }
         }
 
@@ -111,7 +111,7 @@ namespace Pages
                 {
                     tbPort.Background = bgFine;
                     tbPort.ToolTip = null;
-                    await APIServer.UpdateServerSettings(new APIOptionsRecord(false, APIServer.IPAddress, newPort));
+                    await APIServer.UpdateServerSettings(new APIOptionsRecord(APIServer.IsEnabled, APIServer.IPAddress, newPort));
                 }
             }
         }

@@ -306,7 +306,7 @@ namespace API {
 
 
         public static void ExportRegisters(Device device, string filePath) {
-            var hookException = IronPythonManager.Hook(device, IPyHooks.Before_ExportRegisters) as InvalidOperationException;
+            var hookException = IronPythonManager.Hook(device, IPyHooks.Before_ExportRegisters, filePath) as InvalidOperationException;
             try {
                 if (hookException != null) {
                     throw hookException;
@@ -1644,7 +1644,7 @@ namespace API {
                     } else {
                         ActivityLog.LogMessage($"Attempting to up-revision configuration file {filePath}...", LogLevel.Activity);
                         updatedConfig = IronPythonManager.Hook(StateMachine.ActiveProfile.Devices[0], IPyHooks.UpdateVersion_LoadConfiguration, filePath);
-                        if (updatedConfig == null) { return; }
+                        if (updatedConfig == null) { reader = null; return; }
                         reader = new INIParser.ConfigFileReader((string)updatedConfig, true);
                         ActivityLog.LogMessage("Up-revision successful.", LogLevel.Activity);
                         if (dialog.SaveCopyRequested) {

@@ -34,7 +34,7 @@ namespace Pages
             uniqueIDParts[0] = DeviceName; // For some reason, the first section name is often not the device name
             UniqueID = string.Join(".", uniqueIDParts);
             Label = section.GetString("LABEL" + KeyIndex, true, Name);
-            Description = section.GetString("DESCRITION" + KeyIndex, true, "No description provided.");
+            Description = section.GetString("DESCRIPTION" + KeyIndex, true, "No description provided.");
             Size size = FileData?.PNGFileExists ?? false
                 ? FileData.BackgroundImageSize
                 : new Size(256, 256);
