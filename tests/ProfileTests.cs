@@ -94,13 +94,15 @@ public class ProfileTests
 		Assert.Equal(["[DEVICE].VERSION: \"1.3.0\" is not a valid version of device \"DEV2\"."], errors.Select(e => e[e.IndexOf('[')..]));
 	}
 
-	// A profiles folder that doesn't exist falls back to the default one, with a message
+	// A profiles folder that doesn't exist falls back to the default one, and that, missing here, to the app's own
 	[Fact]
-	public void MissingProfilesFolderFallsBackToTheDefault()
+	public void MissingProfilesFolderFallsBackToTheDefaultThenTheAppFolder()
 	{
 		var missing = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString(), "Profiles");
+		Assert.False(Directory.Exists(FilePaths.DefaultProfilesDir));
+		var appProfiles = Directory.CreateDirectory(Path.Combine(FilePaths.AppDir, "Profiles")).FullName;
 		var error = FilePaths.SetProfilesDirectory(missing);
-		Assert.Equal(FilePaths.DefaultProfilesDir, FilePaths.ProfilesDir);
+		Assert.Equal(appProfiles, FilePaths.ProfilesDir);
 		Assert.Equal($"Paths options validation error: directory \"{missing}\" does not exist. Falling back to default.", error);
 	}
 
