@@ -47,9 +47,10 @@ internal static class AppSettings
 
     public static void ReadLogSection(INIParser.ConfigFileReader? settingsINI, List<string> errors)
     {
+        // the defaults stay in force unless the section's values pass ValidateInputSettings
+        Logging.ActivityLog.LogOptions = new LogOptionsRecord(Logging.ActivityLog.SessionID, DefaultCustomID, DefaultCustomLogPath, DefaultLogFileSize, DefaultLogRotationCount, DefaultLogDirectorySize, DefaultLogAge, DefaultUseCustomID, DefaultShowCustomIDInTitle, DefaultUseCustomLogPath);
         if (settingsINI == null || !settingsINI.TryGetSection(LogSection, out INIParser.Section section))
         {
-            Logging.ActivityLog.LogOptions = new LogOptionsRecord(DefaultCustomID, "", DefaultCustomLogPath, DefaultLogFileSize, DefaultLogRotationCount, DefaultLogDirectorySize, DefaultLogAge, DefaultUseCustomID, DefaultShowCustomIDInTitle, DefaultUseCustomLogPath);
             return;
         }
 

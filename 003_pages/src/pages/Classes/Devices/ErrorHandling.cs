@@ -13,7 +13,8 @@ namespace Pages
     public static class ErrorHandling
     {
         //For WPF, since we don't know what the active window/dialog is, we'll have to ask it.
-        private static Window? GetActiveWindow() => Application.Current.Windows.OfType<Window>().SingleOrDefault(w => w.IsActive);
+        //Off the UI thread the windows can't be asked: the message then shows without an owner.
+        private static Window? GetActiveWindow() => Application.Current.Dispatcher.CheckAccess() ? Application.Current.Windows.OfType<Window>().SingleOrDefault(w => w.IsActive) : null;
         private static string errorLogFilePath;
 
         public static void Initialize()
