@@ -148,4 +148,24 @@ public class RegisterMapTests
 		d.ReadRegisterSection(false);
 		Assert.Contains(error, Assert.Throws<TICSProException>(() => d.ReadFieldSection(false)).Message);
 	}
+
+	// On Simulation a read answers the value the register holds, as it logs it. IOController.Connect and ReadRegister
+	// touch WPF (a dispatcher; IronPythonManager.Hook asking whether readback is on), so the routing entry Connect
+	// makes for Simulation is set here and ReadRegister's DoRead is called.
+	[Fact]
+	public void SimulationReadAnswersTheValueWritten()
+	{
+		var d = TestProfile.Load();
+		d.ReadRegisterSection(false);
+		d.ReadIOConfigsSections(false);
+		var entry = d.IOConfigs[d.ActiveIOConfig];
+		Simulation.Simulation.Open("", out var ci);
+		entry.CI = ci;
+		entry.InterfaceType = "Simulation";
+		var table = (Dictionary<Device, IOControllerRoutingEntry>)typeof(IOController).GetField("connectionRoutingTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+		lock (table) table[d] = entry;
+		d.RegMap.WriteRegister(5, 0x42);
+		var read = typeof(RegisterMap).GetMethod("DoRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, [typeof(uint), typeof(bool)]);
+		Assert.Equal(0x42ul, read.Invoke(d.RegMap, [5u, true]));
+	}
 }

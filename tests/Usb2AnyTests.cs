@@ -64,6 +64,21 @@ public class Usb2AnyTests : IDisposable
 		WriteThenReadBack(IOProtocol.SMBus, 0x30, [1, 2, 3, 9], [0xA1, 0xB2, 0xC3, 0xD4]);
 	}
 
+	// Write All / Read All: one message across the test profile's two SPI configs (24-bit frames for R0-R3, 16-bit
+	// frames with another chip-select type for R4-R7), configured as IOController.Connect does
+	[Fact]
+	public void OneMessageAcrossTwoSpiConfigsIsReadBack()
+	{
+		var d = TestProfile.Load();
+		d.ReadIOConfigsSections(false);
+		var spi = d.IOConfigs["SPI"];
+		for (int i = 0; i < spi.Configs.Length; i++)
+		{
+			Assert.Equal(ReturnStatus.OK, ci.Dispatch(new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, spi.Protocol, spi.Bus, spi.BusAddress, i, spi.Configs[i])).Status);
+		}
+		WriteThenReadBack(IOProtocol.SPI, spi.BusAddress, [0, 1, 2, 3, 4, 5, 6, 7], [0x1234, 0xBEEF, 0x0F0F, 0x7, 0x11, 0x22, 0x33, 0x44]);
+	}
+
 	[Fact]
 	public void GpioPinsSetAreReadBack()
 	{

@@ -417,8 +417,8 @@ namespace USB2ANY
 					}
 				}
 				cs_cfgs.Add(cfg);
-				// set up groups
-				if (currentGroupDataSize + cfg.BytesPerCS > MAX_BUFFER_SIZE) // 48 data bytes
+				// set up groups: one ends at 48 data bytes and where the config must change
+				if (currentGroupDataSize + cfg.BytesPerCS > MAX_BUFFER_SIZE || (currentGroupDataSize > 0 && cfg.MustUpdate(cs_cfgs[i - 1])))
 				{
 					dataGroups.Add(currentGroupDataSize);
 					currentGroupDataSize = cfg.BytesPerCS;
@@ -507,8 +507,8 @@ namespace USB2ANY
 					}
 				}
 				cs_cfgs.Add(cfg);
-				// set up groups
-				if (currentGroupDataSize + cfg.BytesPerCS > MAX_BUFFER_SIZE) // 48 data bytes
+				// set up groups: one ends at 48 data bytes and where the config must change
+				if (currentGroupDataSize + cfg.BytesPerCS > MAX_BUFFER_SIZE || (currentGroupDataSize > 0 && cfg.MustUpdate(cs_cfgs[i - 1])))
 				{
 					dataGroups.Add(currentGroupDataSize);
 					currentGroupDataSize = cfg.BytesPerCS;

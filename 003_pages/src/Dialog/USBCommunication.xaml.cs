@@ -259,11 +259,15 @@ public partial class USBCommunication : Window
         {
             if (rte.Configs.Length > 0 &&
                 rte.Configs[0].TryGetValue("CLOCK_RATE_HZ", out var clockRate) &&
-                int.TryParse(clockRate.Trim().Split(',')[0], out int val) &&
-                val.ToString() != tbSPIClockRate.Text)
+                int.TryParse(clockRate.Trim().Split(',')[0], out int val))
             {
-                tbSPIClockRate.Text = val.ToString();
-                // don't decouple and change index of combobox because it controls the USB clock which is physcially detached.
+                // the rate in force, which a typed rate is compared with
+                lastClockRateSPI = (uint)val;
+                if (val.ToString() != tbSPIClockRate.Text)
+                {
+                    tbSPIClockRate.Text = val.ToString();
+                    // don't decouple and change index of combobox because it controls the USB clock which is physcially detached.
+                }
             }
         }
     }
@@ -660,8 +664,8 @@ public partial class USBCommunication : Window
         {
             TextBox tb = (TextBox)sender;
             IOControllerRoutingEntry rte = (IOControllerRoutingEntry)cmbProtocols.SelectedItem;
-            (bool dirty, uint coerced) = CoerceClockRate(rte, tb.Text);
-            if (dirty)
+            (_, uint coerced) = CoerceClockRate(rte, tb.Text);
+            if (coerced != lastClockRateSPI)
             {
                 UpdateClockRate(GetDevice(), rte.Protocol, coerced);
             }
@@ -697,8 +701,8 @@ public partial class USBCommunication : Window
         {
             TextBox tb = (TextBox)sender;
             IOControllerRoutingEntry rte = (IOControllerRoutingEntry)cmbProtocols.SelectedItem;
-            (bool dirty, uint coerced) = CoerceClockRate(rte, tb.Text);
-            if (dirty)
+            (_, uint coerced) = CoerceClockRate(rte, tb.Text);
+            if (coerced != lastClockRateSPI)
             {
                 UpdateClockRate(GetDevice(), rte.Protocol, coerced);
             }

@@ -1014,7 +1014,7 @@ namespace Pages
                     logMessages.Add(name + reg.GetIOString(data, IsWrite));
                     if (!IsWrite)
                     {
-                        reg.Data = data;
+                        reg.Data = msg.Data[i] = data;
                     }
                 }
                 else
