@@ -28,7 +28,8 @@ public class Py3HostTests
 		return dir;
 	}
 
-	// a python folder holding one pure-Python wheel, a device folder, and a host serving them over a connected pipe
+	// a python folder holding one pure-Python wheel, a device folder holding a module, and a host serving them over a
+	// connected pipe
 	static async Task<(Process, NamedPipeClientStream)> Serve()
 	{
 		string root = Folder("py3host", Guid.NewGuid().ToString()), pipe = Guid.NewGuid().ToString();
@@ -37,7 +38,8 @@ public class Py3HostTests
 		{
 			writer.Write("VALUE = 40\n");
 		}
-		var process = Start(root, Path.Combine(root, "py3"), Path.Combine(root, "py3_deploy"), Folder(root, "device"), pipe);
+		File.WriteAllText(Path.Combine(Folder(root, "device"), "devmod.py"), "OFFSET = 1\n");
+		var process = Start(root, Path.Combine(root, "py3"), Path.Combine(root, "py3_deploy"), Path.Combine(root, "device"), pipe);
 		var client = new NamedPipeClientStream(".", pipe, PipeDirection.InOut);
 		await client.ConnectAsync(30000);
 		return (process, client);
@@ -60,7 +62,7 @@ public class Py3HostTests
 	public async Task ExecThenEvalAnswersThePickledResultAndEndsWhenTheClientLeaves()
 	{
 		var (process, client) = await Serve();
-		await Send(client, "import tpmod\nx = tpmod.VALUE + 1", false);
+		await Send(client, "import tpmod, devmod\nx = tpmod.VALUE + devmod.OFFSET", false);
 		// pickle.dumps(42, protocol=2): PROTO 2, BININT1 42, STOP
 		Assert.Equal(new byte[] { 0x80, 2, (byte)'K', 42, (byte)'.' }, await Send(client, "x + 1", true));
 		client.Dispose();

@@ -3,7 +3,8 @@
 // SetupPython deploys the Python named by the source into <InstallPath>/<name>: the embeddable zip when that file
 // exists, else (no Windows embeddable Python on these machines) Debian's libpython3 linked as <name>'s pythonXY.dll,
 // whose compiled-in prefix finds Debian's stdlib; as Debian's library reads no ._pth file, the deployed folder is put
-// on PYTHONPATH instead. InstallWheel unpacks a pure-Python wheel (a zip) into that folder, where Python imports it.
+// on PYTHONPATH instead, with a sitecustomize.py that puts the folders the ._pth files there list on sys.path, as the
+// embeddable Python reads them. InstallWheel unpacks a pure-Python wheel (a zip) into that folder, where Python imports it.
 using System.IO.Compression;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
@@ -38,6 +39,13 @@ public static class Installer
 		string lib = Directory.GetFiles("/usr/lib", "libpython3.*.so.1.0",
 			new EnumerationOptions { RecurseSubdirectories = true, MaxRecursionDepth = 1 }).First();
 		if (!File.Exists(dll)) { File.CreateSymbolicLink(dll, lib); }
+		File.WriteAllText(Path.Combine(HomePath, "sitecustomize.py"), """
+			import glob, os, sys
+			for _pth in glob.glob(os.path.join(os.path.dirname(__file__), '*._pth')):
+			    for _line in open(_pth, encoding='utf-8').read().splitlines():
+			        if _line and not _line.startswith(('#', 'import ')):
+			            sys.path.append(os.path.join(os.path.dirname(_pth), _line))
+			""");
 		setenv("PYTHONPATH", HomePath, 1);
 		return Task.CompletedTask;
 	}

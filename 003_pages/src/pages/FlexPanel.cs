@@ -1041,7 +1041,7 @@ namespace Pages
             {
                 if (!dv.Validate(text))
                 {
-                    ctrl.Text = dv.Serialize();
+                    ctrl.Text = IronPythonManager.ExecuteDisplayFunction(dv) ?? dv.Serialize();
                     state.SetNormalState(ctrl);
                 }
             }
@@ -1091,7 +1091,7 @@ namespace Pages
                 bool parseSucceeded = false;
                 await Task.Run(async () =>
                 {
-                    parseSucceeded = dv.Deserialize(text);
+                    parseSucceeded = IronPythonManager.ExecuteParseFunction(dv, text) ?? dv.Deserialize(text);
                     if (parseSucceeded)
                     {
                         App.Current.Dispatcher.Invoke(() => state.SetNormalState(ctrl));
@@ -1103,7 +1103,7 @@ namespace Pages
                     await dv.Device.PythonUpdateUI();
                     if (!_tbState.ContainsKey(name))
                     {
-                        string serializedValue = dv.Serialize();
+                        string serializedValue = IronPythonManager.ExecuteDisplayFunction(dv) ?? dv.Serialize();
                         if (ctrl.Text != serializedValue)
                             ctrl.Text = serializedValue;
                     }
@@ -1131,7 +1131,7 @@ namespace Pages
                     }
                     else
                     {
-                        ctrl.Text = dv.Serialize();
+                        ctrl.Text = IronPythonManager.ExecuteDisplayFunction(dv) ?? dv.Serialize();
                         state.SetNormalState(ctrl);
                     }
                 }

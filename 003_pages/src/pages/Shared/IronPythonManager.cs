@@ -313,7 +313,8 @@ public static class IronPythonManager
         }
     }
 
-    internal static void ExecuteParseFunction(IDV2 dv, string text)
+    /// <returns>Whether the variable's parse function took the text, or null when it has none.</returns>
+    internal static bool? ExecuteParseFunction(IDV2 dv, string text)
     {
         if (_functions.TryGetValue(dv.Device, out Dictionary<string, IPYVariableFunctions>? funcsDict) && funcsDict.TryGetValue(dv.Name, out IPYVariableFunctions? funcs))
         {
@@ -323,13 +324,16 @@ public static class IronPythonManager
                 {
                     dynamic parseFunc = funcs.ParseFunction;
                     parseFunc(text);
+                    return true;
                 }
                 catch (Exception ex)
                 {
                     HandleException(ex);
+                    return false;
                 }
             }
         }
+        return null;
     }
 
     internal static string? ExecuteDisplayFunction(IDV2 dv)
