@@ -132,120 +132,33 @@ namespace Pages
         #region UpdateUI Methods
 
         /// <summary>
-        /// Handler method to attach to an IDV2 class' <see cref="IDV2.AfterValueUpdateUI"/> event.
-        /// Updates the appropriate UI controls attached to the dv.
+        /// Handler method to attach to an integer IDV2 class' <see cref="IDV2.AfterValueUpdateUI"/> event.
+        /// An integer may also show as a CheckBox; its other controls are updated as <see cref="FloatUpdateUI{T}"/> updates them.
         /// </summary>
         private static void IntUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
             where T : struct, IBinaryInteger<T>
         {
             IDV2 dv = sender as IDV2 ?? throw new ArgumentNullException(nameof(sender));
-            foreach (var control in dv.UIControls)
+            foreach (var control in dv.UIControls.Where(c => c.ControlType == ControlType.CheckBox))
             {
-                switch (control.ControlType)
-                {
-                    case ControlType.CheckBox:
-                        SetCheckBox(dv, control);
-                        break;
-                    case ControlType.StaticText:
-                        (control.ControlInstance as TextBlock 
-                            ?? throw ControlCastFailed(dv.Name, control)).Text =
-                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                    case ControlType.TextBox:
-                        (control.ControlInstance as TextBox 
-                            ?? throw ControlCastFailed(dv.Name, control)).Text =
-                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                    case ControlType.Counter:
-                        (control.ControlInstance as Counter 
-                            ?? throw ControlCastFailed(dv.Name, control)).Text =
-                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                }
+                SetCheckBox(dv, control);
             }
+            FloatUpdateUI(sender, e);
         }
 
         /// <summary>
-        /// Handler method to attach to an IDV2Selector class' <see cref="IDV2.AfterValueUpdateUI"/> event.
-        /// Updates the appropriate UI controls attached to the dv.
+        /// Handler method to attach to an integer IDV2Selector class' <see cref="IDV2.AfterValueUpdateUI"/> event.
+        /// An integer may also show as a CheckBox; its other controls are updated as <see cref="FloatSelUpdateUI{T}"/> updates them.
         /// </summary>
         private static void IntSelUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
             where T : struct, IBinaryInteger<T>
         {
             IDV2Selector dv = sender as IDV2Selector ?? throw new ArgumentNullException(nameof(sender));
-            foreach (var control in dv.UIControls)
+            foreach (var control in dv.UIControls.Where(c => c.ControlType == ControlType.CheckBox))
             {
-                switch (control.ControlType)
-                {
-                    case ControlType.ComboBox:
-                    case ControlType.RadioBox:
-                        {
-                            var instance = control.ControlInstance as ComboBox 
-                                ?? throw ControlCastFailed(dv.Name, control);
-                            int index = dv.GetIndex(control.ControlINIData.Key);
-                            if (instance.SelectedIndex != index)
-                            {
-                                FlexPanel.SetInProgressControls(control);
-                                instance.SelectedIndex = index;
-                            }
-                            break;
-                        }
-                    case ControlType.ListBox:
-                        {
-                            var instance = control.ControlInstance as ListBox 
-                                ?? throw ControlCastFailed(dv.Name, control);
-                            int index = dv.GetIndex(control.ControlINIData.Key);
-                            if (instance.SelectedIndex != index)
-                            {
-                                FlexPanel.SetInProgressControls(control);
-                                instance.SelectedIndex = index;
-                            }
-                            break;
-                        }
-                    case ControlType.RadioButton:
-                        // If base is group box, hook into the stackpanel. If base is stackpanel, we're already there.
-                        StackPanel sp = control.ControlInstance is GroupBox gb
-                            ? (StackPanel)gb.Content
-                            : control.ControlInstance is StackPanel
-                                ? (StackPanel)control.ControlInstance
-                                : throw ControlCastFailed(dv.Name, control);
-                        int rbIndex = dv.GetIndex(control.ControlINIData.Key);
-                        foreach (var child in sp.Children)
-                        {
-                            if (child is RadioButton rb)
-                            {
-                                if (rb.Tag is RadioButtonLookup rbTag && rbTag.Index == rbIndex)
-                                {
-                                    if (!rb.IsChecked.GetValueOrDefault())
-                                    {
-                                        FlexPanel.SetInProgressControls(control);
-                                        rb.IsChecked = true;
-                                        break;
-                                    }
-                                }
-                            }
-                        }
-                        break;
-                    case ControlType.CheckBox:
-                        SetCheckBox(dv, control);
-                        break;
-                    case ControlType.Counter:
-                        var c = control.ControlInstance as Counter
-                            ?? throw ControlCastFailed(dv.Name, control);
-                        c.Text = e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                    case ControlType.StaticText:
-                        (control.ControlInstance as TextBlock 
-                            ?? throw ControlCastFailed(dv.Name, control)).Text =
-                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                    case ControlType.TextBox:
-                        (control.ControlInstance as TextBox 
-                            ?? throw ControlCastFailed(dv.Name, control)).Text =
-                            e.NewData.ToString("G", CultureInfo.InvariantCulture);
-                        break;
-                }
+                SetCheckBox(dv, control);
             }
+            FloatSelUpdateUI(sender, e);
         }
 
         /// <summary>
@@ -253,7 +166,7 @@ namespace Pages
         /// Updates the appropriate UI controls attached to the dv.
         /// </summary>
         private static void FloatUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
-            where T : struct, IBinaryFloatingPointIeee754<T>
+            where T : struct, INumber<T>
         {
             IDV2 dv = sender as IDV2 ?? throw new ArgumentNullException(nameof(sender));
             foreach (var control in dv.UIControls)
@@ -284,7 +197,7 @@ namespace Pages
         /// Updates the appropriate UI controls attached to the dv.
         /// </summary>
         private static void FloatSelUpdateUI<T>(object? sender, DVUpdateEventArgs<T> e)
-            where T : struct, IBinaryFloatingPointIeee754<T>
+            where T : struct, INumber<T>
         {
             IDV2Selector dv = sender as IDV2Selector ?? throw new ArgumentNullException(nameof(sender));
             foreach (var control in dv.UIControls)
