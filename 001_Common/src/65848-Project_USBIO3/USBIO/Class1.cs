@@ -74,7 +74,7 @@ namespace USB2ANY
         internal static unsafe partial int u2aI2C_BlockWriteBlockRead(int handle, UInt16 I2C_Address, byte nWriteBytes, [MarshalAs(UnmanagedType.LPArray, SizeConst = 2, SizeParamIndex = 2), Out] byte[] WriteData, byte nReadBytes, [MarshalAs(UnmanagedType.LPArray, SizeConst = 2, SizeParamIndex = 4), Out] byte[] ReadData);
 
         [LibraryImport(dllPath, EntryPoint = "_u2aI2C_InternalRead@24")]
-        internal static unsafe partial int u2aI2C_InternalRead(int handle, UInt16 I2C_Address, UInt16 InternalAddress, byte IntAddrSize, UInt16 nBytes, [MarshalAs(UnmanagedType.LPArray, SizeConst = 2, SizeParamIndex = 3), Out] byte[] Data);
+        internal static unsafe partial int u2aI2C_InternalRead(int handle, UInt16 I2C_Address, UInt16 InternalAddress, byte IntAddrSize, UInt16 nBytes, [MarshalAs(UnmanagedType.LPArray, SizeConst = 2, SizeParamIndex = 4), Out] byte[] Data);
 
         [LibraryImport(dllPath, EntryPoint = "_u2aSPI_WriteAndRead@12")]
         internal static unsafe partial int u2aSPI_WriteAndRead(int handle, byte nBytes, [MarshalAs(UnmanagedType.LPArray, SizeConst = 2, SizeParamIndex = 1), Out] byte[] Data);
