@@ -19,6 +19,7 @@ namespace USB2ANY
             AddressOffset = 16;
             AddressMask = (1 << 7) - 1;
             DataMask = (1 << 16) - 1;
+            WriteMaskAND = ulong.MaxValue;
             ReadMaskOR = 1 << 23;
             CPHA = SPI_ClockPhase.SPI_Capture_On_Leading_Edge;
             CSPOL = SPI_CSPolarity.SPI_Active_Low;
