@@ -759,8 +759,8 @@ namespace USB2ANY
 								return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "SPI_SetConfig: config dictionary \"ADDRESSES\" key and \"ROWCOUNTS\" key may not define overlapping spans " +
 									$"(ADDRESSES[{i}]={newCfg.Addresses[i]}, ADDRESSES[{j}]={newCfg.Addresses[j]}, ROWCOUNTS[{j}]={newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)}).");
 							}
-							if (newCfg.RowCounts[i] > newCfg.Addresses[j] &&
-								newCfg.RowCounts[i] < (newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)))
+							if ((newCfg.Addresses[i] + (newCfg.RowCounts[i] - 1)) > newCfg.Addresses[j] &&
+								(newCfg.Addresses[i] + (newCfg.RowCounts[i] - 1)) < (newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)))
 							{
 								return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "SPI_SetConfig: config dictionary \"ADDRESSES\" key and \"ROWCOUNTS\" key may not define overlapping spans " +
 									$"(ROWCOUNT_DISPLAY[{i}]={newCfg.RowCounts[i]}, ADDRESSES[{j}]={newCfg.Addresses[j]}, ROWCOUNTS[{j}]={newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)}).");
@@ -1506,7 +1506,7 @@ namespace USB2ANY
 				keyPresent = true;
 			}
 
-			var upperLimit = (uint)((int)newCfg.AddressBytes == 4 ? 0 : (1 << (8 * (int)newCfg.AddressBytes + (int)newCfg.PageBits)) - 1);
+			var upperLimit = (int)newCfg.AddressBytes == 4 ? uint.MaxValue : (uint)((1 << (8 * (int)newCfg.AddressBytes + (int)newCfg.PageBits)) - 1);
 			if (dct.TryGetValue("ADDRESSES", out var addressSTR))
 			{
 				if (!dct.ContainsKey("ROWCOUNTS"))
@@ -2126,6 +2126,10 @@ namespace USB2ANY
 		internal IReturnMessage OWI_SetMode(OWI_Config cfg, uint busAddress, ulong modeSequence, uint modeBitCount)
 		{
 			var res = U2AERR.OK;
+			if (modeBitCount > MAX_BUFFER_SIZE)
+			{
+				return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, $"OWI_SetConfig: \"BITS\" = {modeBitCount} out of range (range: 0 <= BITS <= {MAX_BUFFER_SIZE}).");
+			}
 			if (cfg != LastOWICfg)
 			{
 				// if cfg is different from the last, then maybe waste time updating it.
@@ -2210,10 +2214,10 @@ namespace USB2ANY
 			{
 				if (uint.TryParse(transactionBitsSTR, out var b))
 				{
-					if (b > 64)
+					if (b > MAX_BUFFER_SIZE)
 					{
 						return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "OWI_SetConfig: config dictionary \"TRANSACTION_BITS\" key out of range " +
-							$"(TRANSACTION_BITS = {b}, range: 0 < TRANSACTION_BITS <= 64).");
+							$"(TRANSACTION_BITS = {b}, range: 0 < TRANSACTION_BITS <= {MAX_BUFFER_SIZE}).");
 					}
 					newCfg.TransactionBits = b;
 				}
@@ -2269,7 +2273,7 @@ namespace USB2ANY
 				}
 			}
 
-			var upperLimit = (ulong)(newCfg.AddressBits + newCfg.PageBits == 32 ? 0xFFFFFFFF : (1UL << (int)newCfg.AddressBits) - 1);
+			var upperLimit = (ulong)(newCfg.AddressBits + newCfg.PageBits == 32 ? 0xFFFFFFFF : (1UL << (int)(newCfg.AddressBits + newCfg.PageBits)) - 1);
 			if (dct.TryGetValue("ADDRESSES", out var addressSTR))
 			{
 				var addressToks = _remWS.Replace(addressSTR, "").Split(',');
@@ -2337,8 +2341,8 @@ namespace USB2ANY
 								return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "OWI_SetConfig: config dictionary \"ADDRESSES\" key and \"ROWCOUNTS\" key may not define overlapping spans " +
 									$"(ADDRESSES[{i}]={newCfg.Addresses[i]}, ADDRESSES[{j}]={newCfg.Addresses[j]}, ROWCOUNTS[{j}]={newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)}).");
 							}
-							if (newCfg.RowCounts[i] > newCfg.Addresses[j] &&
-								newCfg.RowCounts[i] < (newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)))
+							if ((newCfg.Addresses[i] + (newCfg.RowCounts[i] - 1)) > newCfg.Addresses[j] &&
+								(newCfg.Addresses[i] + (newCfg.RowCounts[i] - 1)) < (newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)))
 							{
 								return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "OWI_SetConfig: config dictionary \"ADDRESSES\" key and \"ROWCOUNTS\" key may not define overlapping spans " +
 									$"(ROWCOUNT_DISPLAY[{i}]={newCfg.RowCounts[i]}, ADDRESSES[{j}]={newCfg.Addresses[j]}, ROWCOUNTS[{j}]={newCfg.Addresses[j] + (newCfg.RowCounts[j] - 1)}).");
@@ -3043,9 +3047,9 @@ namespace USB2ANY
 						}
 					}
 				}
-				if (I2CConfigs.TryGetValue(configMessage.BusAddress, out var configs))
+				if (SMBusConfigs.TryGetValue(configMessage.BusAddress, out var configs))
 				{
-					foreach (var cfg in configs)
+					foreach (var cfg in configs.Where(c => !ReferenceEquals(c, target)))
 					{
 						for (int j = 0; j < newCfg.Addresses.Length; j++)
 						{
