@@ -227,6 +227,7 @@ public static partial class Parser
         // Attempt to parse enum
         if (!Enum.TryParse(rawValue.Trim(), true, out result))
         {
+            result = defaultValue;
             error = "Failed to parse value \"" + rawValue.Trim() + "\" as enum " + typeof(T).Name;
             return false;
         }
