@@ -559,7 +559,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     {
         var everFound = TryGetRawValue(keyName, out var rawValue);
         value = everFound && !string.IsNullOrWhiteSpace(rawValue)
-                    ? rawValue.Replace("\\n", "\n")
+                    ? replacementPattern.Replace(rawValue, replacementLambda)
                     : defaultValue;
 
         return everFound;
