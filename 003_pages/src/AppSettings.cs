@@ -202,6 +202,12 @@ internal static class AppSettings
             }
         }
 
+        if (settingsPath != FilePaths.SettingsINI && !File.Exists(settingsPath))
+        {
+            errors.Add("Settings file \"" + settingsPath + "\" does not exist.");
+            settingsPath = FilePaths.SettingsINI;
+        }
+
         if (File.Exists(settingsPath))
         {
             try
