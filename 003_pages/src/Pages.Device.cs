@@ -1084,7 +1084,7 @@ namespace Pages
                     if (ivd.MinValue != 0)
                         throw new TICSProException($"{OnFail2}{nvmFieldName[i]}] section: numeric variable binding requires [VARIABLES.{nvmFieldName[i]}].MINVALUE == 0.", ExceptionSeverity.Unknown);
                     int nvmFieldWidtheger = 0;
-                    while (nvmFieldWidtheger < 64 && ivd.MaxValue > (ulong)1 << nvmFieldWidtheger)
+                    while (nvmFieldWidtheger < 64 && ivd.MaxValue >= (ulong)1 << nvmFieldWidtheger)
                         nvmFieldWidtheger++;
                     nvmFieldWidth = (uint)nvmFieldWidtheger;
                     if (nvmFieldWidtheger == 64 && ivd.MaxValue != UInt64.MaxValue || (((long)1 << nvmFieldWidtheger) - 1) != (long)ivd.MaxValue)
