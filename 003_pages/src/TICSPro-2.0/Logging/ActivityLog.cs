@@ -27,9 +27,11 @@ public static class ActivityLog {
     public static LogOptionsRecord LogOptions {
         get => _logOpts ?? throw new System.NullReferenceException("Activity Log LogOptions is null and we tried to get it! This should never happen.");
         set {
-            bool resetLogPtr = _logOpts != null
-                && (
+            bool resetLogPtr = _logOpts == null
+                || (
                     LogPtr > value.MaxLogRotationCount
+                    || _logOpts.UseCustomPath != value.UseCustomPath
+                    || _logOpts.UseCustomID != value.UseCustomID
                     || _logOpts.SessionID != value.SessionID
                     || _logOpts.MaxLogDirectorySize != value.MaxLogDirectorySize
                     || _logOpts.CustomLogPath != value.CustomLogPath
@@ -71,7 +73,7 @@ public static class ActivityLog {
             while (await LogProducerConsumerQueue.OutputAvailableAsync(ct)) {
                 var (message, severity) = LogProducerConsumerQueue.Dequeue();
                 var task = LogMessageAsync(message, severity);
-                await task;
+                try { await task; } catch (System.Exception) { }
                 if (task.Status == TaskStatus.Faulted) {
                     if (task.Exception is not null)
                         ErrorHandling.RaiseError(0, task.Exception.Message, task.Exception, false);
