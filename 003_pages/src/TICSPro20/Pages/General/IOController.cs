@@ -270,7 +270,7 @@ namespace Pages
                 IReturnMessage r = communicationInterface.Dispatch(
                     new ConfigureProtocolMessage(
                         ID: TransactionID,
-                        Command: MessageCommand.PROTOCOL_DELETE,
+                        Command: MessageCommand.PROTOCOL_SET,
                         Protocol: existingEntry.Protocol,
                         Bus: existingEntry.Bus,
                         BusAddress: existingEntry.BusAddress,
@@ -291,6 +291,12 @@ namespace Pages
             // Update entry info with new CI
             existingEntry.CI = communicationInterface;
             existingEntry.InterfaceType = "Simulation";
+
+            if (GPIOTable.TryGetValue(device, out IOControllerGPIOTableEntry? gpioEntry))
+            {
+                gpioEntry.CI = communicationInterface;
+                gpioEntry.InterfaceType = "Simulation";
+            }
 
             // Update connection info
             InterfaceConnectionSingleton.SetInterfaceInfo("Simulation", "n/a", existingEntry.Format());
@@ -746,6 +752,9 @@ namespace Pages
 
                             if (r.Status != ReturnStatus.OK)
                             {
+                                toe.CI = communicationInterface;
+                                toe.InterfaceType = type;
+                                connectionRoutingTable[device] = toe;
                                 ErrorHandling.RaiseError(4009, r.Message ?? "<unknown>");
                                 return r.Message;
                             }
