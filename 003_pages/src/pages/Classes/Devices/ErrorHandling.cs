@@ -152,7 +152,7 @@ namespace Pages
                         else
                         {
                             response = MessageBox.Show(window, errorMessage + "\r\nPress Yes to Continue. Press No to exit.",
-                                "Error", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.Yes, MessageBoxOptions.DefaultDesktopOnly);
+                                "Error", MessageBoxButton.YesNo, MessageBoxImage.Error, MessageBoxResult.Yes, MessageBoxOptions.None);
                         }
                         if (response == MessageBoxResult.Yes)
                         {
@@ -180,7 +180,7 @@ namespace Pages
                         }
                         else
                         {
-                            MessageBox.Show(window, errorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
+                            MessageBox.Show(window, errorMessage, "Error", MessageBoxButton.OK, MessageBoxImage.Error, MessageBoxResult.OK, MessageBoxOptions.None);
                         }
                     }
                     App.ApplicationExit();
