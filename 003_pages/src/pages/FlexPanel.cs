@@ -893,7 +893,7 @@ namespace Pages
                 var cb = (ComboBox)sender;
                 if (cb.IsDropDownOpen)
                 {
-                    var cbItem = (ComboBoxItem)Keyboard.FocusedElement;
+                    var cbItem = Keyboard.FocusedElement as ComboBoxItem;
                     if (cbItem?.DataContext is RadioButtonDataContext rbdc)
                     {
                         if (rbdc.Index != cb.SelectedIndex)
@@ -904,7 +904,7 @@ namespace Pages
                             cb.RaiseEvent(new SelectionChangedEventArgs(Selector.SelectionChangedEvent, items, items));
                         }
                     }
-                    else
+                    else if (cbItem != null)
                         cb.SelectedItem = cbItem;
                     cb.IsDropDownOpen = false;
                     Keyboard.Focus(cb);
