@@ -1564,7 +1564,7 @@ namespace Pages
         #region "Boundary buffer methods defs"
         internal static void DrawBoundaryBox(Device d, ControlMessage p)
         {
-            _ = ((ContentHostDefinition)Instance.navigationLeftPane.SelectedItem).UniqueID;
+            _ = (Instance.navigationLeftPane.SelectedItem as ContentHostDefinition)?.UniqueID;
             RectangleGeometry boundaryRectangle = new(new Rect(0, 0,
                 p.Parent.pageLayoutGrid.ActualWidth,
                 p.Parent.pageLayoutGrid.ActualHeight));
@@ -1867,7 +1867,7 @@ namespace Pages
             Application.Current.Dispatcher.Invoke(() => // We're doing this blocking because we need the GUI to synch with the SM
             {
                 var theButton = sender as ToolbarButtonViewModel;
-                Button toolbarButton = toolbarButtons[e.Index];
+                Button toolbarButton = Instance.toolBar.Items.OfType<Button>().FirstOrDefault(x => x.Tag == theButton) ?? toolbarButtons[e.Index];
 
                 toolbarButton.Visibility = e.Visibility;
                 toolbarButton.Background = theButton?.Background;
@@ -1911,6 +1911,7 @@ namespace Pages
                     Visibility = tbvm.Visibility,
                     Background = tbvm.Background,
                     ToolTip = tbvm.ToolTip,
+                    Tag = tbvm,
                 };
                 toolbarButtons[i] = b;
                 b.Click += tbvm.ToolbarButton_Click;
@@ -1939,12 +1940,11 @@ namespace Pages
                 button.PropertyChanged -= OnToolbarButtonVisibilityChanged;
             }
 
-            int i = 0;
             foreach (var obj in Instance.toolBar.Items)
             {
-                if (obj is Button button)
+                if (obj is Button button && button.Tag is ToolbarButtonViewModel tbvm)
                 {
-                    button.Click -= d.ToolbarButtons[i++].ToolbarButton_Click;
+                    button.Click -= tbvm.ToolbarButton_Click;
                 }
             }
             Instance.toolBar.Items.Clear();
