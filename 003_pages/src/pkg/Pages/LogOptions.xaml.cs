@@ -249,6 +249,7 @@ namespace Pages
             useCustomLogIdentifier = false;
             showCustomIdentifierInTitle = false;
             useCustomLogPath = false;
+            _badLFSText = _badMLFText = _badLRCText = _badLFAText = null;
             Tickle();
         }
 
@@ -412,7 +413,7 @@ namespace Pages
                     _badLFSText = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MaximumLogFileSize)));
                 }
-                else if (result != maxLogFileSize)
+                else if (result != maxLogFileSize || _badLFSText != null)
                 {
                     maxLogFileSize = result;
                     _badLFSText = errors.Count > 0 ? value : null;
@@ -444,7 +445,7 @@ namespace Pages
                     _badMLFText = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(LogRotationCount)));
                 }
-                else if (result != maxLogRotationCount)
+                else if (result != maxLogRotationCount || _badMLFText != null)
                 {
                     maxLogRotationCount = result;
                     _badMLFText = errors.Count > 0 ? value : null;
@@ -481,7 +482,7 @@ namespace Pages
                     _badLRCText = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MaximumLogDirectorySize)));
                 }
-                else if (result != maxLogDirectorySize)
+                else if (result != maxLogDirectorySize || _badLRCText != null)
                 {
                     maxLogDirectorySize = result;
                     _badLRCText = errors.Count > 0 ? value : null;
@@ -513,7 +514,7 @@ namespace Pages
                     _badLFAText = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MaximumLogFileAge)));
                 }
-                else if (result != maxLogFileAge)
+                else if (result != maxLogFileAge || _badLFAText != null)
                 {
                     maxLogFileAge = result;
                     _badLFAText = errors.Count > 0 ? value : null;
