@@ -1194,6 +1194,10 @@ namespace Pages
                     }
                     data.Add(value & reg.Mask);
                 }
+                else
+                {
+                    data.Add(value);
+                }
             }
 
             if (doSync)
