@@ -103,10 +103,8 @@ namespace Pages
             {
                 maxDataSize = dataSizes[i] > maxDataSize ? dataSizes[i] : maxDataSize;
             }
-            int m;
-            for (m = 1; (maxDataSize & ~(((ulong)1 << m) - 1)) != 0; m++);
-            DataBits = m;
-            DataHexChars = (m + 3) >> 2;
+            DataBits = (int)maxDataSize;
+            DataHexChars = ((int)maxDataSize + 3) >> 2;
 
             CreatePages(pageNames, pageVals);
         }
