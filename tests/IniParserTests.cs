@@ -82,6 +82,14 @@ public class IniParserTests
 		}
 	}
 
+	[Fact]
+	public void StringsAreUnescapedAlike()
+	{
+		var values = Values(@"s = C:\\new\\dir\nnext");
+		Assert.True(values.TryGetString("s", out var value));
+		Assert.Equal(("C:\\new\\dir\nnext", "C:\\new\\dir\nnext"), (value, values.GetString("s")));
+	}
+
 	[Theory]
 	[InlineData("No", false)]
 	[InlineData("anything else", true)]

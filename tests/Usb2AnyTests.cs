@@ -1,4 +1,5 @@
 using USBIO;
+using Pages;
 using Xunit;
 using U2A = USB2ANY.USB2ANY;
 
@@ -103,6 +104,7 @@ public class Usb2AnyTests : IDisposable
 	[InlineData(IOProtocol.SPI, "CLOCK_RATE_HZ", "366")]
 	[InlineData(IOProtocol.I2C, "TRANSACTION_BYTES", "9")]
 	[InlineData(IOProtocol.I2C, "DATA_BYTES", "0")]
+	[InlineData(IOProtocol.OWI, "TRANSACTION_BITS", "49")] // one byte a bit: no more than a 48-byte packet
 	public void ConfigValueOutOfRangeIsRefusedAndNotKept(IOProtocol protocol, string key, string value)
 	{
 		var r = Configure(MessageCommand.PROTOCOL_SET, protocol, 0x64, new() { [key] = value });
@@ -125,6 +127,51 @@ public class Usb2AnyTests : IDisposable
 		var config = new Dictionary<string, string>();
 		Assert.Equal(ReturnStatus.OK, Configure(MessageCommand.PROTOCOL_GET, protocol, 0x20, config).Status);
 		Assert.Equal(("0, 64", "16, 32"), (config["ADDRESSES"], config["ROWCOUNTS"]));
+	}
+
+	// spans apart whatever their row counts, and addresses above 16 bits or in the page bits
+	[Theory]
+	[InlineData(IOProtocol.SPI, "ADDRESSES=64,0 ROWCOUNTS=8,40")]
+	[InlineData(IOProtocol.OWI, "ADDRESSES=64,0 ROWCOUNTS=8,40")]
+	[InlineData(IOProtocol.I2C, "TRANSACTION_BYTES=5 ADDRESS_BYTES=4 ADDRESSES=65536 ROWCOUNTS=16")]
+	[InlineData(IOProtocol.OWI, "PAGE_BITS=2 ADDRESSES=256 ROWCOUNTS=16")]
+	public void SpansInRangeAndApartAreAccepted(IOProtocol protocol, string config)
+	{
+		var r = Configure(MessageCommand.PROTOCOL_SET, protocol, 0x20, config.Split(' ').Select(kv => kv.Split('=')).ToDictionary(kv => kv[0], kv => kv[1]));
+		Assert.True(r.Status == ReturnStatus.OK, r.Message);
+	}
+
+	[Fact]
+	public void SmbusSpansMayNotOverlapAnotherSmbusConfig()
+	{
+		// an I2C config on the same bus address is no SMBus config
+		Assert.Equal(ReturnStatus.OK, Configure(MessageCommand.PROTOCOL_SET, IOProtocol.I2C, 0x30, new() { ["ADDRESSES"] = "0", ["ROWCOUNTS"] = "64" }).Status);
+		Assert.Equal(ReturnStatus.OK, Configure(MessageCommand.PROTOCOL_SET, IOProtocol.SMBus, 0x30, new() { ["ADDRESSES"] = "0", ["ROWCOUNTS"] = "16" }).Status);
+		var second = new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, IOProtocol.SMBus, 0, 0x30, 1, new() { ["ADDRESSES"] = "8", ["ROWCOUNTS"] = "16" });
+		Assert.Equal(ReturnStatus.ERR_VALUE_RANGE, ci.Dispatch(second).Status);
+	}
+
+	// Write Many Registers over registers of the structural map that the register map doesn't show: each value goes
+	// to its own register
+	[Fact]
+	public void RegistersOutsideTheDisplayMapAreWrittenTheirOwnValues()
+	{
+		var d = TestProfile.Load(File.ReadAllText(TestProfile.PrimaryIni).Replace("TP1_CONTROL_LENGTH_OFFSET=16\n", "TP1_CONTROL_LENGTH_OFFSET=16\n[REGISTERS.DISPLAY]\nADDRESS=0,4\nROWCOUNT=2,4\n"));
+		d.ReadRegisterSection(false);
+		d.ReadIOConfigsSections(false);
+		var spi = d.IOConfigs[d.ActiveIOConfig];
+		for (int i = 0; i < spi.Configs.Length; i++)
+		{
+			Assert.Equal(ReturnStatus.OK, ci.Dispatch(new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, spi.Protocol, spi.Bus, spi.BusAddress, i, spi.Configs[i])).Status);
+		}
+		spi.CI = ci;
+		spi.InterfaceType = "USB2ANY";
+		var table = (Dictionary<Device, IOControllerRoutingEntry>)typeof(IOController).GetField("connectionRoutingTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+		lock (table) table[d] = spi;
+
+		d.RegMap.WriteManyRegisters([2u, 4u, 5u], [0x1234ul, 0x56ul, 0x78ul]);
+		var read = Transfer(MessageCommand.PROTOCOL_READ, spi.Protocol, spi.BusAddress, [2, 4, 5], new ulong[3]);
+		Assert.Equal([0x1234ul, 0x56, 0x78], read.Data);
 	}
 
 	[Fact]
