@@ -1,9 +1,9 @@
 /*
  * Stand-in for USB2ANY_64.dll, the native driver of the USB2ANY adapter (P/Invoke in
- * 001_Common/src/lib/src/U2A64.cs). The driver and the adapter cannot be had on these machines,
+ * 001_Common/src/USB2ANY/U2A64.cs). The driver and the adapter cannot be had on these machines,
  * so this small library plays one adapter with no hardware behind it, written only from its
- * callers in 001_Common (USBIO/USB2ANY.cs, USBIO/USB2ANY.Interface.cs). It has only the entry
- * points those callers use. Return codes are those of ErrorCode in USB2ANYv2/USB2ANY.cs: 0 or a
+ * callers in 001_Common (USB2ANY/USB2ANY.cs, USB2ANY/USB2ANY.Interface.cs). It has only the entry
+ * points those callers use. Return codes are those of ErrorCode in USB2ANY/USB2ANY_Enums.cs: 0 or a
  * byte count (or the byte read) on success, a negative code on failure.
  *
  * What it holds, so that what is written can be read back:
