@@ -1,5 +1,5 @@
 // Stand-in for the Python.Deployment package's Installer, which no registry reachable here serves.
-// Written from its only caller, 004_py3/src/py3/Program.cs, with the members it uses and no others.
+// Written from its only caller, TPPy3Host/src/py3/Program.cs, with the members it uses and no others.
 // SetupPython deploys the Python named by the source into <InstallPath>/<name>: the embeddable zip when that file
 // exists, else (no Windows embeddable Python on these machines) Debian's libpython3 linked as <name>'s pythonXY.dll,
 // whose compiled-in prefix finds Debian's stdlib; as Debian's library reads no ._pth file, the deployed folder is put

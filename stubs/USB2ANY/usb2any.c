@@ -1,8 +1,8 @@
 /*
  * Stand-in for USB2ANY_64.dll, the native driver of the USB2ANY adapter (P/Invoke in
- * 001_Common/src/USB2ANY/U2A64.cs). The driver and the adapter cannot be had on these machines,
+ * Common/src/USB2ANY/U2A64.cs). The driver and the adapter cannot be had on these machines,
  * so this small library plays one adapter with no hardware behind it, written only from its
- * callers in 001_Common (USB2ANY/USB2ANY.cs, USB2ANY/USB2ANY.Interface.cs). It has only the entry
+ * callers in Common (USB2ANY/USB2ANY.cs, USB2ANY/USB2ANY.Interface.cs). It has only the entry
  * points those callers use. Return codes are those of ErrorCode in USB2ANY/USB2ANY_Enums.cs: 0 or a
  * byte count (or the byte read) on success, a negative code on failure.
  *

@@ -1,5 +1,5 @@
 // Stand-in for the Usb.Events library (not served by any package registry here), written from its one caller,
-// 003_pages/src/pages/IOController.cs, with only the members it uses. It lists the USB devices the
+// Pages/src/pages/IOController.cs, with only the members it uses. It lists the USB devices the
 // operating system shows (Windows: present device instance IDs under the USB enumerator from cfgmgr32; Linux:
 // /sys/bus/usb/devices/*/idVendor, idProduct, serial) and polls once a second to raise added/removed events.
 using System.Runtime.InteropServices;
