@@ -1083,11 +1083,11 @@ namespace Pages
                         throw new TICSProException($"{OnFail2}{nvmFieldName[i]}] section: name matches a variable, but variable TYPE is not U64; NVM fields may only shadow variables of type U64.", ExceptionSeverity.Unknown);
                     if (ivd.MinValue != 0)
                         throw new TICSProException($"{OnFail2}{nvmFieldName[i]}] section: numeric variable binding requires [VARIABLES.{nvmFieldName[i]}].MINVALUE == 0.", ExceptionSeverity.Unknown);
-                    int nvmFieldWidtheger = 0;
-                    while (nvmFieldWidtheger < 64 && ivd.MaxValue >= (ulong)1 << nvmFieldWidtheger)
-                        nvmFieldWidtheger++;
-                    nvmFieldWidth = (uint)nvmFieldWidtheger;
-                    if (nvmFieldWidtheger == 64 && ivd.MaxValue != UInt64.MaxValue || (((long)1 << nvmFieldWidtheger) - 1) != (long)ivd.MaxValue)
+                    int nvmFieldWidthInteger = 0;
+                    while (nvmFieldWidthInteger < 64 && ivd.MaxValue >= (ulong)1 << nvmFieldWidthInteger)
+                        nvmFieldWidthInteger++;
+                    nvmFieldWidth = (uint)nvmFieldWidthInteger;
+                    if (nvmFieldWidthInteger == 64 && ivd.MaxValue != UInt64.MaxValue || (((long)1 << nvmFieldWidthInteger) - 1) != (long)ivd.MaxValue)
                         throw new TICSProException($"{OnFail2}{nvmFieldName[i]}] section: numeric variable binding requires [VARIABLES.{nvmFieldName[i]}].MAXVALUE == 2^SUM(WIDTH)-1.", ExceptionSeverity.Unknown);
                     nvmFieldType = "variable";
                 }
@@ -1699,10 +1699,10 @@ namespace Pages
 
             foreach (INIParser.Section section in sL)
             {
-                string ioCanName = section.SubsectionName;
+                string ioConfigName = section.SubsectionName;
 
-                if (!IOConfigs.TryGetValue(ioCanName, out IOControllerRoutingEntry ioconf))
-                    throw new Exception(section.OnError + " name \"" + ioCanName + "\" does not correspond to any available I/O Config.");
+                if (!IOConfigs.TryGetValue(ioConfigName, out IOControllerRoutingEntry ioconf))
+                    throw new Exception(section.OnError + " name \"" + ioConfigName + "\" does not correspond to any available I/O Config.");
 
                 bool isActive = section.GetBoolean("ACTIVE", true);
                 switch (ioconf.Protocol)
@@ -1710,21 +1710,21 @@ namespace Pages
                     case IOProtocol.OWI:
                         {
                             uint address = section.GetInteger<uint>("I2C_ADDRESS", true, ioconf.BusAddress);
-                            int zrd = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? _zrd) && Int32.TryParse(_zrd.Trim().Split(',')[0], out int _zrd2) ? _zrd2 : 1;
-                            int clockRate = section.GetInteger<int>("CLOCK_RATE", true, zrd);
+                            int configuredClockRate = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? clockRateText) && Int32.TryParse(clockRateText.Trim().Split(',')[0], out int parsedClockRate) ? parsedClockRate : 1;
+                            int clockRate = section.GetInteger<int>("CLOCK_RATE", true, configuredClockRate);
                             
                             if (ioconf.ConfigName == ActiveIOConfig)
                             {
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
-                                if (clockRate != zrd)
+                                if (clockRate != configuredClockRate)
                                     IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
                                 if (isActive)
                                 {
-                                    if (clockRate != zrd)
+                                    if (clockRate != configuredClockRate)
                                     {
                                         for (int i = 0; i < ioconf.Configs.Length; i++)
                                             ioconf.Configs[i]["CLOCK_RATE"] = clockRate.ToString();
@@ -1744,21 +1744,21 @@ namespace Pages
                     case IOProtocol.I2C or IOProtocol.SMBus:
                         {
                             uint address = section.GetInteger<uint>("I2C_ADDRESS", true, ioconf.BusAddress);
-                            int zrd = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? _zrd) && Int32.TryParse(_zrd.Trim().Split(',')[0], out int _zrd2) ? _zrd2 : 1;
-                            int clockRate = section.GetInteger<int>("CLOCK_RATE", true, zrd);
+                            int configuredClockRate = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? clockRateText) && Int32.TryParse(clockRateText.Trim().Split(',')[0], out int parsedClockRate) ? parsedClockRate : 1;
+                            int clockRate = section.GetInteger<int>("CLOCK_RATE", true, configuredClockRate);
 
                             if (ioconf.ConfigName == ActiveIOConfig)
                             {
                                 if (address != ioconf.BusAddress)
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, address, ioconf.ConfigName);
-                                if (clockRate != zrd)
+                                if (clockRate != configuredClockRate)
                                     IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE", clockRate.ToString() } });
                             }
                             else
                             {
                                 if (isActive)
                                 {
-                                    if (clockRate != zrd)
+                                    if (clockRate != configuredClockRate)
                                     {
                                         for (int i = 0; i < ioconf.Configs.Length; i++)
                                             ioconf.Configs[i]["CLOCK_RATE"] = clockRate.ToString();
@@ -1777,22 +1777,22 @@ namespace Pages
                         }
                     case IOProtocol.uWire or IOProtocol.I3C:
                         {
-                            uint zrd = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? _zrd) && UInt32.TryParse(_zrd.Trim().Split(',')[0], out uint _zrd2) ? _zrd2 : 1000000;
-                            uint clockRate = section.GetInteger<uint>("CLOCK_RATE_HZ", true, zrd);
-                            var clockRateCoeced = ioconf.CI?.CoerceClockRate(ioconf.Protocol, clockRate) ?? clockRate;
+                            uint configuredClockRate = ioconf.Configs.Length != 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? clockRateText) && UInt32.TryParse(clockRateText.Trim().Split(',')[0], out uint parsedClockRate) ? parsedClockRate : 1000000;
+                            uint clockRate = section.GetInteger<uint>("CLOCK_RATE_HZ", true, configuredClockRate);
+                            var clockRateCoerced = ioconf.CI?.CoerceClockRate(ioconf.Protocol, clockRate) ?? clockRate;
                             if (ioconf.ConfigName == ActiveIOConfig)
                             {
-                                if (clockRateCoeced != zrd)
-                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoeced.ToString() } });
+                                if (clockRateCoerced != configuredClockRate)
+                                    IOController.UpdateConfiguration(this, new Dictionary<string, string>() { { "CLOCK_RATE_HZ", clockRateCoerced.ToString() } });
                             }
                             else
                             {
                                 if (isActive)
                                 {
-                                    if (clockRateCoeced != zrd)
+                                    if (clockRateCoerced != configuredClockRate)
                                     {
                                         for (int i = 0; i < ioconf.Configs.Length; i++)
-                                            ioconf.Configs[i]["CLOCK_RATE_HZ"] = clockRateCoeced.ToString();
+                                            ioconf.Configs[i]["CLOCK_RATE_HZ"] = clockRateCoerced.ToString();
                                     }
 
                                     API.InternalAPI.ConfigureProtocolBus(this, ioconf.Bus, ioconf.BusAddress, ioconf.ConfigName);
@@ -1800,7 +1800,7 @@ namespace Pages
                                 else
                                 {
                                     for (int i = 0; i < ioconf.Configs.Length; i++)
-                                        ioconf.Configs[i]["CLOCK_RATE_HZ"] = clockRateCoeced.ToString();
+                                        ioconf.Configs[i]["CLOCK_RATE_HZ"] = clockRateCoerced.ToString();
                                 }
                             }
                             break;
@@ -1868,12 +1868,12 @@ namespace Pages
 
         public void SaveIOSectionToConfig(INIParser.ConfigFileWriter config, string name)
         {
-            foreach ((string ioCanName, IOControllerRoutingEntry ioconf) in IOConfigs)
+            foreach ((string ioConfigName, IOControllerRoutingEntry ioconf) in IOConfigs)
             {
-                string sect = name + ".IO." + ioCanName;
+                string sect = name + ".IO." + ioConfigName;
                 config.AddSection(sect);
 
-                if (ActiveIOConfig == ioCanName)
+                if (ActiveIOConfig == ioConfigName)
                     config.AddKey(sect, "ACTIVE", "TRUE");
 
                 switch (ioconf.Protocol)
@@ -1882,14 +1882,14 @@ namespace Pages
                     case IOProtocol.I2C or IOProtocol.SMBus:
                         {
                             config.AddKey(sect, "I2C_ADDRESS", ioconf.BusAddress.ToString());
-                            if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? zrd) && Int32.TryParse(zrd.Trim().Split(',')[0], out int zrd2))
-                                config.AddKey(sect, "CLOCK_RATE", zrd2.ToString());
+                            if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE", out string? clockRateText) && Int32.TryParse(clockRateText.Trim().Split(',')[0], out int parsedClockRate))
+                                config.AddKey(sect, "CLOCK_RATE", parsedClockRate.ToString());
                             break;
                         }
                     case IOProtocol.uWire or IOProtocol.I3C:
                         {
-                            if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? zrd) && UInt32.TryParse(zrd.Trim().Split(',')[0], out uint zrd2))
-                                config.AddKey(sect, "CLOCK_RATE_HZ", zrd2.ToString());
+                            if (ioconf.Configs.Length > 0 && ioconf.Configs[0].TryGetValue("CLOCK_RATE_HZ", out string? clockRateText) && UInt32.TryParse(clockRateText.Trim().Split(',')[0], out uint parsedClockRate))
+                                config.AddKey(sect, "CLOCK_RATE_HZ", parsedClockRate.ToString());
                             break;
                         }
                 }

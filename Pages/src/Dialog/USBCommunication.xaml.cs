@@ -384,16 +384,16 @@ public partial class USBCommunication : Window
     private void UpdateClockRate(Device d, USBIO.IOProtocol p, uint clockRate)
     {
         bool i2c = p == USBIO.IOProtocol.I2C;
-        string cr = i2c ? "CLOCK_RATE" : "CLOCK_RATE_HZ";
+        string clockRateKey = i2c ? "CLOCK_RATE" : "CLOCK_RATE_HZ";
 
-        Dictionary<string, string> nll = new()
+        Dictionary<string, string> config = new()
         {
-            [cr] = clockRate.ToString()
+            [clockRateKey] = clockRate.ToString()
         };
 
         try
         {
-            IOController.UpdateConfiguration(d, nll);
+            IOController.UpdateConfiguration(d, config);
             lastClockRateSPI = clockRate;
         }
         catch (Exception ex)
@@ -522,15 +522,15 @@ public partial class USBCommunication : Window
             uint result;
             if (possibleAddresses.Length > 1)
             {
-                ScanDevicesDialog chx = new(possibleAddresses) { Owner = this };
-                bool? showDialog = chx.ShowDialog();
-                if ((chx.Choice is null) || showDialog is null || showDialog == false)
+                ScanDevicesDialog dialog = new(possibleAddresses) { Owner = this };
+                bool? showDialog = dialog.ShowDialog();
+                if ((dialog.Choice is null) || showDialog is null || showDialog == false)
                 {
                     Pages.Logging.ActivityLog.LogMessage(@"Multiple addresses found. User cancelled address selection.", Pages.Logging.LogLevel.Activity);
                     return;
                 }
 
-                result = (uint)chx.Choice;
+                result = (uint)dialog.Choice;
             }
             else
             {

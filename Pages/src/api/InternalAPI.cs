@@ -280,14 +280,14 @@ namespace API {
                 }
                 var (UnusedRegisters, ImportOnlyAddresses) = device.RegMap.ImportRegisters(lineList);
                 if (UnusedRegisters.Count > 0) {
-                    string pl = (UnusedRegisters.Count > 1) ? "s" : "";
-                    string isplrl = (UnusedRegisters.Count > 1) ? "are" : "is";
-                    ActivityLog.LogMessage($"Register{pl} {string.Join(", ", UnusedRegisters)} {isplrl} defined in register map, but {isplrl} not present in imported file.", LogLevel.Activity);
+                    string pluralS = (UnusedRegisters.Count > 1) ? "s" : "";
+                    string isOrAre = (UnusedRegisters.Count > 1) ? "are" : "is";
+                    ActivityLog.LogMessage($"Register{pluralS} {string.Join(", ", UnusedRegisters)} {isOrAre} defined in register map, but {isOrAre} not present in imported file.", LogLevel.Activity);
                 }
                 if (ImportOnlyAddresses.Count > 0) {
-                    string pl = (ImportOnlyAddresses.Count > 1) ? "s" : "";
-                    string isplrl = (ImportOnlyAddresses.Count > 1) ? "are" : "is";
-                    ActivityLog.LogMessage($"Register{pl} {string.Join(", ", ImportOnlyAddresses)} {isplrl} not defined in register map, but {isplrl} present in imported file and could be written.", LogLevel.Activity);
+                    string pluralS = (ImportOnlyAddresses.Count > 1) ? "s" : "";
+                    string isOrAre = (ImportOnlyAddresses.Count > 1) ? "are" : "is";
+                    ActivityLog.LogMessage($"Register{pluralS} {string.Join(", ", ImportOnlyAddresses)} {isOrAre} not defined in register map, but {isOrAre} present in imported file and could be written.", LogLevel.Activity);
                 }
                 MainWindow.SetTitle(filePath, false);
                 ActivityLog.LogMessage($"File imported successfully: {filePath}.", LogLevel.Activity);
@@ -1648,10 +1648,10 @@ namespace API {
                         reader = new INIParser.ConfigFileReader((string)updatedConfig, true);
                         ActivityLog.LogMessage("Up-revision successful.", LogLevel.Activity);
                         if (dialog.SaveCopyRequested) {
-                            string defaultExt = $"{filePath.Substring(0, filePath.Length - 4)} - v{StateMachine.ActiveProfile.MinVersion}.tp2";
+                            string defaultFileName = $"{filePath.Substring(0, filePath.Length - 4)} - v{StateMachine.ActiveProfile.MinVersion}.tp2";
 
                             SaveFileDialog saveFileDialog = new() {
-                                FileName = defaultExt,
+                                FileName = defaultFileName,
                                 DefaultExt = ".tp2",
                                 Filter = $"TICS Pro 2 Configuration FileName |*.tp2",
                             };

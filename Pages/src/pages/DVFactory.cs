@@ -530,18 +530,18 @@ namespace Pages
             EventHandler<DVUpdateEventArgs<T>> avu = Synchronize;
             EventHandler<DVUpdateEventArgs<T>> avuu = FloatUpdateUI;
 
-            FloatVariable<T> iv = new(device, dv =>
+            FloatVariable<T> fv = new(device, dv =>
             {
                 dv.BeforeValueUpdate -= bvu;
                 dv.AfterValueUpdate -= avu;
                 dv.AfterValueUpdateUI -= avuu;
             }, data);
 
-            iv.BeforeValueUpdate += bvu;
-            iv.AfterValueUpdate += avu;
-            iv.AfterValueUpdateUI += avuu;
+            fv.BeforeValueUpdate += bvu;
+            fv.AfterValueUpdate += avu;
+            fv.AfterValueUpdateUI += avuu;
 
-            return iv;
+            return fv;
         }
         #endregion
 
@@ -557,18 +557,18 @@ namespace Pages
             EventHandler<DVUpdateEventArgs<T>> avu = Synchronize;
             EventHandler<DVUpdateEventArgs<T>> avuu = FloatSelUpdateUI;
 
-            FloatSelectorVariable<T> isv = new(device, dv =>
+            FloatSelectorVariable<T> fsv = new(device, dv =>
             {
                 dv.BeforeValueUpdate -= bvu;
                 dv.AfterValueUpdate -= avu;
                 dv.AfterValueUpdateUI -= avuu;
             }, data);
 
-            isv.BeforeValueUpdate += bvu;
-            isv.AfterValueUpdate += avu;
-            isv.AfterValueUpdateUI += avuu;
+            fsv.BeforeValueUpdate += bvu;
+            fsv.AfterValueUpdate += avu;
+            fsv.AfterValueUpdateUI += avuu;
 
-            return isv;
+            return fsv;
         }
         #endregion
 

@@ -157,7 +157,7 @@ namespace Pages
 
             // parse stats, create device info
             string deviceName, deviceLabel, family;
-            Version perpetratedOn, minDeviceVer, minBinVer;
+            Version deviceVersion, minDeviceVer, minBinVer;
             string[] menuPath;
             bool usesPy3;
 
@@ -170,17 +170,17 @@ namespace Pages
                 usesPy3 = md.GetBoolean("USES_PY3", true);
 
                 string versionString = md.GetString("VERSION", false);
-                if (!Version.TryParse(versionString, out perpetratedOn))
+                if (!Version.TryParse(versionString, out deviceVersion))
                 {
                     throw new FormatException(md.OnKeyError("VERSION") + $"Cannot parse value \"{versionString}\" as Version.");
                 }
-                if (perpetratedOn.Build == -1)
+                if (deviceVersion.Build == -1)
                 {
                     throw new FormatException(md.OnKeyError("VERSION") + $"Value \"{versionString}\" must specify Major, Minor, and Build portions.");
                 }
-                if (perpetratedOn.Revision != -1)
+                if (deviceVersion.Revision != -1)
                 {
-                    perpetratedOn = new(perpetratedOn.Major, perpetratedOn.Minor, perpetratedOn.Build);
+                    deviceVersion = new(deviceVersion.Major, deviceVersion.Minor, deviceVersion.Build);
                 }
 
                 versionString = md.GetString("MINIMUM_DEVICE_VERSION", false);
@@ -226,7 +226,7 @@ namespace Pages
 
 
             if (!TryCreateDevicePaths(md, importingDevice ? string.Empty : deviceDirectory, deviceName, out
-                string? primaryInfo, out string? defStartConfig, importingDevice))
+                string? primaryINI, out string? defStartConfig, importingDevice))
                 return null;
 
             //return the stats
@@ -235,11 +235,11 @@ namespace Pages
                 Name = deviceName,
                 Label = deviceLabel,
                 Family = family,
-                Version = perpetratedOn,
+                Version = deviceVersion,
                 MinimumCompatibleDeviceVersion = minDeviceVer,
                 MinimumCompatibleBinaryVersion = minBinVer,
                 DeviceDirectory = importingDevice ? string.Empty : deviceDirectory,
-                PrimaryINI = primaryInfo,
+                PrimaryINI = primaryINI,
                 DefaultStartupConfig = defStartConfig,
                 MenuPath = menuPath,
                 UsesPy3 = usesPy3

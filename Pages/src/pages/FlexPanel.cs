@@ -865,8 +865,8 @@ namespace Pages
         private async void RadioButton_Checked(object sender, RoutedEventArgs e)
         {
             var rb = (RadioButton)sender;
-            var stackPanel = (RadioButtonLookup)rb.Tag;
-            var ctrl = stackPanel.Host;
+            var lookup = (RadioButtonLookup)rb.Tag;
+            var ctrl = lookup.Host;
             if (_inProgressUpdates[ctrl] > 0)
             {
                 --_inProgressUpdates[ctrl];
@@ -879,7 +879,7 @@ namespace Pages
                 IDV2Selector dv = (IDV2Selector)ctrl.Tag;
                 await Task.Run(async () =>
                 {
-                    dv.SetIndex(stackPanel.Index, stackPanel.Key);
+                    dv.SetIndex(lookup.Index, lookup.Key);
                     await dv.Device.PythonUpdate();
                 });
                 await dv.Device.PythonUpdateUI();

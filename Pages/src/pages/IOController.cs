@@ -118,10 +118,10 @@ namespace Pages
         public static void Connect(Device device, string interfaceType, string serialNumber = "")
         {
             // Check if this device is already connected to a communication interface or simulation mode
-            if (connectionRoutingTable.TryGetValue(device, out IOControllerRoutingEntry toc))
+            if (connectionRoutingTable.TryGetValue(device, out IOControllerRoutingEntry existingEntry))
             {
                 // If so, close it
-                toc.CI?.Close();
+                existingEntry.CI?.Close();
             }
 
             // Connect to the specified interface
@@ -471,11 +471,11 @@ namespace Pages
             // If the device disconnected is our active interface, move to simulation mode (and force communication reset and
             // page refresh)
             bool needToUpdate = false;
-            foreach ((Device st, IOControllerRoutingEntry toe) in connectionRoutingTable)
+            foreach ((Device device, IOControllerRoutingEntry entry) in connectionRoutingTable)
             {
-                if (toe.CI?.SerialNumber == e.SerialNumber)
+                if (entry.CI?.SerialNumber == e.SerialNumber)
                 {
-                    Disconnect(st);
+                    Disconnect(device);
                     needToUpdate = true;
                     break;
                 }
@@ -503,12 +503,12 @@ namespace Pages
 
             // If any device is unassigned, assign it to this USB2ANY
             bool needToUpdate = false;
-            foreach ((Device st, IOControllerRoutingEntry toe) in connectionRoutingTable)
+            foreach ((Device device, IOControllerRoutingEntry entry) in connectionRoutingTable)
             {
                 // Any disconnected device will automatically slurp up this device.
-                if (toe.InterfaceType == "Simulation")
+                if (entry.InterfaceType == "Simulation")
                 {
-                    Connect(st, "USB2ANY", e.SerialNumber);
+                    Connect(device, "USB2ANY", e.SerialNumber);
                     needToUpdate = true;
                     break;
                 }
@@ -703,23 +703,23 @@ namespace Pages
             else
             {
                 // Check if this device is even connected (we shouldn't be possible not to be, but who knows what you're trying to do here)
-                if (connectionRoutingTable.TryGetValue(device, out IOControllerRoutingEntry? toe))
+                if (connectionRoutingTable.TryGetValue(device, out IOControllerRoutingEntry? existingEntry))
                 {
                     // Check if it has been matched with a communication interface (shouldn't be possible to use it if not, but still)
-                    if (toe.CI is ICommunicationInterface communicationInterface)
+                    if (existingEntry.CI is ICommunicationInterface communicationInterface)
                     {
                         // First remove the configs still handled by the routing table using the active instance so that the communication interface this time doesn't get clobbered.
-                        for (int i = toe.Configs.Length - 1; i >= 0; i--)
+                        for (int i = existingEntry.Configs.Length - 1; i >= 0; i--)
                         {
                             IReturnMessage r = communicationInterface.Dispatch(
                                 new ConfigureProtocolMessage(
                                     ID: TransactionID,
                                     Command: MessageCommand.PROTOCOL_DELETE,
-                                    Protocol: toe.Protocol,
-                                    Bus: toe.Bus,
-                                    BusAddress: toe.BusAddress,
+                                    Protocol: existingEntry.Protocol,
+                                    Bus: existingEntry.Bus,
+                                    BusAddress: existingEntry.BusAddress,
                                     ConfigID: i,
-                                    Config: toe.Configs[i]
+                                    Config: existingEntry.Configs[i]
                                 )
                             );
 
@@ -732,9 +732,9 @@ namespace Pages
 
                         connectionRoutingTable.Remove(device);
 
-                        toe.CI = null;
-                        string type = toe.InterfaceType;
-                        toe.InterfaceType = "";
+                        existingEntry.CI = null;
+                        string type = existingEntry.InterfaceType;
+                        existingEntry.InterfaceType = "";
 
                         for (int i = 0; i < config.Configs.Length; i++)
                         {
@@ -752,9 +752,9 @@ namespace Pages
 
                             if (r.Status != ReturnStatus.OK)
                             {
-                                toe.CI = communicationInterface;
-                                toe.InterfaceType = type;
-                                connectionRoutingTable[device] = toe;
+                                existingEntry.CI = communicationInterface;
+                                existingEntry.InterfaceType = type;
+                                connectionRoutingTable[device] = existingEntry;
                                 ErrorHandling.RaiseError(4009, r.Message ?? "<unknown>");
                                 return r.Message;
                             }
@@ -791,9 +791,9 @@ namespace Pages
         /// <param name="config">New updated config as a dictionary of string-string for compatibility with the user definable config format.</param>
         public static void UpdateConfiguration(Device device, Dictionary<string, string> config, int configID = -1, bool fromGUI = false)
         {
-            IOControllerRoutingEntry toe = device.IOConfigs[device.ActiveIOConfig];
+            IOControllerRoutingEntry entry = device.IOConfigs[device.ActiveIOConfig];
 
-            if (toe.CI == null)
+            if (entry.CI == null)
             {
                 throw new NullReferenceException($"Routing table entry for device \"{device.Name}\" has no communication interface (including simulation mode) - this should not be possible unless I/O is happening while the profile is fully loaded.");
             }
@@ -803,7 +803,7 @@ namespace Pages
             if (configID == -1)
             {
                 start = 0;
-                end = toe.Configs.Length;
+                end = entry.Configs.Length;
             }
             else
             {
@@ -813,13 +813,13 @@ namespace Pages
             
             for (int i = start; i < end; i++)
             {
-                IReturnMessage r = toe.CI.Dispatch(
+                IReturnMessage r = entry.CI.Dispatch(
                     new ConfigureProtocolMessage(
                         ID: TransactionID,
                         Command: MessageCommand.PROTOCOL_SET,
-                        Protocol: toe.Protocol,
-                        Bus: toe.Bus,
-                        BusAddress: toe.BusAddress,
+                        Protocol: entry.Protocol,
+                        Bus: entry.Bus,
+                        BusAddress: entry.BusAddress,
                         ConfigID: i,
                         Config: config
                     )
@@ -836,24 +836,24 @@ namespace Pages
                 foreach (var v in config)
                 {
                     // Don't update the MODE, BITS or PAD settings of MSPI configs
-                    if (toe.Protocol != IOProtocol.OWI || (v.Key != "MODE" && v.Key != "BITS" && v.Key != "PAD"))
+                    if (entry.Protocol != IOProtocol.OWI || (v.Key != "MODE" && v.Key != "BITS" && v.Key != "PAD"))
                     {
-                        toe.Configs[i][v.Key] = v.Value;
+                        entry.Configs[i][v.Key] = v.Value;
                     }
                 }
             }
 
-            if (toe == connectionRoutingTable[device])
+            if (entry == connectionRoutingTable[device])
             {
-                InterfaceConnectionSingleton.SetInterfaceInfo(toe);
+                InterfaceConnectionSingleton.SetInterfaceInfo(entry);
             }
 
             // Update activity log
-            Logging.ActivityLog.LogMessage($"New IO config metadata update for {device.Name}, IOConfig \"{device.ActiveIOConfig}\": {toe.Format()}", Logging.LogLevel.Activity);
+            Logging.ActivityLog.LogMessage($"New IO config metadata update for {device.Name}, IOConfig \"{device.ActiveIOConfig}\": {entry.Format()}", Logging.LogLevel.Activity);
 
             // GUI pages that call this already have fired an event via passing false to this optional argument (done instead of having a wrapper to minimize code use),
             // and will call this function with fromGUI=true to avoid an event loop of death.
-            if (!fromGUI) ProtocolUpdatedEvent?.Invoke(null, toe);
+            if (!fromGUI) ProtocolUpdatedEvent?.Invoke(null, entry);
         }
 
         #region Event Handlers

@@ -129,7 +129,7 @@ namespace Pages
 
         string? _badLFSText;
         string? _badMLFText;
-        string? _badLRCText;
+        string? _badLDSText;
         string? _badLFAText;
 
         public event PropertyChangedEventHandler? PropertyChanged;
@@ -249,7 +249,7 @@ namespace Pages
             useCustomLogIdentifier = false;
             showCustomIdentifierInTitle = false;
             useCustomLogPath = false;
-            _badLFSText = _badMLFText = _badLRCText = _badLFAText = null;
+            _badLFSText = _badMLFText = _badLDSText = _badLFAText = null;
             Tickle();
         }
 
@@ -472,20 +472,20 @@ namespace Pages
 
         public string MaximumLogDirectorySize
         {
-            get => _badLRCText ?? maxLogDirectorySize.ToString();
+            get => _badLDSText ?? maxLogDirectorySize.ToString();
             set
             {
                 List<string> errors = ValidateMaximumLogDirectorySize(value, MinimumLogDirectorySize, 1000, out int result);
                 UpdateErrors(nameof(MaximumLogDirectorySize), errors);
                 if (result == -1)
                 {
-                    _badLRCText = value;
+                    _badLDSText = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MaximumLogDirectorySize)));
                 }
-                else if (result != maxLogDirectorySize || _badLRCText != null)
+                else if (result != maxLogDirectorySize || _badLDSText != null)
                 {
                     maxLogDirectorySize = result;
-                    _badLRCText = errors.Count > 0 ? value : null;
+                    _badLDSText = errors.Count > 0 ? value : null;
 
                     // Note that this change may make MaximumPossibleLogFileSize different 
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MaximumLogDirectorySize)));

@@ -1211,9 +1211,9 @@ namespace Pages
             helpTab.SelectedIndex = 1;
             if (sender is FrameworkElement fe && fe.IsMouseOver)
             {
-                if (fe.Tag is IDV2 @interface)
+                if (fe.Tag is IDV2 dv)
                 {
-                    controlDescription.Text = @interface.Description;
+                    controlDescription.Text = dv.Description;
                 }
                 else if (fe.Tag is FieldViewModel field)
                 {

@@ -16,24 +16,24 @@ internal record Py3Context(NamedPipeClientStream Client, Guid PipeGuid, Process 
 
 	internal async Task Exec(string code)
 	{
-		int cch = UTF8NoBom.GetByteCount(code);
-		var buffer = new byte[cch + 4];
+		int byteCount = UTF8NoBom.GetByteCount(code);
+		var buffer = new byte[byteCount + 4];
 		UTF8NoBom.TryGetBytes(code, buffer.AsSpan().Slice(4), out _);
-		BitConverter.TryWriteBytes(buffer.AsSpan()[..4], cch);
-		await Client.WriteAsync(buffer[..(cch + 4)]);
+		BitConverter.TryWriteBytes(buffer.AsSpan()[..4], byteCount);
+		await Client.WriteAsync(buffer[..(byteCount + 4)]);
 	}
 
 	internal async Task<byte[]> Eval(string code)
 	{
-		int cch = UTF8NoBom.GetByteCount(code);
-		var buffer = new byte[cch + 4];
+		int byteCount = UTF8NoBom.GetByteCount(code);
+		var buffer = new byte[byteCount + 4];
 		UTF8NoBom.TryGetBytes(code, buffer.AsSpan().Slice(4), out _);
-		BitConverter.TryWriteBytes(buffer.AsSpan()[..4], cch);
+		BitConverter.TryWriteBytes(buffer.AsSpan()[..4], byteCount);
 		buffer[3] |= 0x80;
-		await Client.WriteAsync(buffer[..(cch + 4)]);
+		await Client.WriteAsync(buffer[..(byteCount + 4)]);
 		await Client.ReadExactlyAsync(buffer.AsMemory()[..4]);
-		cch = BitConverter.ToInt32(buffer.AsSpan()[..4]);
-		buffer = new byte[cch];
+		byteCount = BitConverter.ToInt32(buffer.AsSpan()[..4]);
+		buffer = new byte[byteCount];
 		await Client.ReadExactlyAsync(buffer.AsMemory());
 		return buffer;
 	}

@@ -974,8 +974,8 @@ namespace Pages
             {
                 var data = isSim && Registers.TryGetValue(msg.Address[i], out var reg) ? reg.Data : msg.Data[i];
 
-                int addrHexDigits = TryGetDataSize(msg.Address[i], out var dataSize) ? (int)(dataSize+3) >> 2 : 0;
-                logMessages.Add($"{name}R{msg.Address[i]} ({HexFormat(msg.Address[i])}) as {HexFormat(data, (uint)addrHexDigits)}. Direct I/O (non-synchronized).");
+                int dataHexDigits = TryGetDataSize(msg.Address[i], out var dataSize) ? (int)(dataSize+3) >> 2 : 0;
+                logMessages.Add($"{name}R{msg.Address[i]} ({HexFormat(msg.Address[i])}) as {HexFormat(data, (uint)dataHexDigits)}. Direct I/O (non-synchronized).");
             }
 
             if (msg.Processed == msg.Address.Length)
@@ -1022,8 +1022,8 @@ namespace Pages
                     var addr = msg.Address[i];
                     var data = msg.Data[i];
 
-                    int addrHexDigits = TryGetDataSize(addr, out var dataSize) ? (int)(dataSize + 3) >> 2 : 0;
-                    logMessages.Add($"{name}R{msg.Address[i]} ({HexFormat(addr)}) as {HexFormat(data, (uint)addrHexDigits)}. XOR unknown (non-synchronized registers).");
+                    int dataHexDigits = TryGetDataSize(addr, out var dataSize) ? (int)(dataSize + 3) >> 2 : 0;
+                    logMessages.Add($"{name}R{msg.Address[i]} ({HexFormat(addr)}) as {HexFormat(data, (uint)dataHexDigits)}. XOR unknown (non-synchronized registers).");
                 }
             }
 
@@ -1110,7 +1110,7 @@ namespace Pages
         #region Writes
         private void DoWrite(uint address, ulong data, bool doSync = true)
         {
-            using var levar = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<uint>  addrs = new List<uint>();
             List<ulong> datas = new List<ulong>();
@@ -1145,7 +1145,7 @@ namespace Pages
 
         private void DoWrite(uint address, bool doSync = true)
         {
-            using var levar = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<uint>  addrs = new List<uint>();
             List<ulong> datas = new List<ulong>();
@@ -1169,7 +1169,7 @@ namespace Pages
 
         private void DoWrite(IEnumerable<uint> addresses, IEnumerable<ulong> datas, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<uint>  addrs = new List<uint>();
             List<ulong> data  = new List<ulong>();
@@ -1215,7 +1215,7 @@ namespace Pages
 
         private void DoWrite(IEnumerable<uint> addresses, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<uint>  addrs = new List<uint>();
             List<ulong> data  = new List<ulong>();
@@ -1242,7 +1242,7 @@ namespace Pages
 
         private void DoWrite(IMappedField field, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             if (doSync)
             {
@@ -1278,7 +1278,7 @@ namespace Pages
 
         private void DoWrite(IEnumerable<IInputLine> lines)
         {
-            using var lever = _lock.Lock(); 
+            using var releaser = _lock.Lock(); 
             IsRegMapLocked = true;
             IsPageStateUncertain = true;
 
@@ -1320,7 +1320,7 @@ namespace Pages
         #region Reads
         private ulong DoRead(uint address, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             if (TryGetNewPage(address, out var pagePreamble))
             {
@@ -1338,7 +1338,7 @@ namespace Pages
 
         private ulong[] DoRead(IEnumerable<uint> addresses, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<ulong>         data = new List<ulong>();
             List<uint>          addrs = new List<uint>();
@@ -1409,7 +1409,7 @@ namespace Pages
 
         private ulong[] DoRead(IMappedField field, bool doSync = true)
         {
-            using var lever = _lock.Lock();
+            using var releaser = _lock.Lock();
             IsRegMapLocked = true;
             List<uint> addrs = new List<uint>();
             List<ulong> data = new List<ulong>();

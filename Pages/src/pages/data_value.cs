@@ -146,7 +146,7 @@ public class DVGPIO : DV2
 
 public class DV2T<T> : DV2, IDV2<T>
 {
-    Action<IDV2<T>>? pl;
+    Action<IDV2<T>>? selfDestruct;
     protected T? _value;
     bool disposed = false;
 
@@ -160,7 +160,7 @@ public class DV2T<T> : DV2, IDV2<T>
 
     public DV2T(Device device, Action<IDV2<T>>? selfDestruct, string name, string description, bool isStateStored) : base(device, name, description, isStateStored)
     {
-        pl = selfDestruct;
+        this.selfDestruct = selfDestruct;
         Type = typeof(T);
     }
 
@@ -216,7 +216,7 @@ public class DV2T<T> : DV2, IDV2<T>
             {
                 _value = default(T);
             }
-            pl?.Invoke(this);
+            selfDestruct?.Invoke(this);
             disposed = true;
         }
 

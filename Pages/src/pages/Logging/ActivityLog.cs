@@ -21,7 +21,7 @@ public static class ActivityLog {
     public static string                 SessionID      { get; private set; } = Guid.NewGuid().ToString();
     private static LogOptionsRecord?     _logOpts       = null;
     public static string                 CurrentLogPath { get; private set; } = FilePaths.LogDir;
-    public static string                 CurrentLogFile { get; private set; } = Path.Combine(FilePaths.LogDir, SetLogFile());
+    public static string                 CurrentLogFile { get; private set; } = Path.Combine(FilePaths.LogDir, GetLogFileName());
 
     public static LogOptionsViewModel ViewModel => _vm;
     public static LogOptionsRecord LogOptions {
@@ -60,7 +60,7 @@ public static class ActivityLog {
     }
 
 
-    private static string SetLogFile() => (_logOpts?.UseCustomID ?? false)
+    private static string GetLogFileName() => (_logOpts?.UseCustomID ?? false)
         ? $"log_{_logOpts.CustomID}_{SessionID}_{LogPtr:D3}.txt"
         : $"log_{SessionID}_{LogPtr:D3}.txt";
 
@@ -196,7 +196,7 @@ public static class ActivityLog {
         if (LogPtr >= LogOptions.MaxLogRotationCount)
             LogPtr = 0;
 
-        CurrentLogFile = Path.Combine(CurrentLogPath, SetLogFile());
+        CurrentLogFile = Path.Combine(CurrentLogPath, GetLogFileName());
         if (!skipDelete || !File.Exists(CurrentLogFile)) {
             File.Create(CurrentLogFile).Close();
             File.SetLastWriteTimeUtc(CurrentLogFile, DateTime.UtcNow);
