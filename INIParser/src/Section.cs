@@ -210,12 +210,12 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     /// <returns>True if the key was found, false if not.</returns>
     public bool TryGetBooleanArray(string keyName, out bool[] boolArray)
     {
-        var multi = TryGetStringArray(keyName, out var stringArray);
+        var found = TryGetStringArray(keyName, out var stringArray);
 
         boolArray = new bool[stringArray.Length];
         for (var i = 0; i < stringArray.Length; i++) boolArray[i] = Parser.ParseBooleanValue(stringArray[i]);
 
-        return multi;
+        return found;
     }
 #endregion
 
@@ -333,7 +333,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     /// <returns>True if key found, false if key missing.</returns>
     public bool TryGetIntegerArray<T>(string keyName, out T[] intArray) where T : struct, IBinaryInteger<T>
     {
-        var multi = TryGetStringArray(keyName, out var stringArray);
+        var found = TryGetStringArray(keyName, out var stringArray);
 
         intArray = new T[stringArray.Length];
 
@@ -341,7 +341,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
             if (!Parser.TryParseIntegerValue(stringArray[i], out intArray[i], out var errorString))
                 throw new FormatException(OnKeyError(keyName, i) + errorString);
 
-        return multi;
+        return found;
     }
 #endregion 
 
@@ -411,13 +411,13 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     public T[] GetFloatingPointArray<T>(string keyName) where T : struct, IBinaryFloatingPointIeee754<T>
     {
         var stringArray  = GetStringArray(keyName);
-        var integerArray = new T[stringArray.Length];
+        var floatArray = new T[stringArray.Length];
 
         for (var i = 0; i < stringArray.Length; i++)
-            if (!Parser.TryParseFloatingPointValue(stringArray[i], out integerArray[i], out var errorString))
+            if (!Parser.TryParseFloatingPointValue(stringArray[i], out floatArray[i], out var errorString))
                 throw new FormatException(OnKeyError(keyName, i) + errorString);
 
-        return integerArray;
+        return floatArray;
     }
 
     /// <summary>
@@ -428,7 +428,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     /// <returns>True if key found, false if key missing.</returns>
     public bool TryGetFloatingPointArray<T>(string keyName, out T[] fpArray) where T : struct, IBinaryFloatingPointIeee754<T>
     {
-        var multi = TryGetStringArray(keyName, out var stringArray);
+        var found = TryGetStringArray(keyName, out var stringArray);
 
         fpArray = new T[stringArray.Length];
 
@@ -436,7 +436,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
             if (!Parser.TryParseFloatingPointValue(stringArray[i], out fpArray[i], out var errorString))
                 throw new FormatException(OnKeyError(keyName, i) + errorString);
 
-        return multi;
+        return found;
     }
 #endregion
 
@@ -521,7 +521,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
     /// <returns>True if the key is found and its raw values parsed, false if the key is not present.</returns>
     public bool TryGetFractionArray(string keyName, out (BigInteger num, BigInteger den)[] fractionArray)
     {
-        var multi = TryGetStringArray(keyName, out var stringArray);
+        var found = TryGetStringArray(keyName, out var stringArray);
 
         fractionArray = new (BigInteger num, BigInteger den)[stringArray.Length];
 
@@ -529,7 +529,7 @@ public partial class Section(ConfigFileReader r, string sectionName = "", int li
             if (!Parser.TryParseFractionValue(stringArray[i], out fractionArray[i], out var errorString, BigInteger.Zero, BigInteger.One))
                 throw new FormatException(OnKeyError(keyName, i) + errorString);
 
-        return multi;
+        return found;
     }
 #endregion
 

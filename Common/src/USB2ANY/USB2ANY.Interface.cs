@@ -436,7 +436,7 @@ namespace USB2ANY
 
 			currentGroupDataSize = 0;
 			var valueToSend = new byte[MAX_BUFFER_SIZE];
-			var currentCfgIdx = 0;
+			var currentGroupIdx = 0;
 			var firstPotentialUpdateIdx = 0U;
 			var res = U2AERR.OK;
 			for (uint addrIdx = 0; addrIdx < nAddresses; addrIdx++)
@@ -465,7 +465,7 @@ namespace USB2ANY
 					valueToSend[currentGroupDataSize++] = (byte)(formatted >> (8 * cfgByte));
 				}
 
-				if (dataGroups[currentCfgIdx] == currentGroupDataSize)
+				if (dataGroups[currentGroupIdx] == currentGroupDataSize)
 				{
 					res = SPI_WriteAndRead(writes.BusAddress, (byte)currentGroupDataSize, valueToSend);
 					if (res.Status != USBIO.ReturnStatus.OK)
@@ -473,7 +473,7 @@ namespace USB2ANY
 						break;
 					}
 					firstPotentialUpdateIdx = addrIdx + 1;
-					currentCfgIdx++;
+					currentGroupIdx++;
 					currentGroupDataSize = 0;
 				}
 			}
@@ -531,7 +531,7 @@ namespace USB2ANY
 				dataSize = dataSize + dataGroups[i];
 			}
 			var valueReceived = new byte[dataSize];
-			var currentCfgIdx = 0;
+			var currentGroupIdx = 0;
 			uint totalProcessed = 0,
 				firstPotentialUpdateIdx = 0,
 				cfgCopyIdx;
@@ -560,7 +560,7 @@ namespace USB2ANY
 				{
 					valueToSend[currentGroupDataSize++] = (byte)(formatted >> (8 * cfgByte));
 				}
-				if (dataGroups[currentCfgIdx] == currentGroupDataSize)
+				if (dataGroups[currentGroupIdx] == currentGroupDataSize)
 				{
 					res = SPI_WriteAndRead(reads.BusAddress, (byte)currentGroupDataSize, valueToSend);
 					if (res.Status != USBIO.ReturnStatus.OK)
@@ -575,7 +575,7 @@ namespace USB2ANY
 					}
 					totalProcessed += currentGroupDataSize;
 					firstPotentialUpdateIdx = addrIdx + 1;
-					currentCfgIdx++;
+					currentGroupIdx++;
 					currentGroupDataSize = 0;
 				}
 			}
@@ -721,26 +721,26 @@ namespace USB2ANY
 			}
 			if (dct.TryGetValue("ROWCOUNTS", out var rowCountSTR))
 			{
-				var dispToks = _remWS.Replace(rowCountSTR, "").Split(',');
+				var rowCntToks = _remWS.Replace(rowCountSTR, "").Split(',');
 
-				if (newCfg.Addresses.Length != dispToks.Length)
+				if (newCfg.Addresses.Length != rowCntToks.Length)
 				{
 					return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "SPI_SetConfig: config dictionary \"ROWCOUNTS\" key and \"ADDRESSES\" key may not " +
-						$"have different number of columns defined (ADDRESSES length = {newCfg.Addresses.Length}, ROWCOUNTS length = {dispToks.Length}).");
+						$"have different number of columns defined (ADDRESSES length = {newCfg.Addresses.Length}, ROWCOUNTS length = {rowCntToks.Length}).");
 				}
 
-				var rows = new uint[dispToks.Length];
-				for (int i = 0; i < dispToks.Length; i++)
+				var rows = new uint[rowCntToks.Length];
+				for (int i = 0; i < rowCntToks.Length; i++)
 				{
-					if (!uint.TryParse(dispToks[i], out rows[i]))
+					if (!uint.TryParse(rowCntToks[i], out rows[i]))
 					{
 						return new U2AERR(USBIO.ReturnStatus.ERR_PARSE_VALUE, $"SPI_SetConfig: config dictionary \"ROWCOUNTS\" key column {i} failed to parse as integer " +
-							$"(value = {rowCountSTR}, column {i} = {dispToks[i]}).");
+							$"(value = {rowCountSTR}, column {i} = {rowCntToks[i]}).");
 					}
 					if ((newCfg.Addresses[i] + rows[i] - 1) > upperLimit)
 					{
 						return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, $"SPI_SetConfig: config dictionary \"ROWCOUNTS\" key column {i} out of range " +
-							$"(ADDRESSES column {i} = {newCfg.Addresses[i]}, ROWCOUNTS column {i} = {dispToks[i]}, ADDRESS_BITS = {newCfg.AddressBits}, " +
+							$"(ADDRESSES column {i} = {newCfg.Addresses[i]}, ROWCOUNTS column {i} = {rowCntToks[i]}, ADDRESS_BITS = {newCfg.AddressBits}, " +
 							$"range: 0 <= ADDRESSES[:] < {upperLimit}).");
 					}
 				}
@@ -2303,26 +2303,26 @@ namespace USB2ANY
 			}
 			if (dct.TryGetValue("ROWCOUNTS", out var rowCountSTR))
 			{
-				var dispToks = _remWS.Replace(rowCountSTR, "").Split(',');
+				var rowCntToks = _remWS.Replace(rowCountSTR, "").Split(',');
 
-				if (newCfg.Addresses.Length != dispToks.Length)
+				if (newCfg.Addresses.Length != rowCntToks.Length)
 				{
 					return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, "OWI_SetConfig: config dictionary \"ROWCOUNTS\" key and \"ADDRESSES\" key may not " +
-						$"have different number of columns defined (ADDRESSES length = {newCfg.Addresses.Length}, ROWCOUNTS length = {dispToks.Length}).");
+						$"have different number of columns defined (ADDRESSES length = {newCfg.Addresses.Length}, ROWCOUNTS length = {rowCntToks.Length}).");
 				}
 
-				var rows = new uint[dispToks.Length];
-				for (int i = 0; i < dispToks.Length; i++)
+				var rows = new uint[rowCntToks.Length];
+				for (int i = 0; i < rowCntToks.Length; i++)
 				{
-					if (!uint.TryParse(dispToks[i], out rows[i]))
+					if (!uint.TryParse(rowCntToks[i], out rows[i]))
 					{
 						return new U2AERR(USBIO.ReturnStatus.ERR_PARSE_VALUE, $"OWI_SetConfig: config dictionary \"ROWCOUNTS\" key column {i} failed to parse as integer " +
-							$"(value = {rowCountSTR}, column {i} = {dispToks[i]}).");
+							$"(value = {rowCountSTR}, column {i} = {rowCntToks[i]}).");
 					}
 					if ((newCfg.Addresses[i] + rows[i]) > upperLimit)
 					{
 						return new U2AERR(USBIO.ReturnStatus.ERR_VALUE_RANGE, $"OWI_SetConfig: config dictionary \"ROWCOUNTS\" key column {i} out of range " +
-							$"(ADDRESSES column {i} = {newCfg.Addresses[i]}, ROWCOUNTS column {i} = {dispToks[i]}, ADDRESS_BITS = {newCfg.AddressBits}, " +
+							$"(ADDRESSES column {i} = {newCfg.Addresses[i]}, ROWCOUNTS column {i} = {rowCntToks[i]}, ADDRESS_BITS = {newCfg.AddressBits}, " +
 							$"range: 0 <= ADDRESSES[:] < {upperLimit}).");
 					}
 				}

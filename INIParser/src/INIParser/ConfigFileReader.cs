@@ -47,7 +47,7 @@ namespace INIParser
 		{
 			var curSection = defaultSectionName;
 			Sections.Add(curSection, new(this, curSection, 1));
-			var ageKeys = lineNumbersBySectionKey[curSection] = new();
+			var keyLineNumbers = lineNumbersBySectionKey[curSection] = new();
 
 			var lines = contents.ReplaceLineEndings("\n").Split('\n');
 			for (int idx = 0; idx < lines.Length; idx++)
@@ -67,7 +67,7 @@ namespace INIParser
 					var section = new Section(this, newSection, idx + 1);
 					Sections.Add(newSection, section);
 					OrderedSections.Add(newSection);
-					ageKeys = lineNumbersBySectionKey[newSection] = new();
+					keyLineNumbers = lineNumbersBySectionKey[newSection] = new();
 
 					curSection = newSection;
 					var lastDot = newSection.LastIndexOf('.');
@@ -90,7 +90,7 @@ namespace INIParser
 						throw new Exception($"{FileName}::{idx + 1}: key has forbidden ';' character ({key}).");
 					if (strict && Sections[curSection].HasKey(key))
 						throw new Exception($"{FileName}::{idx + 1}: duplicate key \"{key}\" in section [{curSection}]; first instance on line {lineNumbersBySectionKey[curSection][key]}. If this is intentional, use non-strict parsing.");
-					ageKeys[key] = idx + 1;
+					keyLineNumbers[key] = idx + 1;
 					Sections[curSection].AddKey(key, value, ignoreDuplicate: !strict);
 				}
 				else

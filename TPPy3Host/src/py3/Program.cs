@@ -109,9 +109,9 @@ def _to_bytes(obj):
 			catch (PythonException ex)
 			{
 				Trace.WriteLine("pyscope initialization failed on python error");
-				List<string> sb = ["Traceback (most recent call last):", .. ex.StackTrace.ReplaceLineEndings().Split(Environment.NewLine)];
-				sb.Add($"{ex.Type.GetAttr("__name__")}: {ex.Message}");
-				Trace.WriteLine(string.Join(Environment.NewLine, sb));
+				List<string> lines = ["Traceback (most recent call last):", .. ex.StackTrace.ReplaceLineEndings().Split(Environment.NewLine)];
+				lines.Add($"{ex.Type.GetAttr("__name__")}: {ex.Message}");
+				Trace.WriteLine(string.Join(Environment.NewLine, lines));
 				Trace.Flush();
 				Environment.Exit((int)ProcessResult.ENVIRONMENT_SETUP_FAILED);
 				throw;
@@ -142,7 +142,7 @@ def _to_bytes(obj):
 					Console.Error.WriteLine("Client failed to connect.");
 					Environment.Exit((int)ProcessResult.CLIENT_DID_NOT_CONNECT);
 				}
-				byte[] receivedString = new byte[1048576], sendBuffer = new byte[4];
+				byte[] receiveBuffer = new byte[1048576], sendBuffer = new byte[4];
 				byte[]? sendBytes = null;
 
 				while (server.IsConnected)
@@ -164,9 +164,9 @@ def _to_bytes(obj):
 						}
 						continue;
 					}
-					if (messageLength > receivedString.Length)
+					if (messageLength > receiveBuffer.Length)
 					{
-						Console.Error.WriteLine($"Message length ({messageLength}) exceeds buffer length ({receivedString.Length}).");
+						Console.Error.WriteLine($"Message length ({messageLength}) exceeds buffer length ({receiveBuffer.Length}).");
 						if (expectResult)
 						{
 							server.Flush();
@@ -175,9 +175,9 @@ def _to_bytes(obj):
 						}
 						continue;
 					}
-					server.ReadExactly(receivedString.AsSpan(0, messageLength));
+					server.ReadExactly(receiveBuffer.AsSpan(0, messageLength));
 					// now just confirm we're using UTF8NoBOM and start the execution
-					string message = UTF8NoBom.GetString(receivedString, 0, messageLength);
+					string message = UTF8NoBom.GetString(receiveBuffer, 0, messageLength);
 					Trace.WriteLine((expectResult ? "Eval:" : "Exec:") + message);
 
 					bool success = true;
@@ -196,9 +196,9 @@ def _to_bytes(obj):
 						catch (PythonException ex)
 						{
 							success = false;
-							List<string> sb = ["Traceback (most recent call last):", .. ex.StackTrace.ReplaceLineEndings().Split(Environment.NewLine)];
-							sb.Add($"{ex.Type.GetAttr("__name__")}: {ex.Message}");
-							Trace.WriteLine(string.Join(Environment.NewLine, sb));
+							List<string> lines = ["Traceback (most recent call last):", .. ex.StackTrace.ReplaceLineEndings().Split(Environment.NewLine)];
+							lines.Add($"{ex.Type.GetAttr("__name__")}: {ex.Message}");
+							Trace.WriteLine(string.Join(Environment.NewLine, lines));
 						}
 						catch (Exception ex)
 						{
