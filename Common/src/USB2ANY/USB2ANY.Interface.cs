@@ -3319,8 +3319,8 @@ namespace USB2ANY
 				addrSet[m.GPIOAddresses[i]] = i;
 			}
 			// now we know everything is OK, build the response set.
-			var inStates = new byte[13];
-			var res = U2AGPIO_ReadState(_handle, 13, inStates);
+			var inStates = new byte[GPIO_Count];
+			var res = U2AGPIO_ReadState(_handle, (byte)GPIO_Count, inStates);
 			if (res < 0)
 			{
 				return new U2AERR(USBIO.ReturnStatus.ERR_INTERFACE_SPECIFIC, ((ErrorCode)res).ToString());

@@ -247,8 +247,8 @@ namespace USB2ANY
 		internal U2AERR SPI_Configure(OWI_Config config)
 		{
 			var div = 24000000 / config.ClockRateHz;
-			var divHigh = (int)((div >> 8) & 0xFF);
-			var divLow = (int)((div >> 0) & 0xFF);
+			var divHigh = (div >> 8) & 0xFF;
+			var divLow = (div >> 0) & 0xFF;
 			var res = U2ASPI_Control(_handle,
 				SPI_ClockPhase.SPI_Capture_On_Leading_Edge,
 				SPI_ClockPolarity.SPI_Inactive_State_Low,

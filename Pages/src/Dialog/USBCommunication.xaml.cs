@@ -736,7 +736,7 @@ public partial class USBCommunication : Window
     private void btnIdentify_Click(object sender, RoutedEventArgs e)
     {
         var result = ((IOControllerRoutingEntry)cmbProtocols.SelectedItem).CI?.Dispatch(new USBIO.MessageBase(-1, USBIO.MessageCommand.GENERAL_IDENTIFY));
-        if (result is null || (uint)result.Status != (uint)USBIO.ReturnStatus.OK)
+        if (result is null || result.Status != USBIO.ReturnStatus.OK)
         {
             if (btnIdentify.IsChecked == true)
             {

@@ -36,7 +36,7 @@ public partial class Counter : UserControl
         => TextBoxValue;
     private static void OnSomeTextPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
     {
-        if ((d as Counter) is Counter control)
+        if (d is Counter control)
         {
             control.TextBoxValue.Text = (string)e.NewValue;
         }

@@ -34,7 +34,7 @@ namespace Pages
 
         private static bool _enabled = false;
 
-        public static APIOptionsRecord APIOptions { get; private set; } = new APIOptionsRecord(false, IPAddress.Parse("127.0.0.1"), 11000);
+        public static APIOptionsRecord APIOptions { get; private set; } = new APIOptionsRecord(AppSettings.DefaultEnableAPIServer, IPAddress.Parse(AppSettings.DefaultIPAddress), AppSettings.DefaultPort);
 
         public static bool EnableAPIServer { get => APIOptions.EnableAPIServer; }
 

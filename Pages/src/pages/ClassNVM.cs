@@ -189,8 +189,8 @@ namespace Pages
                     if(lastskip || page_prev != page[i][j])
                     {
                         NVMFieldsLookupByPageFlag[page_prev][fieldName[i]] = 
-                            new SpanMapping(addr[(int)p0 .. (int)j] , mapoffset[(int)p0 .. (int)j],
-                                            fieldoffset[(int)p0 .. (int)j], width_[(int)p0 .. (int)j]);
+                            new SpanMapping(addr[(int)p0 .. j] , mapoffset[(int)p0 .. j],
+                                            fieldoffset[(int)p0 .. j], width_[(int)p0 .. j]);
                         
                         var SpanMapping = NVMFieldsLookupByPageFlag[page_prev][fieldName[i]];
                         for (int span = 0; span < (j - p0); span++) // mask over each address

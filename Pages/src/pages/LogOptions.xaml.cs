@@ -148,10 +148,10 @@ namespace Pages
         string customIdentifier = "";
         string customLogPath = AppSettings.DefaultCustomLogPath;
 
-        int maxLogFileSize = 10;
-        int maxLogRotationCount = 2;
-        int maxLogDirectorySize = 100;
-        int maxLogFileAge = 30;
+        int maxLogFileSize = AppSettings.DefaultLogFileSize;
+        int maxLogRotationCount = AppSettings.DefaultLogRotationCount;
+        int maxLogDirectorySize = AppSettings.DefaultLogDirectorySize;
+        int maxLogFileAge = AppSettings.DefaultLogAge;
 
         public LogOptionsViewModel()
         { }
@@ -212,9 +212,9 @@ namespace Pages
                 validationErrors.ContainsKey(nameof(LogRotationCount)) ||
                 validationErrors.ContainsKey(nameof(MaximumLogDirectorySize)))
             {
-                MaxLogFileSize = 10;
-                MaxLogDirectorySize = 100;
-                MaxLogRotationCount = 2;
+                MaxLogFileSize = AppSettings.DefaultLogFileSize;
+                MaxLogDirectorySize = AppSettings.DefaultLogDirectorySize;
+                MaxLogRotationCount = AppSettings.DefaultLogRotationCount;
             }
             else
             {
@@ -223,7 +223,7 @@ namespace Pages
                 MaxLogRotationCount = maxLogRotationCount;
             }
 
-            int MaxLogFileAge = validationErrors.ContainsKey(nameof(MaximumLogFileAge)) ? 30: maxLogFileAge;
+            int MaxLogFileAge = validationErrors.ContainsKey(nameof(MaximumLogFileAge)) ? AppSettings.DefaultLogAge : maxLogFileAge;
 
             return new LogOptionsRecord(
                 SessionID,
@@ -242,10 +242,10 @@ namespace Pages
         {
             customIdentifier = "";
             customLogPath = AppSettings.DefaultCustomLogPath;
-            maxLogFileSize = 10;
-            maxLogRotationCount = 2;
-            maxLogDirectorySize = 100;
-            maxLogFileAge = 30;
+            maxLogFileSize = AppSettings.DefaultLogFileSize;
+            maxLogRotationCount = AppSettings.DefaultLogRotationCount;
+            maxLogDirectorySize = AppSettings.DefaultLogDirectorySize;
+            maxLogFileAge = AppSettings.DefaultLogAge;
             useCustomLogIdentifier = false;
             showCustomIdentifierInTitle = false;
             useCustomLogPath = false;

@@ -160,7 +160,7 @@ namespace Pages
                 AllDisplayAddressesInOrder = new uint[capacity];
 
                 var k = 0;
-                for (uint i = 0; i < (long)displayAddresses.Length; i++)
+                for (uint i = 0; i < displayAddresses.Length; i++)
                 {
                     for (uint j = displayAddresses[i]; j <= displayStops[i]; j++)
                     {
@@ -955,8 +955,7 @@ namespace Pages
 
         private static string HexFormat(ulong val, uint bits = 0)
         {
-            var hexDigitMask = bits == 0 ? 0 : (int)bits;
-            return bits == 0 ? $"0x{val:X}" : $"0x{$"{val:X}".PadLeft(hexDigitMask, '0')}";
+            return bits == 0 ? $"0x{val:X}" : $"0x{$"{val:X}".PadLeft((int)bits, '0')}";
         }
 
         private List<string> LogIO(RegisterIOMessage msg)

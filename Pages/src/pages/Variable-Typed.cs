@@ -311,12 +311,12 @@ namespace Pages
         {
             string guiCode = "";
             int x = (int)ap;
-            if ((x & 16) > 0)
+            if ((x & (int)AccessPolicy.Reserved) > 0)
                 guiCode += "RSVD-";
-            if ((x & 8) > 0)
+            if ((x & (int)AccessPolicy.Constant) > 0)
                 guiCode += "CONST-";
             else
-                if ((x & 4) > 0)
+                if ((x & (int)AccessPolicy.Initializer) > 0)
                 guiCode += "INIT-";
             switch (x & 3)
             {

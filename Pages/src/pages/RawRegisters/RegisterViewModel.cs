@@ -134,7 +134,7 @@ namespace Pages
             if (disposing)
             {
                 foreach (FieldViewModel field in this.Fields)
-                    ((IDisposable)field).Dispose();
+                    field.Dispose();
 
                 this.Fields.Clear();
 

@@ -29,13 +29,13 @@ namespace Pages
             //They should have been already converted down to the single Fraction type.
             if (data.IsDynamicSelector)
             {
-                _items[""] = (ISelectorData2<object>)GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), [], []);
+                _items[""] = GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), [], []);
             }
             else
             {
                 foreach (SelectorData<(BigInteger, BigInteger)> d in data.SelectorDatas)
                 {
-                    _items[d.Key] = (ISelectorData2<object>)GenericSelectorData.NewFractional(d, device);
+                    _items[d.Key] = GenericSelectorData.NewFractional(d, device);
                 }
             }
         }
@@ -48,7 +48,7 @@ namespace Pages
             }
             try
             {
-                _items[""] = (ISelectorData2<object>)GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), data, text);
+                _items[""] = GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), data, text);
             }
             catch (Exception ex)
             {
@@ -91,7 +91,7 @@ namespace Pages
             }
             try
             {
-                _items[""] = (ISelectorData2<object>)GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), data, text);
+                _items[""] = GenericSelectorData.NewFractional(x => IronPythonManager.IsFraction(Device, x), data, text);
             }
             catch (Exception ex)
             {
