@@ -51,8 +51,7 @@ namespace Simulation
 
         public static USBInfo[] GetInterfaceEventRegistrationInfo()
         {
-            USBInfo[] retVal = [new USBInfo(0, 0)];
-            return retVal;
+            return [new USBInfo(0, 0)];
         }
 
         public static IReturnMessage Open(String serialNumber, out ICommunicationInterface deviceInstance) 

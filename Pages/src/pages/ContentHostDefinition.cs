@@ -157,14 +157,13 @@ namespace Pages
 
         public string GetError(string key)
         {
-            string desc = key switch
+            return key switch
             {
                 "NAME" => GetNameError(),
                 "H" => GetHeightError(),
                 "W" => GetWidthError(),
                 _ => $"[{SectionName}].{key}{KeyIndex}",
             };
-            return desc;
         }
         #endregion
 

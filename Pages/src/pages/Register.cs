@@ -86,27 +86,22 @@ namespace Pages
 		}
 
 		public IEnumerable<IMappedField> GetAffectedFields(IMappedField? skip = null) {
-			IEnumerable<IMappedField> all = LinkedFields
+			return LinkedFields
 				.Where(kvp => kvp.Key != skip)
 				.Select(kvp => kvp.Key);
-			return all;
 		}
 
 		public IEnumerable<IMappedField> HitTest(ulong xor, ICollection<IMappedField> skips) {
-			var hits = LinkedFields
+			return LinkedFields
 				.Where(kvp => !skips.Contains(kvp.Key)
 					&& kvp.Value.Any(x => (x & xor) != 0))
 				.Select(kvp => kvp.Key);
-			
-			return hits;
 		}
 
 		public IEnumerable<IMappedField> HitTest(ulong xor) {
-			var hits = LinkedFields
+			return LinkedFields
 				.Where(kvp => kvp.Value.Any(x => (x & xor) != 0))
 				.Select(kvp => kvp.Key);
-			
-			return hits;
 		}
 
 		#region IDisposable Implementation
