@@ -1564,7 +1564,6 @@ namespace Pages
         #region "Boundary buffer methods defs"
         internal static void DrawBoundaryBox(Device d, ControlMessage p)
         {
-            _ = (Instance.navigationLeftPane.SelectedItem as ContentHostDefinition)?.UniqueID;
             RectangleGeometry boundaryRectangle = new(new Rect(0, 0,
                 p.Parent.pageLayoutGrid.ActualWidth,
                 p.Parent.pageLayoutGrid.ActualHeight));
@@ -1867,7 +1866,7 @@ namespace Pages
             Application.Current.Dispatcher.Invoke(() => // We're doing this blocking because we need the GUI to synch with the SM
             {
                 var theButton = sender as ToolbarButtonViewModel;
-                Button toolbarButton = Instance.toolBar.Items.OfType<Button>().FirstOrDefault(x => x.Tag == theButton) ?? toolbarButtons[e.Index];
+                Button toolbarButton = Instance.toolBar.Items.OfType<Button>().FirstOrDefault(x => x.Tag == theButton);
 
                 toolbarButton.Visibility = e.Visibility;
                 toolbarButton.Background = theButton?.Background;
