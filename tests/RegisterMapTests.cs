@@ -158,12 +158,8 @@ public class RegisterMapTests
 		var d = TestProfile.Load();
 		d.ReadRegisterSection(false);
 		d.ReadIOConfigsSections(false);
-		var entry = d.IOConfigs[d.ActiveIOConfig];
 		Simulation.Simulation.Open("", out var ci);
-		entry.CI = ci;
-		entry.InterfaceType = "Simulation";
-		var table = (Dictionary<Device, IOControllerRoutingEntry>)typeof(IOController).GetField("connectionRoutingTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-		lock (table) table[d] = entry;
+		TestProfile.Route(d, d.IOConfigs[d.ActiveIOConfig], ci, "Simulation");
 		d.RegMap.WriteRegister(5, 0x42);
 		var read = typeof(RegisterMap).GetMethod("DoRead", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic, [typeof(uint), typeof(bool)]);
 		Assert.Equal(0x42ul, read.Invoke(d.RegMap, [5u, true]));

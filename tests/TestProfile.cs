@@ -53,5 +53,14 @@ static class TestProfile
 		}
 	}
 
+	// Puts the device's I/O config in IOController's routing table on the given interface, as Connect does
+	public static void Route(Device d, IOControllerRoutingEntry entry, USBIO.ICommunicationInterface ci, string interfaceType)
+	{
+		entry.CI = ci;
+		entry.InterfaceType = interfaceType;
+		var table = (Dictionary<Device, IOControllerRoutingEntry>)typeof(IOController).GetField("connectionRoutingTable", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+		lock (table) table[d] = entry;
+	}
+
 	static void Set(Device d, string property, object value) => typeof(Device).GetProperty(property).SetValue(d, value);
 }

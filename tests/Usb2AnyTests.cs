@@ -30,6 +30,18 @@ public class Usb2AnyTests : IDisposable
 		return m;
 	}
 
+	// the SPI configs of the test profile's I/O config, sent as IOController.Connect sends them
+	IOControllerRoutingEntry ConfigureSpi(Device d)
+	{
+		d.ReadIOConfigsSections(false);
+		var spi = d.IOConfigs["SPI"];
+		for (int i = 0; i < spi.Configs.Length; i++)
+		{
+			Assert.Equal(ReturnStatus.OK, ci.Dispatch(new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, spi.Protocol, spi.Bus, spi.BusAddress, i, spi.Configs[i])).Status);
+		}
+		return spi;
+	}
+
 	void WriteThenReadBack(IOProtocol protocol, uint busAddress, uint[] addresses, ulong[] values)
 	{
 		Transfer(MessageCommand.PROTOCOL_WRITE, protocol, busAddress, addresses, values);
@@ -70,13 +82,7 @@ public class Usb2AnyTests : IDisposable
 	[Fact]
 	public void OneMessageAcrossTwoSpiConfigsIsReadBack()
 	{
-		var d = TestProfile.Load();
-		d.ReadIOConfigsSections(false);
-		var spi = d.IOConfigs["SPI"];
-		for (int i = 0; i < spi.Configs.Length; i++)
-		{
-			Assert.Equal(ReturnStatus.OK, ci.Dispatch(new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, spi.Protocol, spi.Bus, spi.BusAddress, i, spi.Configs[i])).Status);
-		}
+		var spi = ConfigureSpi(TestProfile.Load());
 		WriteThenReadBack(IOProtocol.SPI, spi.BusAddress, [0, 1, 2, 3, 4, 5, 6, 7], [0x1234, 0xBEEF, 0x0F0F, 0x7, 0x11, 0x22, 0x33, 0x44]);
 	}
 
@@ -158,16 +164,8 @@ public class Usb2AnyTests : IDisposable
 	{
 		var d = TestProfile.Load(File.ReadAllText(TestProfile.PrimaryIni).Replace("TP1_CONTROL_LENGTH_OFFSET=16\n", "TP1_CONTROL_LENGTH_OFFSET=16\n[REGISTERS.DISPLAY]\nADDRESS=0,4\nROWCOUNT=2,4\n"));
 		d.ReadRegisterSection(false);
-		d.ReadIOConfigsSections(false);
-		var spi = d.IOConfigs[d.ActiveIOConfig];
-		for (int i = 0; i < spi.Configs.Length; i++)
-		{
-			Assert.Equal(ReturnStatus.OK, ci.Dispatch(new ConfigureProtocolMessage(1, MessageCommand.PROTOCOL_SET, spi.Protocol, spi.Bus, spi.BusAddress, i, spi.Configs[i])).Status);
-		}
-		spi.CI = ci;
-		spi.InterfaceType = "USB2ANY";
-		var table = (Dictionary<Device, IOControllerRoutingEntry>)typeof(IOController).GetField("connectionRoutingTable", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
-		lock (table) table[d] = spi;
+		var spi = ConfigureSpi(d);
+		TestProfile.Route(d, spi, ci, "USB2ANY");
 
 		d.RegMap.WriteManyRegisters([2u, 4u, 5u], [0x1234ul, 0x56ul, 0x78ul]);
 		var read = Transfer(MessageCommand.PROTOCOL_READ, spi.Protocol, spi.BusAddress, [2, 4, 5], new ulong[3]);
