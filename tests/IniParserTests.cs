@@ -143,5 +143,8 @@ public class IniParserTests
 		Assert.Single(r.GetSubsections("Device"));
 		// a writer made from a reader writes the same file again
 		Assert.Equal(w.WriteConfiguration(), new ConfigFileWriter(r).WriteConfiguration());
+		// keys before the first section header are kept, and read back where they stood
+		var withDefaults = new ConfigFileWriter(new ConfigFileReader("a = 1\n[S]\nb = 2\n")).WriteConfiguration();
+		Assert.Equal("1", new ConfigFileReader(withDefaults).GetSection(ConfigFileReader.DefaultSectionName).GetRawValue("a"));
 	}
 }

@@ -19,6 +19,8 @@ namespace INIParser
 		public Dictionary<string, List<Section>> Subsections = new();
 		public string FileName = "<unknown>";
 		private readonly List<string> OrderedSections = new();
+		/// Holds the keys that stand before the first section header.
+		public const string DefaultSectionName = "__DEFAULT__";
 
 		// Initializing by filename or raw data
 		public ConfigFileReader(string fileNameOrData, bool strict = true)
@@ -43,7 +45,7 @@ namespace INIParser
 		/// Reads a .ini file.
 		/// Set strict to false to allow duplicate keys in the same section. Strict is on by default as it produces ambiguous configuration files.
 		/// When strict is off and there are duplicate keys in the same section, the last value seen for that key will be chosen.
-		private void ParseINIContents(string contents, string defaultSectionName = "__DEFAULT__", bool strict = false)
+		private void ParseINIContents(string contents, string defaultSectionName = DefaultSectionName, bool strict = false)
 		{
 			var curSection = defaultSectionName;
 			Sections.Add(curSection, new(this, curSection, 1));

@@ -24,7 +24,11 @@ namespace INIParser
 		/// Using this allows changing a configuration file programmatically.
 		public ConfigFileWriter(ConfigFileReader r)
 		{
-			foreach (var section in r.GetSections())
+			// GetSections() leaves out the default section, which holds the keys before the first section header.
+			var readSections = r.GetSections();
+			if (r.Sections.TryGetValue(ConfigFileReader.DefaultSectionName, out var defaultSection))
+				readSections.Insert(0, defaultSection);
+			foreach (var section in readSections)
 			{
 				AddSection(section.SectionName);
 				foreach (var key in section.GetKeys())
@@ -47,7 +51,8 @@ namespace INIParser
 			var sb = new StringBuilder();
 			foreach (string sectionName in sectionOrder)
 			{
-				sb.AppendLine($"[{sectionName}]");
+				if (sectionName != ConfigFileReader.DefaultSectionName) // its keys go before the first header, where the reader looks for them
+					sb.AppendLine($"[{sectionName}]");
 				foreach (string key in keyOrder[sectionName])
 				{
 					// Section keys with an empty value are output "key = " to ensure that the given key is reinterpreted as an empty string and not as "true", which is only the behavior for non-strict parsing.

@@ -100,6 +100,7 @@ namespace Pages
 
             API.InternalAPI.UnloadProfile(true);
             IOController.OnShutdown();
+            await Logging.ActivityLog.Shutdown();
 
             Current.Dispatcher.ShutdownFinished += (o, e) =>
             {
@@ -107,8 +108,6 @@ namespace Pages
             };
 
             Current?.Dispatcher.InvokeShutdown();
-
-            await Logging.ActivityLog.Shutdown();
         }
 
         private void Current_DispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
